@@ -242,19 +242,6 @@ namespace ObnoVo {
         internal void Clear() { try { File.Delete(path); } catch (DirectoryNotFoundException) { } }
     }
 
-    internal sealed class UpdateStatus {
-        public UpdateResult Result { get; internal set; }
-        public string Code { get; internal set; }
-        public string Message { get; internal set; }
-        public long DownloadBytes { get; internal set; }
-    }
-
-    internal sealed class UpdateProgress {
-        public UpdateStage Stage { get; internal set; }
-        public long Completed { get; internal set; }
-        public long Total { get; internal set; }
-    }
-
     internal static class ReleasePin { internal static long Sequence { get; set; } }
 
     internal static class BridgeBuild {

@@ -18,7 +18,7 @@ namespace GartaRio.Launcher
         /// Single throws unless exactly one entry has this path; lists returned by Launcher hold
         /// each fixed path exactly once.
         /// </summary>
-        internal string ExeSha256 { get { return Files.Single(f => f.Path == "galvavo.exe").Sha256; } }
+        internal string ExeSha256 { get { return Files.Single(f => f.Path == "亂世代啟動器.exe").Sha256; } }
     }
 
     [DataContract]
@@ -159,7 +159,7 @@ namespace GartaRio.Launcher
 
         private static readonly string[] launcherFiles =
         {
-            "galvavo.exe", "galvavo.exe.config", "assets/brand.png", "assets/hero.png", "assets/player.ico"
+            "亂世代啟動器.exe", "亂世代啟動器.exe.config", "assets/brand.png", "assets/hero.png", "assets/player.ico"
         };
 
         internal LauncherList Launcher(byte[] wire, string entryHash)

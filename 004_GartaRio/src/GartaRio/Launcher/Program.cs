@@ -118,7 +118,7 @@ namespace GartaRio.Launcher {
         private static void StartPinnedEntry(BridgeRoot root,
                 WindowsIdentity caller,Action beforeStart) {
             string app=Path.Combine(root.Root,"App");
-            string path=Path.Combine(app,"galvavo.exe");
+            string path=Path.Combine(app,"亂世代啟動器.exe");
             // The launcher file stays open through hashing and until after the child has been
             // started.
             using (var file=root.ReadLeaf(path,false)) {
