@@ -13,7 +13,7 @@ namespace GartaRio.Launcher {
     /// Pins the installation directories and marker files on the original volume
     /// before bridge files are opened.
     /// </summary>
-    internal sealed class BridgeRoot : IDisposable {
+    internal sealed partial class BridgeRoot : IDisposable {
         internal const string Launcher = "亂世代啟動器.exe";
         internal const string Player = "GartaRio.PC.Bridge.v1|89BCAB2B-E150-4407-B4D8-E4FCFF6580B4";
         internal const string Owner = "GartaRio.Commercial.Launcher.Store.v1";
