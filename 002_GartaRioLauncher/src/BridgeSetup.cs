@@ -616,7 +616,7 @@ namespace GartaRio.Launcher
                     // stopped, and that result is the state used for settings.
                     ActiveState active = BridgePreflight.Inspect(
                         root.Root, sequence, payloadSha);
-                    BridgeBoot next = BridgeBoot.Pointer(release);
+                    ActiveState next = BridgeBoot.Pointer(release);
                     var extract = new SetupExtract(root, release);
                     // Read before Run, which may create this folder; runtime folders are checked
                     // only when it already existed.
