@@ -63,7 +63,7 @@ namespace ObnoVo
         {
             ActiveState active;
             BridgeBoot current = journal.Boot();
-            BridgeBoot now = BridgeEntry.Select(root, current, out active);
+            ActiveState now = BridgeEntry.Select(root, current, out active);
             // Throws when the version the boot state selects is no longer the one this updater was
             // built for.
             if (!BridgeBoot.Same(running, now)) throw new InvalidOperationException("使用中的版本已變更。");
@@ -87,7 +87,7 @@ namespace ObnoVo
                     // Cleared first so a failed, paused or current check leaves nothing for
                     // ApplyAsync to install.
                     offered = null;
-                    string enrolled;
+                    byte[] enrolled;
                     using (BridgeJournal journal = new BridgeJournal(root))
                     {
                         BridgeBoot boot = CheckRunning(journal);

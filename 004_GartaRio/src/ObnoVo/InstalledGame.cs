@@ -276,8 +276,8 @@ namespace ObnoVo {
                                 throw new InvalidDataException();
                             bool entry = file.Path == manifest.EntryPoint;
                             bool param = file.Path == "param.ini";
-                            step = entry ? LaunchStep.Entry : param
-                                ? LaunchStep.Parameters : LaunchStep.Component;
+                            step = entry ? LaunchStep.OpenGame : param
+                                ? LaunchStep.OpenParam : LaunchStep.OpenComponent;
                             // Every verified path is added, not only executables. The later scan
                             // filters with IsExecutable and uses this set so listed modules are
                             // not reported as extra.
@@ -285,9 +285,9 @@ namespace ObnoVo {
                             FileStream stream = game_files.OpenRead(file.Path);
                             held.Add(stream);
                             if (stream.Length != file.Size) {
-                                step = entry ? LaunchStep.EntrySize
-                                    : param ? LaunchStep.ParameterSize
-                                        : LaunchStep.ComponentSize;
+                                step = entry ? LaunchStep.GameLength
+                                    : param ? LaunchStep.ParamLength
+                                        : LaunchStep.ComponentLength;
                                 throw new InvalidDataException();
                             }
                             if (launch) {
@@ -298,8 +298,8 @@ namespace ObnoVo {
                                     // file.
                                     if (!Hash.Equal(Hash.Hex(sha256.ComputeHash(stream)),
                                         file.Sha256)) {
-                                        step = entry ? LaunchStep.EntryHash
-                                            : param ? LaunchStep.ParameterHash
+                                        step = entry ? LaunchStep.GameHash
+                                            : param ? LaunchStep.ParamHash
                                                 : LaunchStep.ComponentHash;
                                         throw new InvalidDataException();
                                     }

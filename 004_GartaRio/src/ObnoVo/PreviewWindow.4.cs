@@ -94,7 +94,7 @@ namespace ObnoVo
         private void Minimize(object sender, RoutedEventArgs e) { WindowState = WindowState.Minimized; }
         private void CloseLauncher(object sender, RoutedEventArgs e) { Close(); }
 
-        private async void Primary(object sender, RoutedEventArgs e)
+        private async Task PrimaryActionAsync()
         {
             if (primary == PrimaryAction.Login) { await OpenGame(true, null, null); }
             else if (primary == PrimaryAction.Repair) { await RepairGame(); }
@@ -131,6 +131,138 @@ namespace ObnoVo
         private async void AutoLogin(object s, EventArgs e) { await OpenGame(true, null, null); }
         private async void RetryLogin(object s, EventArgs e) { await OpenGame(true, null, null); }
         private void PasswordHidden(object s, EventArgs e) { password.SetRevealed(false); }
+
+        /// <summary>
+        /// One login: the fields are checked, the verified game starts (through the route host
+        /// when a line is granted), the frame reaches the game on its input and its R492 report is
+        /// read. Closing cancels the attempt only until the game window is on screen (atSelection).
+        /// </summary>
+        private async Task OpenGame(bool focusField, AssignedRouteMonitor grant, string code)
+        {
+            if (closed || launching || primary != PrimaryAction.Login) { return; }
+            Stopwatch sinceClick = Stopwatch.StartNew();
+            // With signed lines attached, a login uses the selected line, or asks before trying a
+            // line that is down.
+            if (grant == null && routeMonitor != null)
+            {
+                code = routeMonitor.Selected;
+                if (code == null)
+                {
+                    string down = DownRouteForLogin(routeMonitor);
+                    if (down != null) { RequestDownRoute(routeMonitor, down); }
+                    return;
+                }
+                grant = routeMonitor;
+            }
+            using (System.Security.SecureString name = account.Capture())
+            using (System.Security.SecureString pass = password.Capture())
+            {
+                try { CredentialFrame.Validate(name, pass); }
+                catch (LoginFieldsException problem)
+                {
+                    feedback.Text = FieldProblemText(problem.Problem);
+                    if (focusField)
+                    {
+                        if (problem.Problem == LoginFieldProblem.PasswordTooLong
+                            || (problem.Problem == LoginFieldProblem.Missing && name.Length != 0)) { password.Focus(); }
+                        else { account.Focus(); }
+                    }
+                    return;
+                }
+                byte[] frame = null;
+                OwnedGameProcess game = null;
+                System.Threading.CancellationTokenSource attempt = new System.Threading.CancellationTokenSource();
+                launching = true; atSelection = waitingForGameExit = waitingAfterTimeout = false;
+                currentAttempt = attempt;
+                password.SetRevealed(false);
+                UpdatePrimary(0);
+                feedback.Text = "正在開啟遊戲…";
+                try
+                {
+                    frame = CredentialFrame.Encode(name, pass);
+                    game = grant == null ? await InstalledGame.LaunchAsync(attempt.Token)
+                        : await routeHost.StartVerifiedAsync(code, name, attempt.Token);
+                    // A game that is already gone cannot take the frame; the missing report
+                    // then tells the player.
+                    try { using (System.IO.Stream input = game.Input) { input.Write(frame, 0, frame.Length); input.Flush(); } }
+                    catch (System.IO.IOException) { }
+                    LoginResult result = await GameLogin.Observe(game, sinceClick, delegate { atSelection = true; }, attempt.Token);
+                    if (result == LoginResult.Ready)
+                    {
+                        if (saved != null && remember.IsChecked == true)
+                        {
+                            byte[] cipher = null;
+                            try { cipher = saved.Protect(frame, false); saved.Commit(cipher); remember.Content = RememberLabel; }
+                            catch (Exception) { remember.Content = SaveFailedLabel; }
+                            finally { CredentialFrame.Wipe(cipher); }
+                        }
+                        // A failed write keeps the one-time recovery mode for the next start.
+                        try { InstalledGame.ConfirmDisplayRestored(); } catch (Exception) { }
+                        if (grant != null) { grant.Track(routeHost.BindObservedReady(code, game)); }
+                        feedback.Text = "";
+                        // The running game does not keep the credentials in the hidden window;
+                        // RestoreRemembered brings a saved login back when the last game exits.
+                        settingPreferences = true;
+                        try { account.Display(null); password.Display(null); }
+                        finally { settingPreferences = false; }
+                        Hide();
+                        StartSessionAsync(game);
+                        return;
+                    }
+                    feedback.Text = GameLogin.Describe(result);
+                    if (!game.HasExited)
+                    {
+                        // The login failed but the game stays open: a new login waits until the
+                        // player closes it.
+                        waitingForGameExit = true; waitingAfterTimeout = result == LoginResult.TimedOut;
+                        feedback.Text += "\n" + CloseRunningGame;
+                        await GameLogin.WaitForExit(game, attempt.Token);
+                    }
+                    game.Dispose();
+                }
+                catch (OperationCanceledException)
+                {
+                    // A game started before the cancel is followed like any other until it exits.
+                    if (game != null) { if (closed) { game.Dispose(); } else { StartSessionAsync(game); } }
+                }
+                catch (TwoGameWindowsException)
+                {
+                    feedback.Text = "已開啟 2 個遊戲視窗。請先關閉其中一個。";
+                    WatchForSlot();
+                }
+                catch (Exception error)
+                {
+                    if (game != null) { StartSessionAsync(game); }
+                    await RecoverGameStateAsync(error);
+                }
+                finally
+                {
+                    CredentialFrame.Wipe(frame);
+                    launching = atSelection = waitingForGameExit = waitingAfterTimeout = false;
+                    currentAttempt = null;
+                    attempt.Dispose();
+                    bool recall = pendingRecall;
+                    pendingRecall = false;
+                    if (!closed)
+                    {
+                        UpdatePrimary(InstalledGame.CountRunning());
+                        if (closeAfterAttempt) { Close(); }
+                        else if (recall) { RecallFromShortcut(); }
+                    }
+                }
+            }
+        }
+
+        private static string FieldProblemText(LoginFieldProblem problem)
+        {
+            switch (problem)
+            {
+                case LoginFieldProblem.Missing: return "請輸入遊戲帳號和密碼。";
+                case LoginFieldProblem.AccountTooLong: return "遊戲帳號太長，請確認後重新輸入。";
+                case LoginFieldProblem.PasswordTooLong: return "密碼太長，請確認後重新輸入。";
+                default: return GameLogin.Describe(LoginResult.Invalid);
+            }
+        }
 
         private void WindowClosing(object sender, System.ComponentModel.CancelEventArgs args)
         {
@@ -218,10 +350,10 @@ namespace ObnoVo
                         int? ms = reading == null || reading.Median == null ? null :
                             (int?)Math.Min(int.MaxValue,
                             Math.Ceiling(reading.Median.Value.TotalMilliseconds));
-                        // No reading yet means Checking, and a reading without a median means
+                        // No reading yet means Measuring, and a reading without a median means
                         // Down. The 80 ms limit applies after rounding up, so 80.4 ms becomes 81
                         // and shows as Fair.
-                        RoutePanelState state = reading == null ? RoutePanelState.Checking
+                        RoutePanelState state = reading == null ? RoutePanelState.Measuring
                             : ms == null ? RoutePanelState.Down
                             : ms.Value <= 80 ? RoutePanelState.Good : RoutePanelState.Fair;
                         return new RoutePanelRow(route.Id,
@@ -259,7 +391,7 @@ namespace ObnoVo
             internal void Completed(LoginResult result)
             {
                 if (!ReferenceEquals(monitor, owner.routeMonitor) || owner.closed) { return; }
-                owner.feedback.Text = result == LoginResult.Success ?
+                owner.feedback.Text = result == LoginResult.Ready ?
                     "已從其他線路重新登入。" : GameLogin.Describe(result);
             }
         }

@@ -15,7 +15,7 @@ using GartaRio.Launcher;
 
 namespace ObnoVo {
 public sealed partial class PreviewWindow : Window {
-    async Task CheckUpdatesAsync() {
+    async Task CheckUpdateAsync() {
         if (updates == null || closed || readiness == null || updateCheck != null || updateBusy) return;
         IDeferredLauncherUpdate deferred = updates as IDeferredLauncherUpdate;
         if (deferred != null) { ShowDeferredUpdate(lastPauseReason ?? deferred.PauseReason); return; }
@@ -47,14 +47,14 @@ public sealed partial class PreviewWindow : Window {
         // UP-CHECK.
         if (status == null) status = new UpdateStatus { Result = UpdateResult.Unavailable, Code = "UP-CHECK" };
         if (status.Result == UpdateResult.Blocked) { ShowUpdateFailure(status, true); return; }
-        // The recovery notice is shown at most once per window. While it is shown, no Applied or
+        // The recovery notice is shown at most once per window. While it is shown, no Current or
         // Available result is handled.
         if (!string.IsNullOrWhiteSpace(updates.RecoveryNotice) && !recoveryShown) {
             recoveryShown = true;
             ShowUpdateCard(updates.RecoveryNotice.Contains("（U-STATE）") ? "目前使用已確認版本" : "目前使用上一版", updates.RecoveryNotice, true);
             return;
         }
-        if (status.Result == UpdateResult.Applied) { UpdateCurrent("已是最新版本"); return; }
+        if (status.Result == UpdateResult.Current) { UpdateCurrent("已是最新版本"); return; }
         if (status.Result != UpdateResult.Available) {
             ShowUpdateCard("暫時無法檢查更新", UpdateDetail(status, "請檢查網路後再試。"), status.Code == "UP-SPACE" || status.Code == "UP-BUSY");
             return;
@@ -69,7 +69,7 @@ public sealed partial class PreviewWindow : Window {
         // The timer is created once and then reused. The card is only redrawn when the timer is
         // not already running, so repeated calls do not flash it.
         if (launching || repairing || sessions.Count > 0 || InstalledGame.CountRunning() > 0) {
-            if (pendingTimer == null) { pendingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) }; pendingTimer.Tick += PendingTimerTick; }
+            if (pendingTimer == null) { pendingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) }; pendingTimer.Tick += OpenUpdates; }
             if (!pendingTimer.IsEnabled) {
                 ShowUpdateCard("遊戲結束後更新", UpdateSize() + "。請正常關閉這份安裝的所有遊戲視窗。遊戲結束後會自動更新，也可以按「再試一次」。", true);
                 pendingTimer.Start();
@@ -113,7 +113,7 @@ public sealed partial class PreviewWindow : Window {
         // updateBusy is cleared and updateBlocked set before Close, so nothing starts another
         // update while the window closes.
         if (outcome.Result == UpdateResult.Restart) { updateTitle.Text = "正在重新啟動…"; updateBlocked = true; updateBusy = false; Close(); return; }
-        if (outcome.Result == UpdateResult.Applied) {
+        if (outcome.Result == UpdateResult.Current) {
             updateCancel.IsEnabled = false;
             try {
                 // After applying, readiness is checked again off the UI thread. A not-ready
@@ -125,7 +125,7 @@ public sealed partial class PreviewWindow : Window {
             } catch (Exception) { outcome = new UpdateStatus { Result = UpdateResult.Blocked, Code = "UP-RECHECK" }; }
         }
         updateBusy = false; optionsButton.IsEnabled = repairButton.IsEnabled = true;
-        if (outcome.Result == UpdateResult.Applied) { UpdateCurrent(repair ? "修復完成" : "已是最新版本"); UpdatePrimary(InstalledGame.CountRunning()); }
+        if (outcome.Result == UpdateResult.Current) { UpdateCurrent(repair ? "修復完成" : "已是最新版本"); UpdatePrimary(InstalledGame.CountRunning()); }
         else ShowUpdateFailure(outcome, repair);
         // The window closes after an update only if updates are not blocked.
         if (closeAfterUpdate) { closeAfterUpdate = false; if (!updateBlocked) Close(); }

@@ -101,7 +101,7 @@ namespace ObnoVo
                 Closing += delegate { if (closeAfterAttempt || closeWhenGamesExit) routeMonitor.SetRecoverySuspended(true); };
                 Closed += delegate { routeMonitor.Stop(); };
             }
-            return WatchPlayerRoutesAsync(grant, owner);
+            return WatchPlayerRouteAsync(grant, owner);
         }
         void ChoosePlayerRoute(string code)
         {
@@ -119,77 +119,6 @@ namespace ObnoVo
             // Only the two known labels pass through. Any other label gets a generic name by
             // position, so position must be 0 to 2.
             return label == "台灣一號線" || label == "台灣二號線" ? label : new[] { "線路一", "線路二", "線路三" }[position];
-        }
-        /// <summary>
-        /// Polls the approved lines every 30 seconds on the UI thread; ConfigureAwait(true) keeps
-        /// feedback and the monitor on that thread.
-        /// </summary>
-        async Task WatchPlayerRoutesAsync(ICurrentPlayerLines grant, AssignedRouteMonitor monitor)
-        {
-            bool intentionalStop = false;
-            try
-            {
-                while (!closed)
-                {
-                    SignedPlayerLineSnapshot snapshot;
-                    bool stale;
-                    try
-                    {
-                        snapshot = await grant.CurrentAsync(monitor.Lifetime).ConfigureAwait(true);
-                        int freshness = 0;
-                        // Refresh is tried only when the snapshot is expiring soon. A changed line
-                        // set, or cancellation, marks the snapshot stale. Other API failures keep
-                        // the current snapshot and show a warning.
-                        if (snapshot.ExpiringSoon) try { freshness = await grant.RefreshIfCurrentAsync(snapshot.Version, monitor.Lifetime).ConfigureAwait(true); }
-                            catch (GartaRioApiException ex) when (ex.Kind == ApiFailureKind.LineSetChanged || monitor.Lifetime.IsCancellationRequested) { freshness = 1; }
-                            catch (GartaRioApiException) { feedback.Text = "線路連線許可即將到期，可稍後再次檢查。"; }
-                        // A stale snapshot is replaced by the cached copy before it is applied.
-                        stale = freshness == 1; if (stale) snapshot = await grant.LoadCurrentCachedAsync(monitor.Lifetime).ConfigureAwait(true);
-                    }
-                    catch
-                    {
-                        // Any failure in fetching ends the watch. It does so without the
-                        // intentional-stop cleanup in finally.
-                        monitor.SetRecoverySuspended(true);
-                        feedback.Text = "無法取得已核准線路，請取消後重新登入。";
-                        try
-                        {
-                            SignedPlayerLineSnapshot cached = await grant.LoadCurrentCachedAsync(monitor.Lifetime).ConfigureAwait(true);
-                            // A cached snapshot fetched at time T is still shown while now is at
-                            // most T + SnapshotFreshness. Otherwise the routes are cleared.
-                            if (cached.FetchedAt.Add(GartaRioClient.SnapshotFreshness) >= DateTime.UtcNow)
-                            { ApplyPlayerRoutes(cached, monitor.Current); feedback.Text = "已載入縮短時間的線路選項，建議取消後重新登入。"; }
-                        }
-                        catch { ApplyPlayerRoutes(null, null); }
-                        return;
-                    }
-                    monitor.Update(snapshot, grant.State == TokenState.Fresh);
-                    ApplyPlayerRoutes(snapshot, monitor.Current);
-                    // The new-settings message appears only when a line is currently chosen. A
-                    // stale reload with no chosen line leaves the text as it was.
-                    if (stale || !string.IsNullOrEmpty(monitor.Current.Code)) feedback.Text = string.IsNullOrEmpty(monitor.Current.Code) ? feedback.Text : "發現新版設定。";
-                    if (monitor.GameExit != null)
-                    {
-                        // Recovery starts before the game exit is awaited, so both run together.
-                        // Errors from either are swallowed so polling continues.
-                        Task disconnectRecovery = monitor.Recover("GameConnectionFailed"); try { await monitor.GameExit.ConfigureAwait(true); } catch { }
-                        try { await disconnectRecovery.ConfigureAwait(true); } catch { }
-                    }
-                    // A deferred close ends polling as an intentional stop, which closes the lines
-                    // in finally.
-                    if (closeAfterAttempt || closeWhenGamesExit) { intentionalStop = true; break; }
-                    try { await Task.Delay(TimeSpan.FromSeconds(30), monitor.Lifetime).ConfigureAwait(true); }
-                    catch (OperationCanceledException) { intentionalStop = true; break; }
-                }
-            }
-            catch (Exception ex) when (ex is ObjectDisposedException || ex is OperationCanceledException)
-            { intentionalStop = true; }
-            finally
-            {
-                // Lines are closed and the monitor stopped only on an intentional stop.
-                if (intentionalStop) { ClosePlayerLines(grant); monitor.Stop(); }
-                if (monitor.Lifetime.IsCancellationRequested) feedback.Text = "已關閉線路連線。";
-            }
         }
         bool RecurredAfterRepair(ReadinessReport report)
         {
@@ -274,7 +203,7 @@ namespace ObnoVo
             };
             repairButton = ButtonAt("修復", 873, 371, 57, 28, Field, Pale, 13, 4, true);
             repairButton.Visibility = Visibility.Collapsed; NameControl(repairButton, "修復");
-            repairButton.Click += async delegate { await PrimaryActionAsync(); };
+            repairButton.Click += ExitRepair;
             repairProgress = new ProgressBar { Width = 281, Height = 6, Minimum = 0, Maximum = 100, Visibility = Visibility.Collapsed, Foreground = Green, Background = Field };
             NameControl(repairProgress, "修復進度");
             Add(repairProgress, 650, 362);
@@ -302,7 +231,7 @@ namespace ObnoVo
             if (updates != null) InstallUpdatePanel();
             // Apply credentials only after the initial layout and focus are settled;
             // this prevents the page from scrolling while the fields are loading.
-            Loaded += ApplyRememberedCredentialsWhenUserIsFree;
+            Loaded += delegate { CheckForUpdate(updates); };
             UpdatePrimary(0);
             // The eye is an explicit, momentary aid; never leave a password revealed
             // merely because the launcher loses focus.
@@ -323,7 +252,7 @@ namespace ObnoVo
                     else { if (!atSelection && currentAttempt != null) currentAttempt.Cancel(); if (atSelection) feedback.Text = "遊戲正常結束後將關閉啟動器。"; }
                     return;
                 }
-                // With games still running, the window hides. FollowGame closes it after the last
+                // With games still running, the window hides. StartSessionAsync closes it after the last
                 // game exits.
                 if (sessions.Count != 0) { args.Cancel = true; closeWhenGamesExit = true; Hide(); return; }
                 if (repairing) { args.Cancel = true; feedback.Text = "修復中，完成後可以關閉。"; }
@@ -381,35 +310,6 @@ namespace ObnoVo
             watchForSpace.Start();
         }
 
-        async void FollowGame(OwnedGameProcess session)
-        {
-            sessions.Add(session);
-            try
-            {
-                string cause = await session.Exit;
-                if (closed) return;
-                // Causes starting with "GameExit" are passed through. Anything else, including
-                // null, is treated as a connection failure.
-                if (signedRoutesRequired && routeMonitor != null) await routeMonitor.Recover((cause ?? "").StartsWith("GameExit", StringComparison.Ordinal) ? cause : "GameConnectionFailed");
-                if (closed) return;
-                int remaining = InstalledGame.CountRunning();
-                if (!launching && !repairing) feedback.Text = remaining > 0 ? "已關閉 1 個遊戲視窗。" : "";
-                UpdatePrimary(remaining);
-                // After a recall, login resumes automatically once every game has exited and
-                // nothing blocks it.
-                if (recalled && remaining == 0 && readiness != null && readiness.Ready
-                    && !launching && !repairing && blockedMessage == null)
-                    await AdvanceRecallLoginAsync();
-            }
-            finally
-            {
-                // Always untracks and unlocks the session, even if recovery throws, and completes
-                // a deferred close when the last game is gone.
-                sessions.Remove(session);
-                InstalledGame.Unlock(session);
-                if (closeWhenGamesExit && !closed && !launching && !repairing && sessions.Count == 0) Close();
-            }
-        }
         void UpdatePrimary(int games)
         {
             // Rules: a recurring file issue, any busy state, Login with two or more games, or
