@@ -22,11 +22,12 @@ namespace GartaRio.Launcher
             try
             {
                 Envelope envelope = Json.Read<Envelope>(gameWire);
+                if (envelope == null) throw new FormatException();
                 payload = Convert.FromBase64String(envelope.PayloadBase64);
                 signature = Convert.FromBase64String(envelope.SignatureBase64);
             }
             catch (Exception error) when (error is SerializationException || error is FormatException ||
-                error is ArgumentNullException || error is NullReferenceException)
+                error is ArgumentNullException)
             { throw new InvalidDataException("更新簽章驗證失敗，已停止更新。"); }
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(new CspParameters(24)
                 { Flags = CspProviderFlags.CreateEphemeralKey }))
