@@ -52,7 +52,8 @@ namespace GartaRio.Tests
                     CredentialFrame.Validate(name, pass);
                     frame = CredentialFrame.Encode(name, pass);
                 }
-                using (OwnedGameProcess game = Game(folder, "cat > frame.bin; printf %s \\\"$" + OwnedGameProcess.DisplayVariable + "\\\" > mode.txt; printf 'R492 denied\\n'"))
+                // Like the game, the script stays open after its report.
+                using (OwnedGameProcess game = Game(folder, "cat > frame.bin; printf %s \\\"$" + OwnedGameProcess.DisplayVariable + "\\\" > mode.txt; printf 'R492 denied\\n'; sleep 5"))
                 {
                     LoginResult result = Login(game, frame);
                     Assert.Equal(LoginResult.Denied, result);
@@ -156,7 +157,7 @@ namespace GartaRio.Tests
         public void RunningGameIsFollowedUntilItExits()
         {
             if (!Unix) return;
-            using (OwnedGameProcess game = OwnedGameProcess.Start("/bin/sh", "-c \"sleep 0.3\"", Path.GetTempPath(), "native 0 0", null))
+            using (OwnedGameProcess game = OwnedGameProcess.Start("/bin/sh", "-c \"sleep 2\"", Path.GetTempPath(), "native 0 0", null))
             {
                 Task exit = game.WaitForExit(CancellationToken.None);
                 Assert.False(game.HasExited);
