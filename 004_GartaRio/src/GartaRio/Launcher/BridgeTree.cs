@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using ObnoVo;
@@ -29,46 +28,25 @@ namespace GartaRio.Launcher
         internal static void Verify(BridgeSlot slot, IProgress<UpdateProgress> progress,
             CancellationToken token, Action<string> runtime = null)
         {
+            // The repair scan hashes every listed file; anything it would repair fails the check.
+            if (BridgeRepair.Scan(slot, progress, token).Items.Count != 0) throw Invalid();
             var files = slot.Release.Manifest.Files;
+            Report(progress, files.Count, files.Count);
             string top = Path.GetFullPath(slot.GameDirectory).TrimEnd(Path.DirectorySeparatorChar);
             var listed = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
                 Path.Combine(top, BridgeSlot.GameEnvelope)
             };
             var folders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var buffer = new byte[128 * 1024];
-            var sw = Stopwatch.StartNew();
-            using (var access = new VerifiedFileScope(slot.GameDirectory))
+            foreach (ReleaseFile file in files)
             {
-                for (var i = 0; i < files.Count; i++)
-                {
-                    token.ThrowIfCancellationRequested();
-                    var file = files[i];
-                    // Progress is reported at most about every 200 ms, counting files finished.
-                    if (sw.ElapsedMilliseconds >= 200)
-                    {
-                        Report(progress, i, files.Count);
-                        sw.Restart();
-                    }
-                    var path = SafePaths.Under(top, file.Path);
-                    if (!BridgeStaging.Exists(path)) throw Invalid();
-                    listed.Add(path);
-                    for (var parent = Path.GetDirectoryName(path); parent.Length > top.Length;
-                        parent = Path.GetDirectoryName(parent))
-                        folders.Add(parent);
-                    using (var read = access.OpenRead(file.Path))
-                    {
-                        // Player settings may differ from the shipped default; like the repair
-                        // scan, only an empty or oversized (over 2 MiB) file fails.
-                        if (file.MutablePlayerState
-                            ? read.Length == 0 || read.Length > 2097152
-                            : !BridgeStaging.Matches(read, file, token, buffer))
-                            throw Invalid();
-                    }
-                }
-                Report(progress, files.Count, files.Count);
-                Walk(top, listed, folders, runtime, token);
+                var path = SafePaths.Under(top, file.Path);
+                listed.Add(path);
+                for (var parent = Path.GetDirectoryName(path); parent.Length > top.Length;
+                    parent = Path.GetDirectoryName(parent))
+                    folders.Add(parent);
             }
+            Walk(top, listed, folders, runtime, token);
         }
 
         static void Walk(string directory, HashSet<string> listed, HashSet<string> folders,
