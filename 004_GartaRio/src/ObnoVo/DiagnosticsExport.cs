@@ -22,17 +22,7 @@ namespace ObnoVo {
         internal static string ExportTo(string local, string desktop) {
             string source = Path.Combine(local, "GartaRio", "LauncherDiagnostics", "latest.txt");
             byte[] report;
-            try {
-                // Shared for writing and delete, so a report being recorded meanwhile is not
-                // blocked; 64 KiB bounds what a damaged file can pull into memory.
-                using (var stream = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
-                    if (stream.Length > 65536) throw new InvalidDataException();
-                    report = new byte[stream.Length];
-                    int read = 0, count;
-                    while (read < report.Length && (count = stream.Read(report, read, report.Length - read)) > 0) read += count;
-                    if (read != report.Length) throw new EndOfStreamException();
-                }
-            }
+            try { report = File.ReadAllBytes(source); }
             catch (FileNotFoundException) { return ""; }
             catch (DirectoryNotFoundException) { return ""; }
             if (report.Length == 0) return "";

@@ -13,13 +13,13 @@ namespace GartaRio.Launcher {
     internal static class CurrentPlayer {
         private const uint QueryLimitedInformation=0x1000;
         private const uint TokenQuery=0x0008;
-       [DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         private static extern IntPtr GetShellWindow();
-       [DllImport("user32.dll",SetLastError=true)]
+        [DllImport("user32.dll",SetLastError=true)]
         private static extern uint GetWindowThreadProcessId(IntPtr window,out int pid);
-       [DllImport("kernel32.dll",SetLastError=true)]
+        [DllImport("kernel32.dll",SetLastError=true)]
         private static extern SafeFileHandle OpenProcess(uint access,bool inherit,int pid);
-       [DllImport("advapi32.dll",SetLastError=true)]
+        [DllImport("advapi32.dll",SetLastError=true)]
         private static extern bool OpenProcessToken(SafeFileHandle process,uint access,
             out SafeFileHandle token);
         /// <summary>
