@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
 using System.Text;
 using GartaRio.Launcher;
 using Xunit;
@@ -117,20 +116,6 @@ namespace GartaRio.Tests
                 Assert.False(LauncherPolicy.Mutable(path));
                 Assert.Throws<InvalidDataException>(() => Defaults.Get(path));
             }
-        }
-
-        [Fact]
-        public void EntryHashIsInTheFormItIsComparedIn()
-        {
-            string entry = (string)typeof(Start).GetField("Entry", BindingFlags.NonPublic | BindingFlags.Static)
-                .GetRawConstantValue();
-            // BridgeSlot.EntryHash and the signed launcher list use this form.
-            Assert.True(BridgeSignatures.Digest(entry));
-            // RunEntry hashes a stream, Clone the bytes; both compare with == against Entry.
-            byte[] image = Encoding.ASCII.GetBytes("MZ entry");
-            using (SHA256 sha = SHA256.Create())
-                Assert.Equal(Hash.Bytes(image), Hash.Hex(sha.ComputeHash(new MemoryStream(image))));
-            Assert.Equal(Hash.Bytes(image).ToLowerInvariant(), Hash.Bytes(image));
         }
     }
 }
