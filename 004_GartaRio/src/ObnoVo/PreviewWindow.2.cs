@@ -38,17 +38,9 @@ namespace ObnoVo {
         }
         MenuItem CreateDiagnosticsExportItem(Func<string> export) {
             MenuItem item = new MenuItem { Header = "匯出診斷", IsEnabled = !exportingDiagnostics };
-            item.Click += async delegate {
-                // The menu is rebuilt on every open, so this flag is what stops a second export
-                // while one is running.
-                if (exportingDiagnostics) return; exportingDiagnostics = true; item.IsEnabled = false; feedback.Text = "正在匯出診斷進度…";
-                // The export runs off the UI thread. The await resumes on the dispatcher, so
-                // feedback can be updated directly.
-                try { string path = await System.Threading.Tasks.Task.Run(export);
-                    feedback.Text = "診斷進度與診斷詳細資訊已在你的「桌面」產生可回報檔，請回報這個檔案。" + "\n" + "（此 ZIP 可能含隱私資訊，請只提供給官方客服。）";
-                } catch { feedback.Text = "無法匯出診斷。遊戲啟動流程仍可繼續。"; }
-                finally { exportingDiagnostics = false; item.IsEnabled = !repairing && !launching; }
-            };
+            // The menu is rebuilt on every open, so exportingDiagnostics is what stops a second
+            // export while one is running.
+            item.Click += delegate { ExportDiagnostics(item, export); };
             return item;
         }
         void ShowOptions() {
@@ -206,9 +198,11 @@ namespace ObnoVo {
             updateRetry.Click += async delegate {
                 try {
                     // The handoff retry runs only for an UP-HANDOFF pause when updates implements
-                    // IDeferredLauncherUpdate. Every other case re-checks for updates.
+                    // IDeferredLauncherUpdate. A repair that was put off or failed runs again;
+                    // every other case re-checks for updates.
                     if (lastPauseReason != null && lastPauseReason.Code == "UP-HANDOFF"
-                        && updates is IDeferredLauncherUpdate deferred) await RetryHandoffAsync(deferred); else await CheckUpdateAsync();
+                        && updates is IDeferredLauncherUpdate deferred) await RetryHandoffAsync(deferred);
+                    else if (retryRepair) await RunUpdateAsync(true); else await CheckUpdateAsync();
                 } catch { updatePhase.Text = "無法開啟更新頁，請稍後再試。"; }
             };
             updateFull.Click += delegate { if (updateBusy) return; try { updates.OpenFullDownload(); } catch { updatePhase.Text = "無法開啟下載頁，請從官網下載完整安裝檔。"; } };

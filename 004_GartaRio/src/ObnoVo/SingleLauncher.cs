@@ -20,7 +20,10 @@ namespace ObnoVo {
             string user=Environment.UserDomainName+"-"+Environment.UserName;
             recallName=@"Local\GartaRio-Launcher-Recall-"+user;
             bool created;
-            gate=new Mutex(false,@"Local\GartaRio-Launcher-"+user,out created);
+            // A mutex this start may not open belongs to this user's elevated launcher, which owns
+            // the window: this start is then not the owner.
+            try { gate=new Mutex(false,@"Local\GartaRio-Launcher-"+user,out created); }
+            catch (UnauthorizedAccessException) { return; }
             IsOwner=created;
             // The owner makes its recall event at once, so a second start that comes before Listen
             // leaves the event set and the window comes forward as soon as it listens.
@@ -52,7 +55,7 @@ namespace ObnoVo {
             if(recall!=null)recall.Dispose();
             recall=null;
             IsOwner=false;
-            gate.Dispose();
+            if(gate!=null)gate.Dispose();
         }
     }
 }
