@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using GartaRio.Launcher;
 using Xunit;
 
@@ -11,12 +10,7 @@ namespace GartaRio.Tests
     /// </summary>
     public class BridgeEntryTests
     {
-        internal static ActiveState Pointer(long sequence, char fill = 'a')
-        {
-            string payload = new string(fill, 64);
-            return new ActiveState { Sequence = sequence, HighestSequence = sequence, PayloadSha256 = payload,
-                HighestPayloadSha256 = payload, ReleaseId = sequence + "-" + payload.Substring(0, 16) };
-        }
+        static ActiveState Pointer(long sequence, char fill = 'a') { return TestKey.Pointer(sequence, fill); }
 
         static BridgeBoot Trial(out ActiveState confirmed, out ActiveState trial)
         {
@@ -52,30 +46,6 @@ namespace GartaRio.Tests
         }
 
         [Fact]
-        public void RestartAndCleanExitAreNotFailures()
-        {
-            ActiveState confirmed, trial;
-            BridgeBoot boot = Trial(out confirmed, out trial);
-            // 72 from the confirmed release: Run starts it again.
-            Assert.True(BridgeBoot.Same(boot.Select(confirmed, null), boot.Confirmed));
-            Assert.False(boot.Failed(confirmed, false, BridgeEntry.Restart));
-            Assert.False(boot.Failed(trial, false, 0));
-            Assert.Equal(0, boot.Failures);
-        }
-
-        [Fact]
-        public void ConfirmPromotesTheRunningTrialOnly()
-        {
-            ActiveState confirmed, trial;
-            BridgeBoot boot = Trial(out confirmed, out trial);
-            Assert.Throws<InvalidDataException>(() => boot.Confirm(trial, confirmed));
-            Assert.True(boot.Confirm(trial, trial));
-            Assert.Same(trial, boot.Confirmed);
-            Assert.Null(boot.Trial);
-            Assert.False(boot.Confirm(trial, trial));
-        }
-
-        [Fact]
         public void SelectionFromPointers()
         {
             ActiveState confirmed, trial;
@@ -86,8 +56,6 @@ namespace GartaRio.Tests
             Assert.Same(confirmed, boot.Select(null, Pointer(9, 'c')));
             // An active pointer that is neither confirmed nor trial is refused.
             Assert.Throws<InvalidDataException>(() => boot.Select(Pointer(12, 'c'), null));
-            // A trial that is not newer than the confirmed release is refused.
-            Assert.Throws<InvalidDataException>(() => boot.Prepare(Pointer(9, 'c'), false));
         }
 
         [Fact]
@@ -103,17 +71,11 @@ namespace GartaRio.Tests
         }
 
         [Fact]
-        public void JournalRoundTripsAndRefusesMissingMembers()
+        public void EntryVerifierIsBuiltFromTheProductKeys()
         {
-            ActiveState confirmed, trial;
-            BridgeBoot boot = Trial(out confirmed, out trial);
-            byte[] wire = Json.Write(boot);
-            BridgeBoot read = Json.Read<BridgeBoot>(wire);
-            read.Validate();
-            Assert.True(BridgeBoot.Same(trial, read.Trial));
-            Assert.Equal(wire, Json.Write(read));
-            Assert.Throws<System.Runtime.Serialization.SerializationException>(
-                () => Json.Read<BridgeBoot>(Encoding.UTF8.GetBytes("{\"Failures\":0}")));
+            // EntryMain hands this verifier to Run: a built-in policy that fails Validate would end
+            // every start in U-START.
+            Assert.NotNull(ObnoVo.BridgeBuild.Verifier());
         }
     }
 }

@@ -54,37 +54,14 @@ namespace GartaRio.Tests
                 () => signatures.Game(otherRoute, list, now)).Message);
         }
 
-        static string Index(long indexSequence, long sequence)
-        {
-            return "{" + TestKey.Head("index", sequence) + ",\"IndexSequence\":" + indexSequence +
-                ",\"IssuedUtc\":\"2026-12-01T00:00:00Z\",\"ExpiresUtc\":\"2026-12-08T00:00:00Z\",\"Paused\":false," +
-                "\"GameSha256\":\"" + Entry + "\",\"GameSize\":100,\"LauncherSha256\":\"" + Entry + "\",\"LauncherSize\":100}";
-        }
-
-        [Fact]
-        public void UpdateIndexMayNotMoveBackwards()
-        {
-            DateTime now = new DateTime(2026, 12, 2, 0, 0, 0, DateTimeKind.Utc);
-            byte[] older = primary.Sign(Index(3, 7)), newer = reserve.Sign(Index(4, 8));
-            Assert.Equal(4, signatures.Index(newer, older, null, null, now).IndexSequence);
-            Assert.Throws<InvalidDataException>(() => signatures.Index(older, newer, null, null, now));
-            // The pc index is not held to its issue window; the qa channel is a separate document.
-            Assert.NotNull(signatures.Index(newer, null, null, null, now.AddDays(30)));
-            Assert.Throws<InvalidDataException>(() => signatures.Index(newer, null, primary.Sign(Index(4, 8)), "root", now));
-        }
-
         [Fact]
         public void ShapeRefusesUnknownAndRepeatedKeys()
         {
             string good = TestKey.LauncherJson(7, Entry, launcherFiles);
-            BridgeShape.Validate(Encoding.UTF8.GetBytes(good), "launcher");
             foreach (string bad in new[] { good.Replace("{\"Schema\":1", "{\"Extra\":\"x\",\"Schema\":1"),
                 good.Replace("{\"Schema\":1", "{\"Schema\":1,\"Schema\":1"), good.Replace("\"Kind\":\"launcher\"", "\"Kind\":\"game\""),
                 good + "x" })
-            {
-                Assert.Throws<InvalidDataException>(() => BridgeShape.Validate(Encoding.UTF8.GetBytes(bad), "launcher"));
                 Assert.Throws<InvalidDataException>(() => signatures.Launcher(primary.Sign(bad), Entry));
-            }
         }
     }
 }

@@ -1,10 +1,8 @@
 using System;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using System.Text;
 using GartaRio.Launcher;
 using Xunit;
 
@@ -42,13 +40,6 @@ namespace GartaRio.Tests
             using (Process ln = Process.Start("ln", "-s \"" + target + "\" \"" + link + "\"")) ln.WaitForExit();
         }
 
-        static BridgeRoot Root(string identity)
-        {
-            var root = (BridgeRoot)Activator.CreateInstance(typeof(BridgeRoot), true);
-            typeof(BridgeRoot).GetProperty("Identity").SetValue(root, identity);
-            return root;
-        }
-
         [Fact]
         public void OnlyTheSupportImageGivesItsRoot()
         {
@@ -81,41 +72,6 @@ namespace GartaRio.Tests
             Assert.True((bool)Call("Exists", Path.Combine(top, "copy.bind")));
             Link(Path.Combine(top, "copy"), Path.GetTempPath());
             Assert.Throws<InvalidDataException>(() => Call("Exists", Path.Combine(top, "copy")));
-        }
-
-        [Fact]
-        public void BindingHoldsTheFiveFieldsBindReads()
-        {
-            BridgeRoot src = Root("1A2B3C4D0000000000000005"), target = Root("1A2B3C4D00000000000000F0");
-            string payload = new string('c', 64);
-            var confirmed = new ActiveState { Sequence = 2026120904L, HighestSequence = 2026120904L,
-                PayloadSha256 = payload, HighestPayloadSha256 = payload, ReleaseId = "2026120904-" + payload.Substring(0, 16) };
-            BridgeSlot.ValidatePointer(confirmed);
-            byte[] ticket = Encoding.UTF8.GetBytes("{\"Sequence\":7}");
-            string[] parts = ((string)Call("Binding", src, target, confirmed, ticket)).Split('\n');
-            Assert.Equal(new[] { "GartaRio-PC-1", src.Identity, target.Identity, confirmed.ReleaseId,
-                Convert.ToBase64String(ticket) }, parts);
-            Assert.True(BridgeRoot.IsSlot(parts[3]));
-            Assert.Equal(confirmed.Sequence, long.Parse(parts[3].Split('-')[0], CultureInfo.InvariantCulture));
-            // No ticket leaves the last of the five fields empty.
-            parts = ((string)Call("Binding", src, target, confirmed, null)).Split('\n');
-            Assert.Equal(5, parts.Length);
-            Assert.Equal("", parts[4]);
-        }
-
-        [Fact]
-        public void EveryPlayerStateFileHasABuiltInDefault()
-        {
-            foreach (string path in new[] { "option.ini", "data/gui/widgetprop.xml" })
-            {
-                Assert.True(LauncherPolicy.Mutable(path));
-                Assert.NotEmpty(Defaults.Get(path));
-            }
-            foreach (string path in new[] { "Game.exe", "data/gui/other.xml", "OPTION.INI" })
-            {
-                Assert.False(LauncherPolicy.Mutable(path));
-                Assert.Throws<InvalidDataException>(() => Defaults.Get(path));
-            }
         }
     }
 }

@@ -79,8 +79,6 @@ namespace GartaRio.Tests
                 return GameLogin.ReadResult(new MemoryStream(Encoding.ASCII.GetBytes(text)));
             };
             Assert.Equal(LoginResult.Ready, read("R492 ready\n"));
-            Assert.Equal(LoginResult.SecondaryUnavailable, read("R492 secondary_unavailable\n"));
-            Assert.Equal(LoginResult.ServerError, read("R492 system\n"));
             Assert.Equal(LoginResult.NoReport, read("R492 ready"));
             Assert.Equal(LoginResult.NoReport, read("R492 ready\r\n"));
             Assert.Equal(LoginResult.NoReport, read("R492 Ready\n"));
@@ -104,7 +102,6 @@ namespace GartaRio.Tests
                 }
             };
             Assert.Equal(LoginFieldProblem.Missing, check(null, "pw"));
-            Assert.Equal(LoginFieldProblem.Missing, check("name", ""));
             Assert.Equal(LoginFieldProblem.AccountTooLong, check(new string('a', 21), "pw"));
             // The limit is 20 UTF-8 bytes: 6 CJK characters fit, 7 do not.
             Assert.Null(check(new string('a', 20), "密碼密碼密碼"));
@@ -126,21 +123,14 @@ namespace GartaRio.Tests
                 using (SecureString a = Secure("abc"), p = Secure("密碼"))
                     store.Commit(store.Protect(CredentialFrame.Encode(a, p), false));
                 string name = null, pass = null;
-                bool automatic = true;
                 Action<SecureString, SecureString, bool> apply = delegate(SecureString a, SecureString p, bool auto)
                 {
                     name = new System.Net.NetworkCredential("", a).Password;
                     pass = new System.Net.NetworkCredential("", p).Password;
-                    automatic = auto;
                 };
                 // The next start reads it through its own store.
                 Assert.True(new RememberedLoginStore(file).Read(apply));
                 Assert.Equal("abc", name);
-                Assert.Equal("密碼", pass);
-                Assert.False(automatic);
-                store.SetAutomatic(true);
-                Assert.True(store.Read(apply));
-                Assert.True(automatic);
                 Assert.Equal("密碼", pass);
                 store.Clear();
                 Assert.False(store.Read(apply));

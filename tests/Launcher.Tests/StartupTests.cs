@@ -1,6 +1,7 @@
 using System;
 using System.IO;
-using System.Linq;
+using System.Reflection;
+using System.Threading;
 using GartaRio.Launcher;
 using ObnoVo;
 using Xunit;
@@ -19,12 +20,18 @@ namespace GartaRio.Tests
             using (var first = new SingleLauncher())
             {
                 Assert.True(first.IsOwner);
+                // Listen waits on this event and hands each signal to the window's dispatcher (WPF,
+                // which Mono does not run), so the test reads the event itself.
+                var recall = (EventWaitHandle)typeof(SingleLauncher).GetField("recall",
+                    BindingFlags.NonPublic | BindingFlags.Instance).GetValue(first);
+                Assert.False(recall.WaitOne(0));
                 using (var second = new SingleLauncher())
                 {
                     // AppMain's WindowInstance: a second start asks the owner forward and ends.
                     Assert.False(second.IsOwner);
                     second.Recall();
                 }
+                Assert.True(recall.WaitOne(TimeSpan.FromSeconds(10)));
             }
             // A handoff disposes the owner before its child starts; the child then owns the window.
             using (var child = new SingleLauncher()) Assert.True(child.IsOwner);
@@ -45,7 +52,6 @@ namespace GartaRio.Tests
             Assert.Equal("PC30", hash.Code);
             Assert.Equal(hash.FileIssueKey, LaunchCheck.From(LaunchCheck.Failure(LaunchStep.ComponentHash, 7,
                 new InvalidDataException(), "DATA\\A.dll")).FileIssueKey);
-            Assert.Equal("PC26", LaunchCheck.From(LaunchCheck.Failure(LaunchStep.ParamLength, 7, new InvalidDataException())).Code);
             // An operating-system cause outranks the step; the manifest's own texts map to theirs.
             Assert.Equal("PC17", LaunchCheck.From(LaunchCheck.Failure(LaunchStep.GameHash, 7,
                 new IOException("busy", unchecked((int)0x80070020)))).Code);

@@ -30,14 +30,43 @@ namespace GartaRio.Tests
             return TestKey.Primary.Sign(TestKey.GameJson(sequence, list, files, Utc(DateTime.UtcNow.AddDays(30))));
         }
 
-        static UpdateIndex Index(long sequence, byte[] game, byte[] launcher, bool paused = false)
+        static byte[] IndexWire(long indexSequence, long sequence, byte[] game, byte[] launcher, bool paused = false)
         {
             DateTime now = DateTime.UtcNow;
             string json = "{" + TestKey.Head("index", sequence) + ",\"IssuedUtc\":\"" + Utc(now.AddHours(-1)) +
-                "\",\"ExpiresUtc\":\"" + Utc(now.AddDays(1)) + "\",\"IndexSequence\":3,\"Paused\":" + (paused ? "true" : "false") +
+                "\",\"ExpiresUtc\":\"" + Utc(now.AddDays(1)) + "\",\"IndexSequence\":" + indexSequence + ",\"Paused\":" + (paused ? "true" : "false") +
                 ",\"GameSha256\":\"" + Hash.Bytes(game) + "\",\"GameSize\":" + game.Length + ",\"LauncherSha256\":\"" +
                 Hash.Bytes(launcher) + "\",\"LauncherSize\":" + launcher.Length + "}";
-            return TestKey.Pair().Index(TestKey.Primary.Sign(json), null, null, null, now);
+            return TestKey.Primary.Sign(json);
+        }
+
+        static UpdateIndex Index(long sequence, byte[] game, byte[] launcher, bool paused = false)
+        { return TestKey.Pair().Index(IndexWire(3, sequence, game, launcher, paused), null, null, null, DateTime.UtcNow); }
+
+        [Fact]
+        public void UpdateIndexMayNotMoveBackwards()
+        {
+            // BridgeJournal.CheckIndex hands the saved index to Index as the previous one.
+            BridgeSignatures signatures = TestKey.Pair();
+            byte[] launcher = Launcher(8), game = Game(8, launcher, TestKey.GameFiles());
+            byte[] older = IndexWire(3, 7, game, launcher), newer = IndexWire(4, 8, game, launcher);
+            Assert.Equal(4, signatures.Index(newer, older, null, null, DateTime.UtcNow).IndexSequence);
+            Assert.Throws<InvalidDataException>(() => signatures.Index(older, newer, null, null, DateTime.UtcNow));
+        }
+
+        [Fact]
+        public void TrialIsNewerAndOnlyTheRunningTrialIsConfirmed()
+        {
+            // The switch prepares the trial in the boot journal; TrialCheckWindow confirms it.
+            ActiveState confirmed = TestKey.Pointer(10, 'a'), trial = TestKey.Pointer(11, 'b');
+            var boot = new BridgeBoot { Confirmed = confirmed };
+            Assert.Throws<InvalidDataException>(() => boot.Prepare(TestKey.Pointer(9, 'c'), false));
+            boot.Prepare(trial, false);
+            Assert.Throws<InvalidDataException>(() => boot.Confirm(trial, confirmed));
+            Assert.True(boot.Confirm(trial, trial));
+            Assert.Same(trial, boot.Confirmed);
+            Assert.Null(boot.Trial);
+            Assert.False(boot.Confirm(trial, trial));
         }
 
         [Fact]

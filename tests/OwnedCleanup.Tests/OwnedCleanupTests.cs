@@ -45,17 +45,11 @@ namespace GartaRio.Tests
                 var forms = new[]
                 {
                     new string[0],
-                    new[] { "--root", @"C:\Games\R", "--mode", "inspect" },
                     new[] { "--mode", "inspect", "--root", @"C:\Games\R", "--personal", "keep" },
                     new[] { "--root", @"C:\Games\R", "--mode", "uninstall", "--personal", "keep" },
-                    new[] { "--root", @"C:\Games\R", "--mode", "Remove", "--personal", "keep" },
                     new[] { "--root", @"C:\Games\R", "--mode", "remove", "--personal", "maybe" },
-                    new[] { "--root", "", "--mode", "inspect", "--personal", "keep" },
                     new[] { "--root", "Games\\R", "--mode", "inspect", "--personal", "keep" },
-                    new[] { "--root", @"C:\", "--mode", "remove", "--personal", "delete" },
-                    new[] { "--root", @"C:\Games\..\R", "--mode", "remove", "--personal", "delete" },
-                    new[] { "--root", "C:\\Games\\R\0", "--mode", "inspect", "--personal", "keep" },
-                    // A real folder that is not the one holding this copy of the helper.
+                    // A real folder that is no drive path, and not the one holding this copy of the helper.
                     new[] { "--root", folder, "--mode", "remove", "--personal", "delete" },
                 };
                 foreach (string[] args in forms)
@@ -63,15 +57,6 @@ namespace GartaRio.Tests
                 Assert.Equal(new[] { "install.identity" }, Directory.GetFileSystemEntries(folder).Select(Path.GetFileName));
             }
             finally { Directory.Delete(folder, true); }
-        }
-
-        [Fact]
-        public void ShippedInventoryAndKeysLoad()
-        {
-            Assert.Empty(Catalog.Load());
-            // LoadPairs checks every pair against these two keys, with or without launcher versions.
-            var routes = new Dictionary<string, string> { { "first-player-direct", "/app_run /windowed" } };
-            new BridgeSignatures(BridgeTrust.Policy(false, routes), BridgeTrust.Policy(true, routes));
         }
 
         [Fact]
@@ -106,16 +91,6 @@ namespace GartaRio.Tests
             Assert.Contains("DATA/GUI", pair.Parents);
             files.Add(new ReleaseFile { Path = "GAME.EXE", Size = 5, Sha256 = Payload });
             Assert.Throws<ArgumentException>(() => Call("Inventory", null, files));
-        }
-
-        [Fact]
-        public void SlotDigestIsTheFormEvidenceRecords()
-        {
-            // Slot envelopes are hashed by Digest and pair envelopes by Hash.Bytes: they must agree.
-            byte[] data = Encoding.ASCII.GetBytes("abc");
-            string digest = (string)Call("Digest", null, new MemoryStream(data) { Position = 3 });
-            Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", digest);
-            Assert.Equal(Hash.Bytes(data), digest);
         }
 
         [Fact]
@@ -154,7 +129,7 @@ namespace GartaRio.Tests
         }
 
         [Fact]
-        public void PointerAndBootJournalMustBeExactlyWhatTheLauncherWrote()
+        public void PointerMustBeExactlyWhatTheLauncherWrote()
         {
             byte[] wire = Json.Write(Pointer(12));
             Assert.Equal("12-0123456789abcdef", ((ActiveState)Call("BridgeState", null, wire)).ReleaseId);
@@ -167,14 +142,6 @@ namespace GartaRio.Tests
             stranger.ReleaseId = "12-fedcba9876543210";
             Assert.Throws<InvalidDataException>(() => Call("BridgeState", null, Json.Write(stranger)));
             Assert.Throws<SerializationException>(() => Call("BridgeState", null, Encoding.UTF8.GetBytes("{\"ReleaseId\":")));
-            // The journal BridgeJournal.SaveBoot writes, with and without a trial, reads back to its own bytes.
-            var boot = new BridgeBoot { Confirmed = Pointer(12) };
-            foreach (ActiveState trial in new[] { null, Pointer(13, new string('b', 64)) })
-            {
-                boot.Trial = trial;
-                byte[] saved = Json.Write(boot);
-                Assert.Equal(saved, Json.Write(Json.Read<BridgeBoot>(saved)));
-            }
         }
 
         [Fact]

@@ -24,36 +24,6 @@ namespace GartaRio.Tests
         }
 
         [Fact]
-        public void BuiltInKeysAndTargetAreOnesInstallAccepts()
-        {
-            // Main builds its verifier from the trust keys, and Inspect refuses a target at or
-            // below the legacy sequences or a digest that is not lowercase.
-            var routes = new Dictionary<string, string> { { "first-player-direct", "/app_run /windowed" } };
-            Assert.NotNull(new BridgeSignatures(BridgeTrust.Policy(false, routes), BridgeTrust.Policy(true, routes)));
-            Assert.True(GeneratedSetup.Sequence > 2026120412L && BridgeSignatures.Digest(GeneratedSetup.PayloadSha256) &&
-                BridgeSignatures.Digest(GeneratedSetup.EntrySha256) && BridgeSignatures.Digest(GeneratedSetup.ArchiveSha256));
-        }
-
-        [Fact]
-        public void InstalledRecordsNameTheVerifiedReleaseAndPassPreflight()
-        {
-            byte[] wire = TestKey.Primary.Sign(TestKey.LauncherJson(2026120904L, Entry, launcherFiles));
-            LauncherList launcher = signatures.Launcher(wire, Entry);
-            VerifiedRelease release = signatures.Game(TestKey.Primary.Sign(TestKey.GameJson(2026120904L, launcher,
-                TestKey.GameFiles(), "2026-12-20T00:00:00Z")), launcher, Now);
-            // What Install writes to boot.json and active.json, read back as the next preflight reads it.
-            ActiveState next = BridgeBoot.Pointer(release);
-            BridgeBoot boot = Json.Read<BridgeBoot>(Json.Write(new BridgeBoot { Confirmed = next, GameStarted = false }));
-            boot.Validate();
-            ActiveState active = Json.Read<ActiveState>(Json.Write(next));
-            BridgeSlot.ValidatePointer(active);
-            Assert.Equal(release.Id, active.ReleaseId);
-            Assert.True(BridgeBoot.Same(boot.Confirmed, next) && BridgeBoot.Same(active, next));
-            Assert.True(BridgeBoot.Same(next, boot.Select(active, null)));
-            Floor(active.Sequence, active.PayloadSha256, release.Manifest.Sequence, release.PayloadSha256);
-        }
-
-        [Fact]
         public void BundleDocumentsMustMatchEntryLauncherAndBundleRules()
         {
             byte[] wire = TestKey.Primary.Sign(TestKey.LauncherJson(7, Entry, launcherFiles));

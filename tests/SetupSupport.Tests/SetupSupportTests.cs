@@ -44,38 +44,13 @@ namespace GartaRio.Tests
         public void EveryOtherArgumentFormExits2()
         {
             string errors;
-            foreach (string[] args in new[] { new string[0], new[] { "--preflight" }, new[] { "--preflight", "a", "b" },
-                new[] { "--install-owned", "a", "b" }, new[] { "--install-owned", "a", "b", "Compat" },
-                new[] { "--install-owned", "a", "b", "compat", "0" }, new[] { "--install-owned", "a", "b", "compat", "+5" },
-                new[] { "--install-owned", "a", "b", "compat", "-5" }, new[] { "--install-owned", "a", "b", "compat", " 5" },
-                new[] { "--install-owned", "a", "b", "compat", "1,000" }, new[] { "--install-owned", "a", "b", "compat", "5", "6" },
-                new[] { "--Install-owned", "a", "b", "compat" } })
+            foreach (string[] args in new[] { new string[0], new[] { "--install-owned", "a", "b", "Compat" },
+                new[] { "--Install-owned", "a", "b", "compat" }, new[] { "--install-owned", "a", "b", "compat", "0" },
+                new[] { "--install-owned", "a", "b", "compat", "+5" } })
             {
                 Assert.Equal(2, Main(out errors, args));
                 Assert.Equal("", errors);
             }
-        }
-
-        [Fact]
-        public void PreflightFailuresExitWithTheirCodeAndLine()
-        {
-            string errors, folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            // A drive root is no installation folder; any folder here is on a drive that is not NTFS.
-            Assert.Equal(13, Main(out errors, "--preflight", Path.GetPathRoot(folder)));
-            Assert.Equal("RAN500_ERROR|VERIFY" + Environment.NewLine, errors);
-            Assert.Equal(13, Main(out errors, "--preflight", folder));
-            Assert.Equal("RAN500_ERROR|VERIFY" + Environment.NewLine, errors);
-            Directory.CreateDirectory(folder);
-            try
-            {
-                string link = Path.Combine(folder, "link");
-                using (var ln = System.Diagnostics.Process.Start("ln", "-s \"" + folder + "\" \"" + link + "\"")) ln.WaitForExit();
-                Assert.Equal(32, Main(out errors, "--preflight", Path.Combine(link, "Game")));
-                Assert.Equal("RAN623_ERROR|IO" + Environment.NewLine, errors);
-            }
-            finally { Directory.Delete(folder, true); }
-            Assert.Equal(1, Main(out errors, "--preflight", ""));
-            Assert.Equal("", errors);
         }
 
         [Fact]

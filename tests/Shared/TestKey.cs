@@ -38,6 +38,14 @@ namespace GartaRio.Tests
             };
         }
 
+        /// <summary>A release pointer as the launcher writes it.</summary>
+        internal static ActiveState Pointer(long sequence, char fill)
+        {
+            string payload = new string(fill, 64);
+            return new ActiveState { Sequence = sequence, HighestSequence = sequence, PayloadSha256 = payload,
+                HighestPayloadSha256 = payload, ReleaseId = sequence + "-" + payload.Substring(0, 16) };
+        }
+
         internal static BridgeSignatures Pair()
         { return new BridgeSignatures(Primary.Policy, Reserve.Policy); }
 

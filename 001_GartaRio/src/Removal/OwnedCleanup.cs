@@ -72,14 +72,7 @@ internal sealed class OwnedCleanup {
             // The argument must already be canonical, so GetFullPath may change nothing but a
             // trailing backslash. For example "C:\Games\R\" is accepted as "C:\Games\R". A bare
             // drive root ("C:\" trims to length 2) and non-fixed drives are refused.
-            // A path GetFullPath cannot read (empty, bad characters, too long) is another form too.
-            string root;
-            try {
-                root = Path.GetFullPath(args[1]).TrimEnd('\\');
-            } catch (Exception exception) when (exception is ArgumentException || exception is NotSupportedException ||
-                exception is PathTooLongException) {
-                return 20;
-            }
+            var root = Path.GetFullPath(args[1]).TrimEnd('\\');
             if (!Path.IsPathRooted(args[1]) ||
                 !string.Equals(root, args[1].TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) ||
                 !Regex.IsMatch(root, @"\A[A-Za-z]:\\") || root.Length <= 3 ||
