@@ -128,7 +128,7 @@ internal sealed class AssignedRouteMonitor {
   }
   private async Task ConfirmAndStartAsync(Dictionary<Watch,string> lost,HashSet<string> current,
       PlayerLineSelection prior,PlayerLineSelection fresh,bool periodic,List<Task> pending) {
-    var unknown=fresh.Readings.Where(r=>lost.Values.Any(code=>code!=r.Code)).ToArray();
+    var unknown=fresh.Readings.Where(r=>lost.Values.All(code=>code!=r.Code)).ToArray();
     var alternates=unknown.Where(r=>prior!=null && prior.Readings.Any(p=>p.Code==r.Code) && (!periodic || current.Contains(r.Code))).Select(r=>r.Code).ToArray();
     if(alternates.Length>0) {
       var proof=await fresh.ConfirmAlternatesAsync(source,alternates,Lifetime);
@@ -179,7 +179,7 @@ internal sealed class AssignedRouteMonitor {
         if(result == LoginResult.Online && w.Session.CurrentCode != next)
           { result=LoginResult.Unavailable;break; }
         if(result == LoginResult.Online) {w.Stopped=false;w.Misses=0;break;}
-        if(result != LoginResult.Online ||attempt==backoff.Length)break;
+        if(attempt==backoff.Length)break;
         await Task.Delay(backoff[attempt],token);
       }
     } catch(OperationCanceledException) {

@@ -262,7 +262,7 @@ namespace ObnoVo
 
         public void OpenFullDownload()
         {
-            Process.Start(new ProcessStartInfo("https://game-launcher.example/download/") { UseShellExecute = true }).Dispose();
+            Process.Start(new ProcessStartInfo("https://game-launcher.example/download/") { UseShellExecute = true })?.Dispose();
         }
     }
 }

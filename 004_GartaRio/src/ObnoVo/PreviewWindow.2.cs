@@ -210,7 +210,7 @@ namespace ObnoVo {
         }
         void ShowUpdateCard(string title, string detail, bool expanded) {
             // The details suffix is left off while busy.
-            updateSummary.Content = title + (updateBusy ? "" : "   ·   詳細資訊");
+            updateSummary.Content = title + (updateBusy ? "" : "   ·   詳細資訊"); NameControl(updateSummary, "更新狀態與詳細資訊");
             updateTitle.Text = title; updateInfo.Text = detail + "\n安裝資料夾　" + updates.InstallationRoot; updateInfo.ToolTip = updates.InstallationRoot; updateScroll.ScrollToTop(); updatePhase.Text = updateBusy ? "正在準備…" : "完整安裝檔會使用原先登記的資料夾，請確認位置。";
             updateCard.Visibility = expanded ? Visibility.Visible : Visibility.Collapsed;
             updateBar.Visibility = updateCancel.Visibility = updateBusy ? Visibility.Visible : Visibility.Collapsed;
@@ -237,7 +237,7 @@ namespace ObnoVo {
         /// <summary>
         /// Collapses the card and re-enables the summary so the player can check again.
         /// </summary>
-        void UpdateCurrent(string title) { updateTitle.Text = ""; updateCard.Visibility = Visibility.Collapsed; updateSummary.IsEnabled = true; updateSummary.Content = (title + "   ·   檢查更新"); }
+        void UpdateCurrent(string title) { updateTitle.Text = ""; updateCard.Visibility = Visibility.Collapsed; updateSummary.IsEnabled = true; updateSummary.Content = (title + "   ·   檢查更新"); NameControl(updateSummary, "更新狀態與詳細資訊"); }
         /// <summary>
         /// Sizes are in decimal megabytes with a floor of 0.1. 2,460,000 bytes shows "2.5 MB", and
         /// 30,000 bytes shows "0.1 MB". Zero or negative counts show no size.
