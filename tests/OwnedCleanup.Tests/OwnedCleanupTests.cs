@@ -149,7 +149,7 @@ namespace GartaRio.Tests
         {
             var cleanup = Activator.CreateInstance(typeof(OwnedCleanup), BindingFlags.NonPublic | BindingFlags.Instance,
                 null, new object[] { null, "inspect", true }, null);
-            var all = (List<Catalog>)typeof(OwnedCleanup).GetField("all", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cleanup);
+            var all = (List<Catalog>)typeof(OwnedCleanup).GetField("catalogs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cleanup);
             all.Add(new Catalog { Id = "12-0123456789abcdef", Payload = Payload });
             // A catalogued installer release is not a bridge pair.
             Assert.Throws<InvalidDataException>(() => Call("CheckPointer", cleanup, Pointer(12)));

@@ -40,7 +40,7 @@ internal sealed class OwnedCleanup {
     private readonly LockedTree tree;
     private readonly bool remove;
     private readonly bool keep;
-    private readonly List<Catalog> all = Catalog.Load();
+    private readonly List<Catalog> catalogs = Catalog.Load();
     /// <summary>
     /// Filled by HandleSlots and read by CleanMetadata, so it only holds slots walked in this run.
     /// </summary>
@@ -54,8 +54,8 @@ internal sealed class OwnedCleanup {
     private readonly Dictionary<string, string> evidence = new Dictionary<string, string>(StringComparer.Ordinal);
     private readonly List<string> journal = new List<string>();
 
-    private OwnedCleanup(LockedTree t, string mode, bool retain) {
-        tree = t;
+    private OwnedCleanup(LockedTree lockedTree, string mode, bool retain) {
+        tree = lockedTree;
         remove = mode == "remove";
         keep = retain;
     }
@@ -167,7 +167,7 @@ internal sealed class OwnedCleanup {
     /// SingleOrDefault throws if two catalogs claim the same slot, so an ambiguous slot aborts
     /// instead of picking one.
     /// </summary>
-    private Catalog ForSlot(string slot) { return all.SingleOrDefault(x => x.Matches(slot)); }
+    private Catalog ForSlot(string slot) { return catalogs.SingleOrDefault(x => x.Matches(slot)); }
 
     private string ReadState(string key) {
         if (!Exists("client/compat/" + key)) {
@@ -276,42 +276,42 @@ internal sealed class OwnedCleanup {
             return;
         }
         RequireMark("client/compat/.owner", Owner);
-        var gate = "client/compat/.operation.lock";
+        var leaseRel = "client/compat/.operation.lock";
         // Inspect does not need the lease file when it is absent. Every other mode opens it, and
         // it must be empty.
-        var leaseHandle = mode == "inspect" && !Exists(gate) ? null : tree.FileHandle(P(gate), true, true, false, false);
+        var leaseHandle = mode == "inspect" && !Exists(leaseRel) ? null : tree.FileHandle(P(leaseRel), true, true, false, false);
         try {
             if (leaseHandle != null && leaseHandle.Length != 0) {
                 throw new InvalidDataException("Unrecognized operation lease.");
             }
             var gateHandle = AcquireGate();
             try {
-                // Pair catalogs must be added to all before SavedSlot and ReadState, because
-                // ForSlot searches all.
+                // Pair catalogs must be added before SavedSlot and ReadState, because ForSlot
+                // searches the catalogs.
                 LoadPairs();
                 var saved = SavedSlot();
-                var currentRaw = ReadState("active.json");
+                var active = ReadState("active.json");
                 // The journal yields the confirmed release, which CheckPrevious compares sequences
                 // against.
-                var current = CheckJournal(currentRaw);
-                CheckPrevious(current);
+                var confirmed = CheckJournal(active);
+                CheckPrevious(confirmed);
                 if (mode == "restore-personal") {
-                    Restore(saved, current);
+                    Restore(saved, confirmed);
                     return;
                 } else {
                     CheckVersions();
                     // Keeping while a different generation is already retained would need a second
                     // marker, so the player must restore first.
-                    if (keep && saved != null && current != null && saved != current) {
+                    if (keep && saved != null && confirmed != null && saved != confirmed) {
                         throw new InvalidDataException("Restore existing saved preferences first.");
                     }
                     DisplayMode();
                     PersonalFolders();
                     // The marker is written before the slot walks, and only when a personal file
-                    // exists in the active slot. If a later step fails, it already names the slot
+                    // exists in the confirmed slot. If a later step fails, it already names the slot
                     // holding the kept files.
-                    if (remove && keep && current != null && personalNames.Any(s => Exists("client/compat/versions/" + current + "/" + s))) {
-                        MarkSaved(current, saved);
+                    if (remove && keep && confirmed != null && personalNames.Any(s => Exists("client/compat/versions/" + confirmed + "/" + s))) {
+                        MarkSaved(confirmed, saved);
                     }
                     HandleSlots("versions", false);
                     HandleSlots("staging", true);
@@ -332,7 +332,7 @@ internal sealed class OwnedCleanup {
                     RemoveJournal();
                     // Pair envelopes were skipped in HandleSlots; they are deleted here once their
                     // folders hold nothing else.
-                    foreach (var selected in all.Where(c => c.Launcher != null)) {
+                    foreach (var selected in catalogs.Where(c => c.Launcher != null)) {
                         DropUnusedPair(selected.Id);
                     }
                     if (gateHandle != null) {
@@ -438,8 +438,8 @@ internal sealed class OwnedCleanup {
                     if (f.Length > MaxEnvelope) {
                         throw new InvalidDataException("Unexpected envelope.");
                     }
-                    var d = Digest(f);
-                    var match = all.SingleOrDefault(x => x.Envelope == d);
+                    var digest = Digest(f);
+                    var match = catalogs.SingleOrDefault(x => x.Envelope == digest);
                     // The envelope hash comes from Digest, while pair Envelope values come from
                     // Hash.Bytes, so both must yield the same text form. In versions the envelope
                     // must name the same catalog as the folder.
@@ -452,7 +452,7 @@ internal sealed class OwnedCleanup {
             // A staging folder without an envelope is walked against every catalog, static files
             // only, so player files there are never removed.
             if (c == null) {
-                foreach (var selected in all) {
+                foreach (var selected in catalogs) {
                     WalkSlot(selected, slotRel, "", true);
                 }
                 if (remove) {
@@ -653,29 +653,29 @@ internal sealed class OwnedCleanup {
         }
     }
 
-    private void Restore(string oldSlot, string active) {
-        if (active == null) {
+    private void Restore(string oldSlot, string confirmed) {
+        if (confirmed == null) {
             throw new InvalidDataException("No current slot.");
         }
-        // The retained files already sit in the active slot, so only the marker goes.
-        if (active == oldSlot) {
+        // The retained files already sit in the confirmed slot, so only the marker goes.
+        if (confirmed == oldSlot) {
             DeleteKnown(SavedFile);
             return;
         }
-        var selected = ForSlot(active);
+        var selected = ForSlot(confirmed);
         var oldRoot = "client/compat/versions/" + oldSlot;
-        var activeRoot = "client/compat/versions/" + active;
-        if (!Exists(activeRoot + "/.release-envelope.json")) {
+        var confirmedRoot = "client/compat/versions/" + confirmed;
+        if (!Exists(confirmedRoot + "/.release-envelope.json")) {
             throw new InvalidDataException("No current envelope.");
         }
-        using (var f = tree.FileHandle(P(activeRoot + "/.release-envelope.json"), false, false, false, false)) {
+        using (var f = tree.FileHandle(P(confirmedRoot + "/.release-envelope.json"), false, false, false, false)) {
             if (f.Length > MaxEnvelope || Digest(f) != selected.Envelope) {
                 throw new InvalidDataException("Current envelope mismatch.");
             }
         }
         foreach (var name in personalNames) {
             var oldRel = oldRoot + "/" + name;
-            var newRel = activeRoot + "/" + name;
+            var newRel = confirmedRoot + "/" + name;
             if (!Exists(oldRel)) {
                 continue;
             }
@@ -736,9 +736,9 @@ internal sealed class OwnedCleanup {
     }
 
     private void CleanMetadata() {
-        var sessionRel = "client/compat/.first-launch-verified";
-        if (Exists(sessionRel)) {
-            using (var input = tree.FileHandle(P(sessionRel), true, false, false, false)) {
+        var firstLaunchRel = "client/compat/.first-launch-verified";
+        if (Exists(firstLaunchRel)) {
+            using (var input = tree.FileHandle(P(firstLaunchRel), true, false, false, false)) {
                 if (input.Length < 8192) {
                 try {
                     // Protected for the current user with no entropy. It is deleted only if the
@@ -897,7 +897,7 @@ internal sealed class OwnedCleanup {
             pair.Envelope = evidence[gameRel];
             pair.Launcher = Inventory(launcher.Files);
             pair.Launcher.Envelope = evidence[launcherRel];
-            all.Add(pair);
+            catalogs.Add(pair);
         }
     }
 
@@ -974,11 +974,11 @@ internal sealed class OwnedCleanup {
             @"\ARemoved=[0-9]{1,10}\r\nDeferred=[0-9]{1,10}\r\nRetained=[0-9]{1,10}\r\n\z")) {
             journal.Add(summaryRel);
         }
-        foreach (var quality in new[] { false, true }) {
-            var handoffRel = UpdateDir + (quality ? "/index-qa.json" : "/index-pc.json");
-            if (Exists(handoffRel)) {
-                signatures.PreviousIndex(Evidence(handoffRel, 65536), quality);
-                journal.Add(handoffRel);
+        foreach (var qa in new[] { false, true }) {
+            var indexRel = UpdateDir + (qa ? "/index-qa.json" : "/index-pc.json");
+            if (Exists(indexRel)) {
+                signatures.PreviousIndex(Evidence(indexRel, 65536), qa);
+                journal.Add(indexRel);
             }
         }
         return boot.Confirmed.ReleaseId;
@@ -1009,7 +1009,7 @@ internal sealed class OwnedCleanup {
     }
 
     private void BridgeFiles() {
-        foreach (var pair in all.Where(x => x.Launcher != null)) {
+        foreach (var pair in catalogs.Where(x => x.Launcher != null)) {
             WalkSlot(pair.Launcher, "App/versions/" + pair.Id, "", true);
             CleanStage(pair, pair.Payload);
             // Normal and repair stages are both checked. Each is keyed by its own hash and deleted
@@ -1054,12 +1054,12 @@ internal sealed class OwnedCleanup {
             tree.Pin(P(objects));
             // Objects are named by content digest. Equal digests collapse into one entry, and both
             // size and digest must match before deletion.
-            var expected_files = c.Files.Values.Concat(c.Launcher.Files.Values).GroupBy(f => f.Digest)
+            var expectedSizes = c.Files.Values.Concat(c.Launcher.Files.Values).GroupBy(f => f.Digest)
                 .ToDictionary(g => g.Key, g => g.First().Size, StringComparer.Ordinal);
             foreach (var raw in Directory.EnumerateFiles(P(objects))) {
                 var name = Path.GetFileName(raw);
                 long size;
-                if (!expected_files.TryGetValue(name, out size)) {
+                if (!expectedSizes.TryGetValue(name, out size)) {
                     continue;
                 }
                 using (var f = tree.FileHandle(raw, remove, false, true, false)) {
