@@ -120,9 +120,9 @@ internal sealed class OwnedCleanup {
         }
     }
 
-    private string P(string rel) { return tree.Under(rel); }
+    private string FullPath(string rel) { return tree.Under(rel); }
 
-    private bool Exists(string rel) { return LockedTree.Attr(P(rel)).HasValue; }
+    private bool Exists(string rel) { return LockedTree.Attr(FullPath(rel)).HasValue; }
 
     private void RequireMark(string rel, string expected) {
         if (!Exists(rel)) {
@@ -216,7 +216,7 @@ internal sealed class OwnedCleanup {
         }
         // CreateNew fails if the marker appears meanwhile instead of overwriting it. The flush
         // puts it on disk before slots are walked.
-        using (var output = new FileStream(P(SavedFile), FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
+        using (var output = new FileStream(FullPath(SavedFile), FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
             var value = Encoding.ASCII.GetBytes(SavedHeader + slot);
             output.Write(value, 0, value.Length);
             output.Flush(true);
@@ -260,18 +260,18 @@ internal sealed class OwnedCleanup {
             PersonalFolders();
             return;
         }
-        tree.Pin(P(Store));
+        tree.Pin(FullPath(Store));
         if (!Exists("client/compat/.owner")) {
             // An unmarked store is only handled when it is empty; otherwise ownership cannot be
             // proven.
-            if (Exists(SavedFile) || Exists(AppVersions) || Directory.EnumerateFileSystemEntries(P(Store)).Any()) {
+            if (Exists(SavedFile) || Exists(AppVersions) || Directory.EnumerateFileSystemEntries(FullPath(Store)).Any()) {
                 throw new InvalidDataException("Unmarked store.");
             }
             DisplayMode();
             PersonalFolders();
             if (remove) {
-                tree.RemoveEmpty(P(Store));
-                tree.RemoveEmpty(P("client"));
+                tree.RemoveEmpty(FullPath(Store));
+                tree.RemoveEmpty(FullPath("client"));
             }
             return;
         }
@@ -279,7 +279,7 @@ internal sealed class OwnedCleanup {
         var leaseRel = "client/compat/.operation.lock";
         // Inspect does not need the lease file when it is absent. Every other mode opens it, and
         // it must be empty.
-        var leaseHandle = mode == "inspect" && !Exists(leaseRel) ? null : tree.FileHandle(P(leaseRel), true, true, false, false);
+        var leaseHandle = mode == "inspect" && !Exists(leaseRel) ? null : tree.FileHandle(FullPath(leaseRel), true, true, false, false);
         try {
             if (leaseHandle != null && leaseHandle.Length != 0) {
                 throw new InvalidDataException("Unrecognized operation lease.");
@@ -344,15 +344,15 @@ internal sealed class OwnedCleanup {
                     gateHandle.Dispose();
                 }
             }
-            tree.RemoveEmpty(P(UpdateDir));
-            tree.RemoveEmpty(P(AppVersions));
+            tree.RemoveEmpty(FullPath(UpdateDir));
+            tree.RemoveEmpty(FullPath(AppVersions));
             CleanMetadata();
             foreach (var sub in new[] { "verification-cache", "versions", "staging" }) {
-                tree.RemoveEmpty(P("client/compat/" + sub));
+                tree.RemoveEmpty(FullPath("client/compat/" + sub));
             }
             // The lease and owner files are ignored. The owner marker goes only when nothing else
             // is left, so leftovers still show whose store it is.
-            var remaining = Directory.EnumerateFileSystemEntries(P(Store)).Select(Path.GetFileName)
+            var remaining = Directory.EnumerateFileSystemEntries(FullPath(Store)).Select(Path.GetFileName)
                 .Where(n => n != ".operation.lock" && n != ".owner").Any();
             LockedTree.Unlink(leaseHandle);
             if (!remaining) {
@@ -364,8 +364,8 @@ internal sealed class OwnedCleanup {
             }
         }
         if (remove) {
-            tree.RemoveEmpty(P(Store));
-            tree.RemoveEmpty(P("client"));
+            tree.RemoveEmpty(FullPath(Store));
+            tree.RemoveEmpty(FullPath("client"));
         }
     }
 
@@ -374,10 +374,10 @@ internal sealed class OwnedCleanup {
         if (!Exists(rel)) {
             return;
         }
-        tree.Pin(P(rel));
+        tree.Pin(FullPath(rel));
         // All slots are validated before any deletion. Names not shaped like release slots are
         // ignored.
-        foreach (var raw in Directory.GetFileSystemEntries(P(rel))) {
+        foreach (var raw in Directory.GetFileSystemEntries(FullPath(rel))) {
             var attr = LockedTree.Attr(raw);
             if (!attr.HasValue || (attr.Value & FileAttributes.Directory) == 0) {
                 continue;
@@ -395,7 +395,7 @@ internal sealed class OwnedCleanup {
             tree.Pin(raw);
             var envelopeRel = rel + "/" + slot + "/.release-envelope.json";
             if (Exists(envelopeRel)) {
-                using (var f = tree.FileHandle(P(envelopeRel), false, false, false, false)) {
+                using (var f = tree.FileHandle(FullPath(envelopeRel), false, false, false, false)) {
                     if (f.Length > MaxEnvelope || Digest(f) != selected.Envelope) {
                         throw new InvalidDataException("Unexpected slot envelope.");
                     }
@@ -409,8 +409,8 @@ internal sealed class OwnedCleanup {
         if (!Exists(rel)) {
             return;
         }
-        tree.Pin(P(rel));
-        foreach (var raw in Directory.GetFileSystemEntries(P(rel))) {
+        tree.Pin(FullPath(rel));
+        foreach (var raw in Directory.GetFileSystemEntries(FullPath(rel))) {
             var name = Path.GetFileName(raw);
             var slotRel = rel + "/" + name;
             var attr = LockedTree.Attr(raw);
@@ -434,7 +434,7 @@ internal sealed class OwnedCleanup {
             tree.Pin(raw);
             var envelope = slotRel + "/.release-envelope.json";
             if (Exists(envelope)) {
-                using (var f = tree.FileHandle(P(envelope), false, false, false, false)) {
+                using (var f = tree.FileHandle(FullPath(envelope), false, false, false, false)) {
                     if (f.Length > MaxEnvelope) {
                         throw new InvalidDataException("Unexpected envelope.");
                     }
@@ -484,8 +484,8 @@ internal sealed class OwnedCleanup {
 
     private void WalkSlot(Catalog c, string baseRel, string prefix, bool staticOnly = false) {
         var dir = string.IsNullOrEmpty(prefix) ? baseRel : baseRel + "/" + prefix;
-        tree.Pin(P(dir));
-        foreach (var raw in Directory.GetFileSystemEntries(P(dir))) {
+        tree.Pin(FullPath(dir));
+        foreach (var raw in Directory.GetFileSystemEntries(FullPath(dir))) {
             var name = Path.GetFileName(raw);
             var rel = prefix.Length == 0 ? name : prefix + "/" + name;
             // Cache and log folders at the slot root are never entered, so runtime output in them
@@ -571,7 +571,7 @@ internal sealed class OwnedCleanup {
         if (keep || !Exists("display-mode.txt")) {
             return;
         }
-        using (var f = tree.FileHandle(P("display-mode.txt"), remove, false, false, false)) {
+        using (var f = tree.FileHandle(FullPath("display-mode.txt"), remove, false, false, false)) {
             // Only one of the three exact values is removed; any other content is player-written
             // and stays.
             if (new[] { "native", "windowed", "fullscreen" }.Any(value => AsciiEquals(f, value)) && remove) {
@@ -591,13 +591,13 @@ internal sealed class OwnedCleanup {
         if (!Exists(root)) {
             return;
         }
-        tree.Pin(P(root));
+        tree.Pin(FullPath(root));
         // Without the exact owner marker, the folder is not this installer's and nothing in it is
         // touched.
         if (!Exists(marker)) {
             return;
         }
-        using (var input = tree.FileHandle(P(marker), false, false, false, false)) {
+        using (var input = tree.FileHandle(FullPath(marker), false, false, false, false)) {
             if (!AsciiEquals(input, expectedMark)) {
                 return;
             }
@@ -607,7 +607,7 @@ internal sealed class OwnedCleanup {
         if (keep) {
             return;
         }
-        foreach (var raw in Directory.GetFiles(P(root))) {
+        foreach (var raw in Directory.GetFiles(FullPath(root))) {
             var name = Path.GetFileName(raw);
             if (!Regex.IsMatch(name, pattern, RegexOptions.CultureInvariant)) {
                 continue;
@@ -618,7 +618,7 @@ internal sealed class OwnedCleanup {
                 continue;
             }
             using (var f = tree.FileHandle(raw, remove, false, false, false))
-            using (var digestHandle = tree.FileHandle(P(hashRel), remove, false, false, false)) {
+            using (var digestHandle = tree.FileHandle(FullPath(hashRel), remove, false, false, false)) {
                 // The sidecar must be exactly a 64-character SHA-256 hex string of the file's
                 // bytes.
                 if (digestHandle.Length != 64) {
@@ -644,12 +644,12 @@ internal sealed class OwnedCleanup {
                 }
             }
         }
-        if (remove && !Directory.EnumerateFileSystemEntries(P(root)).Any(p => Path.GetFileName(p) != ".r486-owner")) {
+        if (remove && !Directory.EnumerateFileSystemEntries(FullPath(root)).Any(p => Path.GetFileName(p) != ".r486-owner")) {
             // The marker was read via AsciiEquals, which records no evidence. RequireMark records
             // it so DeleteKnown can check it.
             RequireMark(marker, expectedMark);
             DeleteKnown(marker);
-            tree.RemoveEmpty(P(root));
+            tree.RemoveEmpty(FullPath(root));
         }
     }
 
@@ -668,7 +668,7 @@ internal sealed class OwnedCleanup {
         if (!Exists(confirmedRoot + "/.release-envelope.json")) {
             throw new InvalidDataException("No current envelope.");
         }
-        using (var f = tree.FileHandle(P(confirmedRoot + "/.release-envelope.json"), false, false, false, false)) {
+        using (var f = tree.FileHandle(FullPath(confirmedRoot + "/.release-envelope.json"), false, false, false, false)) {
             if (f.Length > MaxEnvelope || Digest(f) != selected.Envelope) {
                 throw new InvalidDataException("Current envelope mismatch.");
             }
@@ -679,7 +679,7 @@ internal sealed class OwnedCleanup {
             if (!Exists(oldRel)) {
                 continue;
             }
-            using (var saved = tree.FileHandle(P(oldRel), true, false, false, false)) {
+            using (var saved = tree.FileHandle(FullPath(oldRel), true, false, false, false)) {
                 if (!ValidMutable(name, saved)) {
                     continue;
                 }
@@ -688,7 +688,7 @@ internal sealed class OwnedCleanup {
                 }
                 var expected = Digest(saved);
                 bool already;
-                using (var current = tree.FileHandle(P(newRel), false, false, false, false)) {
+                using (var current = tree.FileHandle(FullPath(newRel), false, false, false, false)) {
                     var actual = Digest(current);
                     already = actual == expected;
                     // The new slot must hold either the saved copy already or the untouched
@@ -698,7 +698,7 @@ internal sealed class OwnedCleanup {
                     }
                 }
                 if (!already) {
-                    var parent = Path.GetDirectoryName(P(newRel));
+                    var parent = Path.GetDirectoryName(FullPath(newRel));
                     // The temp file sits in the target directory, so File.Replace swaps within one
                     // volume. The finally removes it if the swap did not happen.
                     var temp = Path.Combine(parent, ".r486-copy-" + Guid.NewGuid().ToString("N"));
@@ -708,7 +708,7 @@ internal sealed class OwnedCleanup {
                             saved.CopyTo(output);
                             output.Flush(true);
                         }
-                        File.Replace(temp, P(newRel), null);
+                        File.Replace(temp, FullPath(newRel), null);
                     } finally {
                         if (File.Exists(temp)) {
                             using (var leftover = tree.FileHandle(temp, true, false, false, false)) {
@@ -719,7 +719,7 @@ internal sealed class OwnedCleanup {
                 }
                 // Verified after replace. The saved original is deleted only once the copy
                 // matches.
-                using (var installed = tree.FileHandle(P(newRel), false, false, false, false)) {
+                using (var installed = tree.FileHandle(FullPath(newRel), false, false, false, false)) {
                     if (Digest(installed) != expected) {
                         throw new IOException("Restore incomplete.");
                     }
@@ -729,7 +729,7 @@ internal sealed class OwnedCleanup {
         }
         // Deepest first, so each parent can be empty when its turn comes.
         foreach (var dir in new[] { oldRoot + "/data/gui", oldRoot + "/data", oldRoot }) {
-            tree.RemoveEmpty(P(dir));
+            tree.RemoveEmpty(FullPath(dir));
         }
         DeleteKnown(SavedFile);
         DropUnusedPair(oldSlot);
@@ -738,7 +738,7 @@ internal sealed class OwnedCleanup {
     private void CleanMetadata() {
         var firstLaunchRel = "client/compat/.first-launch-verified";
         if (Exists(firstLaunchRel)) {
-            using (var input = tree.FileHandle(P(firstLaunchRel), true, false, false, false)) {
+            using (var input = tree.FileHandle(FullPath(firstLaunchRel), true, false, false, false)) {
                 if (input.Length < 8192) {
                 try {
                     // Protected for the current user with no entropy. It is deleted only if the
@@ -747,7 +747,7 @@ internal sealed class OwnedCleanup {
                         8192), null, DataProtectionScope.CurrentUser));
                     foreach (var name in slotNames) {
                         var selected = ForSlot(name);
-                        if (text == string.Join("\n", "GartaRio.FirstLaunch.1", P(Store).ToUpperInvariant(),
+                        if (text == string.Join("\n", "GartaRio.FirstLaunch.1", FullPath(Store).ToUpperInvariant(),
                             name, selected.Id.Split('-')[0], selected.Payload.ToUpperInvariant())) {
                             LockedTree.Unlink(input);
                             break;
@@ -763,7 +763,7 @@ internal sealed class OwnedCleanup {
             if (!Exists(rel)) {
                 continue;
             }
-            using (var input = tree.FileHandle(P(rel), true, false, false, false)) {
+            using (var input = tree.FileHandle(FullPath(rel), true, false, false, false)) {
                 // Each entry is decrypted with its group string as entropy. Files under 16 bytes
                 // or over 16 MiB are skipped.
                 if (input.Length < 16 || input.Length > 16777216) {
@@ -796,7 +796,7 @@ internal sealed class OwnedCleanup {
     }
 
     private byte[] Evidence(string rel, int bound) {
-        using (var handle = tree.FileHandle(P(rel), false, false, false, false)) {
+        using (var handle = tree.FileHandle(FullPath(rel), false, false, false, false)) {
             var data = Bytes(handle, bound);
             var hash = Hash.Bytes(data);
             string previous;
@@ -811,7 +811,7 @@ internal sealed class OwnedCleanup {
     }
 
     private void DeleteDigest(string rel, string hash) {
-        using (var input = tree.FileHandle(P(rel), true, false, false, false)) {
+        using (var input = tree.FileHandle(FullPath(rel), true, false, false, false)) {
             if (Digest(input) != hash) {
                 throw new IOException("Metadata changed.");
             }
@@ -828,7 +828,7 @@ internal sealed class OwnedCleanup {
             }
             return null;
         }
-        var gate = tree.FileHandle(P(gateRel), remove, false, false, true);
+        var gate = tree.FileHandle(FullPath(gateRel), remove, false, false, true);
         try {
             if (!AsciiEquals(gate, "GartaRio.PC.Update.v1")) {
                 throw new InvalidDataException("Unknown gate.");
@@ -866,8 +866,8 @@ internal sealed class OwnedCleanup {
         if (!Exists(AppVersions)) {
             return;
         }
-        tree.Pin(P(AppVersions));
-        foreach (var raw in Directory.EnumerateDirectories(P(AppVersions))) {
+        tree.Pin(FullPath(AppVersions));
+        foreach (var raw in Directory.EnumerateDirectories(FullPath(AppVersions))) {
             var id = Path.GetFileName(raw);
             // A sequence of up to 19 digits with no leading zero, then 16 hex digits.
             if (!Regex.IsMatch(id, @"\A[1-9][0-9]{0,18}-[0-9a-f]{16}\z")) {
@@ -998,14 +998,14 @@ internal sealed class OwnedCleanup {
         var launcherDir = "App/versions/" + id;
         var gameDir = "client/compat/versions/" + id;
         // The pair is dropped only when both folders hold nothing but their envelopes.
-        if (Directory.EnumerateFileSystemEntries(P(launcherDir)).Any(f => Path.GetFileName(f) != ".launcher-envelope.json") ||
-            Directory.EnumerateFileSystemEntries(P(gameDir)).Any(f => Path.GetFileName(f) != ".release-envelope.json")) {
+        if (Directory.EnumerateFileSystemEntries(FullPath(launcherDir)).Any(f => Path.GetFileName(f) != ".launcher-envelope.json") ||
+            Directory.EnumerateFileSystemEntries(FullPath(gameDir)).Any(f => Path.GetFileName(f) != ".release-envelope.json")) {
             return;
         }
         DeleteKnown(launcherDir + "/.launcher-envelope.json");
         DeleteKnown(gameDir + "/.release-envelope.json");
-        tree.RemoveEmpty(P(launcherDir));
-        tree.RemoveEmpty(P(gameDir));
+        tree.RemoveEmpty(FullPath(launcherDir));
+        tree.RemoveEmpty(FullPath(gameDir));
     }
 
     private void BridgeFiles() {
@@ -1046,17 +1046,17 @@ internal sealed class OwnedCleanup {
                 }
             }
             if (remove) {
-                tree.RemoveEmpty(P(staged));
+                tree.RemoveEmpty(FullPath(staged));
             }
         }
         var objects = root + "/objects";
         if (Exists(objects)) {
-            tree.Pin(P(objects));
+            tree.Pin(FullPath(objects));
             // Objects are named by content digest. Equal digests collapse into one entry, and both
             // size and digest must match before deletion.
             var expectedSizes = c.Files.Values.Concat(c.Launcher.Files.Values).GroupBy(f => f.Digest)
                 .ToDictionary(g => g.Key, g => g.First().Size, StringComparer.Ordinal);
-            foreach (var raw in Directory.EnumerateFiles(P(objects))) {
+            foreach (var raw in Directory.EnumerateFiles(FullPath(objects))) {
                 var name = Path.GetFileName(raw);
                 long size;
                 if (!expectedSizes.TryGetValue(name, out size)) {
@@ -1069,13 +1069,13 @@ internal sealed class OwnedCleanup {
                 }
             }
             if (remove) {
-                tree.RemoveEmpty(P(objects));
+                tree.RemoveEmpty(FullPath(objects));
             }
         }
         // The stage root goes only when its owner file is the last entry left.
-        if (remove && !Directory.EnumerateFileSystemEntries(P(root)).Any(p => Path.GetFileName(p) != "owner")) {
+        if (remove && !Directory.EnumerateFileSystemEntries(FullPath(root)).Any(p => Path.GetFileName(p) != "owner")) {
             DeleteKnown(root + "/owner");
-            tree.RemoveEmpty(P(root));
+            tree.RemoveEmpty(FullPath(root));
         }
     }
 }
