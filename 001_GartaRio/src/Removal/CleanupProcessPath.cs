@@ -58,7 +58,7 @@ namespace GartaRio.Removal
 
         internal static bool InRoot(int pid, string physicalRoot)
         {
-            // Treat invalid or reused PIDs as stale marker state. Other
+            // An invalid or reused PID counts as a process outside the root. Other
             // access failures remain actionable and propagate.
             using (var p = OpenProcess(0x1000, false, pid)) {
                 // Read at once so no later call overwrites the last error.
@@ -84,12 +84,12 @@ namespace GartaRio.Removal
                         throw new Win32Exception(5);
                     // physicalRoot must be in the form DirectoryName returns for the comparison
                     // below to hold.
-                    var executable = DirectoryName(
+                    var imageFolder = DirectoryName(
                         "\\\\?\\GLOBALROOT" + image.Substring(0, i) + "\\");
                     // The separator keeps a sibling such as Game2 from matching a root named Game.
-                    return executable.Equals(physicalRoot,
+                    return imageFolder.Equals(physicalRoot,
                         StringComparison.OrdinalIgnoreCase) ||
-                        executable.StartsWith(physicalRoot + "\\",
+                        imageFolder.StartsWith(physicalRoot + "\\",
                             StringComparison.OrdinalIgnoreCase);
                 } catch (Win32Exception) {
                     uint exited;

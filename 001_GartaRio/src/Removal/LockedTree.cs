@@ -114,7 +114,7 @@ namespace GartaRio.Removal
             Pin(Path.GetDirectoryName(path));
             // GENERIC_READ, plus DELETE when deletable. A lease opens or creates the file
             // unshared, and exclusive opens an existing file unshared.
-            var h = Open(path, false, (uint)((int.MinValue) | (deletable ? 0x10000 : 0)), lease || exclusive ? 0u : 1u, lease ? 4u : 3u, immutable);
+            var h = Open(path, false, 0x80000000u | (deletable ? 0x10000u : 0u), lease || exclusive ? 0u : 1u, lease ? 4u : 3u, immutable);
             try { return new FileStream(h, FileAccess.Read, 1 << 16, false); }
             catch { h.Dispose(); throw; }
         }
@@ -136,13 +136,13 @@ namespace GartaRio.Removal
             // A non-empty directory is left in place and stays pinned.
             using (var entries = Directory.EnumerateFileSystemEntries(path).GetEnumerator())
                 if (entries.MoveNext()) return;
-            var old = held[path]; Info i; if (!GetFileInformationByHandle(old, out i)) throw new Win32Exception(Marshal.GetLastWin32Error());
+            var old = held[path]; Info before; if (!GetFileInformationByHandle(old, out before)) throw new Win32Exception(Marshal.GetLastWin32Error());
             // The held handle shares no delete access, so it must close before reopening with
             // DELETE.
             held.Remove(path); old.Dispose();
             using (var h = Open(path, true, 0x00010000u | FILE_READ_ATTRIBUTES | FILE_LIST_DIRECTORY, 1, 3)) {
-                Info j;
-                if (!GetFileInformationByHandle(h, out j) || j.Volume != i.Volume || j.IdHi != i.IdHi || j.IdLo != i.IdLo) throw new IOException("Directory changed.");
+                Info after;
+                if (!GetFileInformationByHandle(h, out after) || after.Volume != before.Volume || after.IdHi != before.IdHi || after.IdLo != before.IdLo) throw new IOException("Directory changed.");
                 // An entry created after enumeration leaves the directory in place.
                 try { Disposition(h); } catch (Win32Exception e) { if (e.NativeErrorCode != ERROR_DIR_NOT_EMPTY) throw; }
             }
