@@ -26,7 +26,7 @@ namespace GartaRio.Removal
         public readonly HashSet<string> Parents = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "cache", "log", "sflog", "avital", "avital/log", "data", "data/gui" };
 
         /// <summary>
-        /// Lines starting with "@" open a descriptor with name, payload and envelope. Each other
+        /// Lines starting with "@" open a descriptor with sequence, payload and envelope. Each other
         /// tab-separated line adds path, size, digest and personal flag to the latest descriptor. A
         /// file line before any descriptor throws.
         /// </summary>
@@ -41,8 +41,8 @@ namespace GartaRio.Removal
                 while ((line = lines.ReadLine()) != null) {
                     var fields = line.Split('\t');
                     if (fields[0] == "@") {
-                        // A name "game" with a payload starting "0123456789abcdef" gives Id
-                        // "game-0123456789abcdef".
+                        // A sequence "12" with a payload starting "0123456789abcdef" gives Id
+                        // "12-0123456789abcdef".
                         current = new Catalog {
                             Id = fields[1] + "-" + fields[2].Substring(0, 16),
                             Payload = fields[2],

@@ -883,8 +883,7 @@ internal sealed class OwnedCleanup {
             if (!Exists(launcherRel) || !Exists(gameRel)) {
                 throw new InvalidDataException("Incomplete pair. Repair before removal.");
             }
-            var launcher = signatures.Launcher(Evidence(launcherRel, 65536),
-                "80d435f8dee47bbc6e147e60e3f12d30ec9d6f02c48e47416d4ec9d5177c1cfc");
+            var launcher = signatures.Launcher(Evidence(launcherRel, 65536), GeneratedSetup.EntrySha256);
             var game = signatures.Game(Evidence(gameRel, MaxEnvelope), launcher, DateTime.MinValue);
             if (game.Id != id) {
                 throw new InvalidDataException("Pair ID differs.");
