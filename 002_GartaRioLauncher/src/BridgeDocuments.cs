@@ -102,8 +102,8 @@ namespace GartaRio.Launcher
             foreach (LauncherPolicy key in keys)
             {
                 key.Validate();
-                byte[] number = Convert.FromBase64String(key.ModulusBase64);
-                Require((number.Length == 384 || number.Length == 512) && number[0] >= 128 && key.ExponentBase64 == "AQAB");
+                byte[] modulus = Convert.FromBase64String(key.ModulusBase64);
+                Require((modulus.Length == 384 || modulus.Length == 512) && modulus[0] >= 128 && key.ExponentBase64 == "AQAB");
             }
             Require(!Hash.Equal(primary.KeyPin, reserve.KeyPin));
         }

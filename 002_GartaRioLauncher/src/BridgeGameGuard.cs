@@ -67,8 +67,8 @@ internal static class BridgeGameGuard
             var gameBuffer=new StringBuilder(32768);
             // Resolves links and junctions so the check uses the real folder; flag 2 again returns
             // an NT path.
-            uint finalText=GetFinalPathNameByHandleW(gameDir,gameBuffer,(uint)gameBuffer.Capacity,2);
-            if (gameDir.IsInvalid||finalText==0||finalText>=gameBuffer.Capacity) throw new IOException(Unknown);
+            uint finalLength=GetFinalPathNameByHandleW(gameDir,gameBuffer,(uint)gameBuffer.Capacity,2);
+            if (gameDir.IsInvalid||finalLength==0||finalLength>=gameBuffer.Capacity) throw new IOException(Unknown);
             var final=gameBuffer.ToString().TrimEnd('\\'); int separator=final.LastIndexOf('\\');
             if (separator<0) throw new IOException(Unknown);
             var versions=final.Substring(0,separator);

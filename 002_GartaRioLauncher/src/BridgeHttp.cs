@@ -20,14 +20,14 @@ namespace GartaRio.Launcher
         {
             // The index has no digest, so its only guards are the 64 KiB cap and a declared length
             // of 1 to 65536 bytes.
-            return GetAsync(qa ? "qa/index.json" : "pc/index.json", null, 65536L, null, null, cancel);
+            return GetAsync(qa ? "qa/index.json" : "pc/index.json", null, BridgeSignatures.SmallLimit, null, null, cancel);
         }
 
         internal static Task<byte[]> ManifestAsync(string hash, int size, CancellationToken cancel)
         {
             // The digest is checked before it becomes part of the URL; manifests are capped at 24
             // MiB.
-            if (!BridgeSignatures.Digest(hash) || size <= 0 || size > 25165824)
+            if (!BridgeSignatures.Digest(hash) || size <= 0 || size > BridgeSignatures.GameLimit)
                 throw new InvalidDataException("更新清單規格不符。");
             return GetAsync("manifests/" + hash + ".json", hash, size, null, null, cancel);
         }
@@ -201,7 +201,7 @@ namespace GartaRio.Launcher
                     var data = output == null ? new byte[(int)length] : null;
                     using (var input = response.GetResponseStream())
                     using (var buffer = data == null ? null : new MemoryStream(data, true))
-                        Copy(input, output ?? (Stream)buffer, length, hash, progress, token);
+                        Copy(input, output ?? buffer, length, hash, progress, token);
                     return data;
                 }
             }

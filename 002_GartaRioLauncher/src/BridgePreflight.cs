@@ -68,7 +68,7 @@ namespace GartaRio.Launcher
             Require(state.ReleaseId == prefix ||
                     Regex.IsMatch(state.ReleaseId, @"\A" + Regex.Escape(prefix) + @"-r-[0-9a-f]{32}\z"));
             string envelopePath = Path.Combine(store, "versions", state.ReleaseId, ".release-envelope.json");
-            byte[] envelope = Read(envelopePath, 25165824);
+            byte[] envelope = Read(envelopePath, BridgeSignatures.GameLimit);
             // Both the envelope bytes and the decoded payload must match their expected digests.
             Require(Hash.Bytes(envelope) == expectedEnvelope &&
                     Hash.Bytes(Convert.FromBase64String(Json.Read<Envelope>(envelope).PayloadBase64)) == state.PayloadSha256);

@@ -18,7 +18,7 @@ namespace GartaRio.Launcher
     internal sealed class BridgeRoot : IDisposable
     {
         internal const string Launcher = "亂世代啟動器.exe";
-        internal const string Player = "GartaRio.PC.Bridge.v1|89BCAB2B-E150-4407-B4D8-E4FCFF6580B4";
+        internal const string Product = "GartaRio.PC.Bridge.v1|89BCAB2B-E150-4407-B4D8-E4FCFF6580B4";
         internal const string Owner = "GartaRio.Commercial.Launcher.Store.v1";
         string identity;
         readonly Dictionary<string, DirectoryPin> pins = new Dictionary<string,DirectoryPin>(StringComparer.OrdinalIgnoreCase);
@@ -76,9 +76,9 @@ namespace GartaRio.Launcher
         /// </summary>
         void Open(string image, bool entry)
         {
-            string slots = Parent(image, Launcher);
-            if (!entry) { Slot = Path.GetFileName(slots); if (!IsSlot(Slot)) throw new IOException("啟動器版本目錄不符。"); slots = Parent(Path.GetDirectoryName(slots), "versions"); }
-            Root = InstallationLayout.Normalize(Parent(slots, "App"));
+            string directory = Parent(image, Launcher);
+            if (!entry) { Slot = Path.GetFileName(directory); if (!IsSlot(Slot)) throw new IOException("啟動器版本目錄不符。"); directory = Parent(Path.GetDirectoryName(directory), "versions"); }
+            Root = InstallationLayout.Normalize(Parent(directory, "App"));
             string rootPath = Path.GetPathRoot(Root);
             // Pins every component from the drive root down to Root, parents first, so no folder
             // on the path can be swapped for a link once it has been checked. Pin uses Add, so
@@ -89,14 +89,14 @@ namespace GartaRio.Launcher
             foreach (string part in remaining.Split('\\')) { current = Path.Combine(current, part); Pin(current); }
             // Identity is the install root's volume serial and file index, not its path.
             Identity = pins[Root].Id;
-            Pin(slots);
-            Pin(Path.Combine(slots, "versions"));
+            Pin(directory);
+            Pin(Path.Combine(directory, "versions"));
             if (!entry) Pin(Path.GetDirectoryName(image));
             Pin(Path.Combine(Root, "client"));
             Pin(Store);
             Pin(Path.Combine(Store, "versions"));
             HoldMarker(Path.Combine(Root, "install.identity"), "GartaRioDev006266CDEE6|266CDEE6-630B-4418-83FD-C08AE95B720F");
-            HoldMarker(Path.Combine(Root, "r481.product"), Player);
+            HoldMarker(Path.Combine(Root, "r481.product"), Product);
             // The store owner marker is held only here. Setup leaves it to InitSetup, which
             // creates it first.
             HoldMarker(Path.Combine(Store, ".owner"), Owner);
@@ -113,7 +113,7 @@ namespace GartaRio.Launcher
         /// </summary>
         static SafeFileHandle OpenItem(string path, bool directory, bool exclusive = false)
         {
-            const uint read = unchecked((uint)-2147483648);
+            const uint read = 0x80000000;
             const uint open = 3, openReparse = 0x00200000, backup = 0x02000000;
             SafeFileHandle handle = CreateFileW(path, directory ? 0x81u : read,
                 exclusive ? 0u : (directory ? 3u : 1u), IntPtr.Zero, open,
@@ -289,23 +289,23 @@ namespace GartaRio.Launcher
             uint length = GetModuleFileNameW(IntPtr.Zero, builder, builder.Capacity);
             BridgePreflight.Require(length > 0 && length < builder.Capacity);
             string support = Parent(builder.ToString(), "SetupSupport.exe");
-            string temporary = Parent(support, "Support");
+            string app = Parent(support, "Support");
             var result = new BridgeRoot();
             try {
-                result.Root = InstallationLayout.Normalize(Parent(temporary, "App"));
-                BridgePreflight.Require(string.Equals(bundle, Path.Combine(temporary, "bundle"), StringComparison.OrdinalIgnoreCase) &&
+                result.Root = InstallationLayout.Normalize(Parent(app, "App"));
+                BridgePreflight.Require(string.Equals(bundle, Path.Combine(app, "bundle"), StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(client, Path.Combine(result.Root, "client"), StringComparison.OrdinalIgnoreCase));
                 string rootPath = Path.GetPathRoot(result.Root); result.Pin(rootPath);
                 foreach (string part in result.Root.Substring(rootPath.Length).Split('\\')) { rootPath = Path.Combine(rootPath, part); result.Pin(rootPath); }
                 result.Identity = result.pins[result.Root].Id;
-                result.Pin(temporary);
+                result.Pin(app);
                 result.Pin(support);
                 result.Pin(bundle);
                 result.Pin(Path.Combine(bundle, "compat"));
                 result.Pin(Path.Combine(bundle, "launcher"));
                 result.Pin(Path.Combine(bundle, "launcher", "assets"));
                 result.HoldMarker(Path.Combine(result.Root, "install.identity"), "GartaRioDev006266CDEE6|266CDEE6-630B-4418-83FD-C08AE95B720F");
-                result.HoldMarker(Path.Combine(result.Root, "r481.product"), Player);
+                result.HoldMarker(Path.Combine(result.Root, "r481.product"), Product);
                 result.Validate(); return result; }
             catch { result.Dispose(); throw; }
         }
