@@ -49,21 +49,21 @@ internal sealed class BridgePlan
         var settings=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
         Collect(current.GameDirectory,current.Release.Manifest.Files,local,settings);
         Collect(current.LauncherDirectory,current.Launcher.Files,local,settings);
-        string temp=Path.Combine(root.Store,"staging",next.PayloadSha256.Substring(0,8));
+        string staging=Path.Combine(root.Store,"staging",next.PayloadSha256.Substring(0,8));
         // 64 characters is a hex SHA-256 name, the longest cache object path to expect.
-        CheckLength(Path.Combine(temp,"objects",new string('a',64)));
-        foreach (bool mod in new[]{false,true})
+        CheckLength(Path.Combine(staging,"objects",new string('a',64)));
+        foreach (bool launcherSet in new[]{false,true})
         {
-            string versions=mod ? Path.Combine(root.Root,"App") : root.Store;
+            string versions=launcherSet ? Path.Combine(root.Root,"App") : root.Store;
             // A version folder that already exists is not planned again; its flag records that.
             string dir=Path.Combine(versions,"versions",next.Id); bool placed=BridgeStaging.Exists(dir);
-            if (mod) LauncherPlaced=placed; else GamePlaced=placed;
+            if (launcherSet) LauncherPlaced=placed; else GamePlaced=placed;
             if (placed) continue;
-            List<ReleaseFile> list=mod ? launcher.Files : next.Manifest.Files;
+            List<ReleaseFile> list=launcherSet ? launcher.Files : next.Manifest.Files;
             foreach (ReleaseFile file in list)
             {
                 token.ThrowIfCancellationRequested(); string name=file.Path.Replace('/','\\');
-                CheckLength(Path.Combine(dir,name)); CheckLength(Path.Combine(temp,mod ? "launcher" : "game",name));
+                CheckLength(Path.Combine(dir,name)); CheckLength(Path.Combine(staging,launcherSet ? "launcher" : "game",name));
                 string src=null;
                 // Settings carry over by path, case ignored; other files reuse any local file with
                 // the same hash.
@@ -71,7 +71,7 @@ internal sealed class BridgePlan
                 else local.TryGetValue(file.Sha256,out src);
                 // A source that has since vanished falls back to a download.
                 if (src!=null && !BridgeStaging.Exists(src)) src=null;
-                AddItem(file,mod,src);
+                AddItem(file,launcherSet,src);
             }
         }
     }

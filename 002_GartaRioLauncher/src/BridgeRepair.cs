@@ -110,19 +110,19 @@ internal static class BridgeRepair
     {
         using (BridgeJournal journal=BridgeEntry.Acquire(root))
         {
-        BridgeBoot boot=journal.Boot(); ActiveState chosen;
-        ActiveState state=BridgeEntry.Select(root,boot,out chosen);
+        BridgeBoot boot=journal.Boot(); ActiveState active;
+        ActiveState state=BridgeEntry.Select(root,boot,out active);
         // Repair only targets the confirmed release matching this root's slot; otherwise the
         // launcher must be restarted.
         if (!BridgeBoot.Same(state,boot.Confirmed) || state.ReleaseId!=root.Slot) throw new InvalidOperationException("版本已變更，請重開啟動器。");
         BridgePlan.Preconditions(root); string release=Path.Combine(root.Store,"versions",state.ReleaseId);
         // The release folder stays locked and its envelope open through the scan and restore.
         using (SafeFileHandle pin=root.LockFolder(release,true))
-        using (var proof=root.ReadLeaf(Path.Combine(release,"." + "release-envelope.json"),false))
+        using (var proof=root.ReadLeaf(Path.Combine(release,".release-envelope.json"),false))
         {
         BridgeSlot slot; BridgePlan plan; using (slot=BridgeSlot.Open(root,state,signatures)) plan=Scan(slot,progress,token);
-        // Nothing damaged and a pointer already chosen: returns false because nothing changed.
-        if (plan.Items.Count==0 && chosen!=null) return false;
+        // Nothing damaged and an active pointer present: returns false because nothing changed.
+        if (plan.Items.Count==0 && active!=null) return false;
         if (plan.Items.Count>0)
         {
             // The staging id derives from the payload hash, so retrying the same release reuses
@@ -133,11 +133,11 @@ internal static class BridgeRepair
             using (BridgeStaging stage=new BridgeStaging(root,id)) { BridgeFetch.Download(root,stage,plan,progress,token); BridgePlan.Preconditions(root); Restore(root,stage,release,plan,progress,token); }
         }
         // The slot is reopened so pinning sees the restored files. The pointer is saved only when
-        // none was chosen.
+        // none could be read.
         using (slot=BridgeSlot.Open(root,state,signatures))
         {
             slot.PinGame();
-            if (chosen==null) { Report(progress,UpdateStage.Switch,0,1); journal.SavePointer(state,false); }
+            if (active==null) { Report(progress,UpdateStage.Switch,0,1); journal.SavePointer(state,false); }
         }
         return true;
         }

@@ -48,13 +48,13 @@ namespace GartaRio.Launcher
         public void Report(UpdateProgress value)
         {
             // Completed is clamped to count, so a late report cannot push progress past 100%.
-            int value2 = (int)Math.Min((long)count, value.Completed);
+            int completed = (int)Math.Min(count, value.Completed);
             // For example, with 4 files, 1000 bytes in total and 2 completed, this prints
             // "verify|500|1000|2"; once all are counted the step becomes runtime_check.
             Output(
-                value2 < count ? "verify" : "runtime_check",
-                total * value2 / count,
-                value2);
+                completed < count ? "verify" : "runtime_check",
+                total * completed / count,
+                completed);
         }
 
         internal void Complete() { Output("complete", total, count); }
@@ -107,22 +107,22 @@ namespace GartaRio.Launcher
             IEnumerable<ReleaseFile> files, byte[] envelope,
             Func<ReleaseFile, Stream> open, string previous)
         {
-            string versions = Path.Combine(app ? Path.Combine(root.Root, "App")
+            string folder = Path.Combine(app ? Path.Combine(root.Root, "App")
                 : root.Store, "versions", release.Id);
             string name = app ? ".launcher-envelope.json"
                 : ".release-envelope.json";
-            bool present = BridgeStaging.Exists(versions);
+            bool present = BridgeStaging.Exists(folder);
             // Holding the folder lock keeps the folder in place while its files are compared and
             // replaced.
             SafeFileHandle pin = present
-                ? root.LockFolder(versions, true) : null;
+                ? root.LockFolder(folder, true) : null;
             try
             {
                 // A folder whose envelope differs from this release is rejected rather than
                 // repaired.
                 if (present)
-                    Envelope(root, Path.Combine(versions, name), envelope);
-                int number = 0;
+                    Envelope(root, Path.Combine(folder, name), envelope);
+                int filesDone = 0;
                 long bytesDone = 0;
                 foreach (ReleaseFile file in files)
                 {
@@ -132,15 +132,15 @@ namespace GartaRio.Launcher
                     {
                         if (tick.ElapsedMilliseconds >= 200)
                         {
-                            Output("copy", bytesDone, number);
+                            Output("copy", bytesDone, filesDone);
                             tick.Restart();
                         }
-                        number += 1;
+                        filesDone += 1;
                         bytesDone += file.Size;
                     }
                     if (present)
                     {
-                        string current = SafePaths.Under(versions, file.Path);
+                        string current = SafePaths.Under(folder, file.Path);
                         // Player-state files already in the folder are never overwritten, even
                         // when their content differs from the bundle.
                         if (BridgeStaging.Exists(current) && (file.MutablePlayerState
@@ -157,10 +157,10 @@ namespace GartaRio.Launcher
                         string old = SafePaths.Under(previous, file.Path);
                         if (BridgeStaging.Exists(old))
                         {
-                            using (FileStream account = root.ReadLeaf(
+                            using (FileStream oldFile = root.ReadLeaf(
                                 old, false))
                             {
-                                settings = root.ReadSetting(account);
+                                settings = root.ReadSetting(oldFile);
                             }
                             expected = new ReleaseFile
                             {
@@ -188,7 +188,7 @@ namespace GartaRio.Launcher
                     if (file.MutablePlayerState)
                         BridgePreflight.Require(Matches(target, expected));
                     if (present)
-                        BridgeRepair.Replace(root, versions, expected, target);
+                        BridgeRepair.Replace(root, folder, expected, target);
                 }
                 // The envelope is staged after every file, just before the folder is placed.
                 if (!present)
@@ -577,7 +577,7 @@ namespace GartaRio.Launcher
             BridgeSignatures verifier, string entrySha, long sequence,
             string payloadSha, string archiveSha)
         {
-            // These five streams stay open for the whole install.
+            // These four files stay open for the whole install.
             using (BridgeRoot root = BridgeRoot.Setup(bundle, client))
             using (FileStream entry = root.ReadLeaf(
                 Path.Combine(root.Root, "App", "亂世代啟動器.exe"), false))
@@ -596,11 +596,11 @@ namespace GartaRio.Launcher
                 // Both manifests are read with a size cap, 64 KiB and 24 MiB, before they are
                 // parsed.
                 byte[] wire = BridgeRoot.ReadBounded(
-                    launcherStream, 64 * 1024);
+                    launcherStream, BridgeSignatures.SmallLimit);
                 LauncherList launcher = verifier.Launcher(wire, entrySha);
                 VerifiedRelease release = verifier.Game(
                     BridgeRoot.ReadBounded(
-                        releaseStream, 24 * 1024 * 1024),
+                        releaseStream, BridgeSignatures.GameLimit),
                     launcher, DateTime.UtcNow);
                 // The signed release must also match the sequence, payload hash and archive hash
                 // built into this helper.
@@ -668,8 +668,8 @@ namespace GartaRio.Launcher
                 var native = error as Win32Exception;
                 if (native != null && (native.NativeErrorCode == first
                     || native.NativeErrorCode == second)) return true;
-                if (error is IOException && (error.HResult == unchecked(
-                    unchecked((int)0x80070000) + first) || error.HResult
+                if (error is IOException && (error.HResult ==
+                    unchecked((int)0x80070000) + first || error.HResult
                     == unchecked((int)0x80070000) + second)) return true;
             }
             return false;
@@ -746,13 +746,13 @@ namespace GartaRio.Launcher
                     required = value;
                 }
                 // The same registry feeds both trust policies.
-                var registry = new Dictionary<string, string>
+                var routes = new Dictionary<string, string>
                 {
                     { "first-player-direct", "/app_run /windowed" }
                 };
                 BridgeSignatures signatures = new BridgeSignatures(
-                    BridgeTrust.Policy(false, registry),
-                    BridgeTrust.Policy(true, registry));
+                    BridgeTrust.Policy(false, routes),
+                    BridgeTrust.Policy(true, routes));
                 Install(args[1], args[2], signatures,
                     GeneratedSetup.EntrySha256,
                     GeneratedSetup.Sequence,
