@@ -48,9 +48,9 @@ namespace GartaRio.Launcher {
         internal BridgeBoot Boot() { BridgeBoot value = Json.Read<BridgeBoot>(Read("boot.json", 8192)); if(value == null) throw new InvalidDataException("缺少版本確認紀錄。"); value.Validate(); return value; }
         internal void SaveBoot(BridgeBoot state) { state.Validate(); Write(Path.Combine(directory, "boot.json"), Json.Write(state)); }
         internal void SavePointer(ActiveState state, bool previous) { BridgeSlot.ValidatePointer(state); Write(Path.Combine(root.Store, previous ? "previous.json" : "active.json"), Json.Write(state)); }
-        internal byte[] Enrollment() { return Read("qa.json", 65536, true); }
+        internal byte[] Enrollment() { return Read("qa.json", BridgeSignatures.SmallLimit, true); }
         private static string IndexName(bool qa) { return qa ? "index-qa.json" : "index-pc.json"; }
-        internal byte[] SavedIndex() { return Read(IndexName(Enrollment() != null), 65536); }
+        internal byte[] SavedIndex() { return Read(IndexName(Enrollment() != null), BridgeSignatures.SmallLimit); }
         internal void RecordCleanup(int removed, int deferred, int retained) {
             string text = String.Format(CultureInfo.InvariantCulture, "Removed={0}\r\nDeferred={1}\r\nRetained={2}\r\n", removed, deferred, retained);
             Write(Path.Combine(directory, "cleanup.txt"), Encoding.ASCII.GetBytes(text));
@@ -63,7 +63,7 @@ namespace GartaRio.Launcher {
             string version = Path.Combine(root.Store, "versions", next.Id);
             // The handles on the version, data and data/gui folders stay held until the write has
             // finished.
-            using(SafeFileHandle root_handle = root.LockFolder(version, true))
+            using(SafeFileHandle version_handle = root.LockFolder(version, true))
             using(SafeFileHandle data_handle = root.LockFolder(Path.Combine(version, "data"), true))
             using(SafeFileHandle gui_handle = root.LockFolder(Path.Combine(version, "data", "gui"), true)) {
             string path = SafePaths.Under(version, setting.Path);
@@ -76,14 +76,14 @@ namespace GartaRio.Launcher {
         internal UpdateIndex ObserveIndex(BridgeSignatures verifier, byte[] wire, Action<UpdateIndex> validate, Action beforeWrite) { if(validate == null || beforeWrite == null) throw new ArgumentNullException(); return CheckIndex(verifier, wire, true, validate, beforeWrite); }
         private UpdateIndex CheckIndex(BridgeSignatures verifier, byte[] wire, bool remember, Action<UpdateIndex> validate, Action beforeWrite) {
             byte[] enrollment = Enrollment(); string name = IndexName(enrollment != null);
-            byte[] old = Read(name, 65536, true);
+            byte[] old = Read(name, BridgeSignatures.SmallLimit, true);
             // The verifier is given the previously saved index, so a new index is judged against
             // it.
             UpdateIndex parsed = verifier.Index(wire, old, enrollment, root.Identity, DateTime.UtcNow);
             if(validate != null) validate(parsed);
             // An unchanged index is not rewritten, and beforeWrite runs only when a write follows.
             // The read-back turns a write that did not persist into an error here.
-            if(remember && (old == null || !wire.SequenceEqual(old))) { if(beforeWrite != null) beforeWrite(); Write(Path.Combine(directory, name), wire); if(!Read(name, 65536).SequenceEqual(wire)) throw new InvalidDataException("更新索引未能保存。"); }
+            if(remember && (old == null || !wire.SequenceEqual(old))) { if(beforeWrite != null) beforeWrite(); Write(Path.Combine(directory, name), wire); if(!Read(name, BridgeSignatures.SmallLimit).SequenceEqual(wire)) throw new InvalidDataException("更新索引未能保存。"); }
             return parsed;
         }
         internal static void Rename(SafeFileHandle handle, string target, bool replace = true) {

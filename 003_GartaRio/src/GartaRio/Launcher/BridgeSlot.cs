@@ -106,7 +106,7 @@ namespace GartaRio.Launcher
                 "亂世代啟動器.exe"), false));
             Require(entry.Length > 0 && entry.Length <= 128L * 1024 * 1024);
             EntryHash = Digest(entry);
-            var files = Hold(new VerifiedFileScope(launcherDirectory));
+            var launcherScope = Hold(new VerifiedFileScope(launcherDirectory));
             gameScope = Hold(new VerifiedFileScope(GameDirectory));
             FileStream launcherEnvelope = Hold(root.ReadLeaf(Path.Combine(
                 launcherDirectory, LauncherEnvelope), false));
@@ -116,7 +116,7 @@ namespace GartaRio.Launcher
             Launcher = signatures.Launcher(LauncherWire, EntryHash);
             Require(Launcher.Sequence == pointer.Sequence);
             foreach (ReleaseFile file in Launcher.Files)
-                Match(Hold(files.OpenRead(file.Path)), file);
+                Match(Hold(launcherScope.OpenRead(file.Path)), file);
 
             FileStream gameEnvelope = Hold(root.ReadLeaf(Path.Combine(GameDirectory,
                 GameEnvelope), false));
@@ -138,19 +138,19 @@ namespace GartaRio.Launcher
         {
             // Names compare case-insensitively. Any entry not expected, or of the wrong type,
             // makes Remove fail.
-            var names = new HashSet<string>(files, StringComparer.OrdinalIgnoreCase);
-            var idNames = new HashSet<string>(folders, StringComparer.OrdinalIgnoreCase);
+            var fileNames = new HashSet<string>(files, StringComparer.OrdinalIgnoreCase);
+            var folderNames = new HashSet<string>(folders, StringComparer.OrdinalIgnoreCase);
             foreach (string child in Directory.EnumerateFileSystemEntries(directory))
             {
                 FileAttributes attributes = File.GetAttributes(child);
                 // Reparse points are rejected among the children.
                 Require((attributes & FileAttributes.ReparsePoint) == 0);
                 HashSet<string> target = ((attributes & FileAttributes.Directory) == 0 ?
-                    names : idNames);
+                    fileNames : folderNames);
                 Require(target.Remove(Path.GetFileName(child)));
             }
             // Every expected file and folder must be present.
-            Require(names.Count == 0 && idNames.Count == 0);
+            Require(fileNames.Count == 0 && folderNames.Count == 0);
         }
 
         internal void ValidateNamespace()

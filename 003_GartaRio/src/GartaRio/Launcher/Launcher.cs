@@ -182,14 +182,14 @@ namespace GartaRio.Launcher
                 binding.LauncherPayloadSha256 == launcher.PayloadSha256 &&
                 binding.LauncherExeSha256 == launcher.ExeSha256);
             VerifiedRelease result = ManifestVerifier.Verify(wire, signer, expiryCheck);
-            ReleaseManifest m = result.Manifest;
-            Require(m.BundleOnly && m.Package == null &&
-                Regex.IsMatch(m.Version, "\\A[0-9]+\\.[0-9]+\\.[0-9]+\\z") &&
-                m.Files.Any(f => f.Path == "Game.exe" && f.Size > 0) &&
-                m.Files.Count(f => f.MutablePlayerState) == 2);
+            ReleaseManifest manifest = result.Manifest;
+            Require(manifest.BundleOnly && manifest.Package == null &&
+                Regex.IsMatch(manifest.Version, "\\A[0-9]+\\.[0-9]+\\.[0-9]+\\z") &&
+                manifest.Files.Any(f => f.Path == "Game.exe" && f.Size > 0) &&
+                manifest.Files.Count(f => f.MutablePlayerState) == 2);
             var objects = new Dictionary<string, long>(StringComparer.Ordinal);
             // One hash may appear in both lists, but it must always carry the same size.
-            foreach (ReleaseFile file in m.Files.Concat(launcher.Files))
+            foreach (ReleaseFile file in manifest.Files.Concat(launcher.Files))
             {
                 Require(Digest(file.Sha256) && (!objects.TryGetValue(file.Sha256, out long old) ||
                     old == file.Size));

@@ -50,7 +50,7 @@ namespace GartaRio.Launcher {
         /// </summary>
         internal static bool RelaunchIfNeeded(string image) {
             using(WindowsIdentity self = WindowsIdentity.GetCurrent()) {
-                if(!new WindowsPrincipal(self).IsInRole(WindowsBuiltInRole.Administrator) && Integrity(self.Token) <= MediumIntegrity && Scalar(self.Token, 20) == 0 && Scalar(self.Token, 26) == 0) return false;
+                if(!new WindowsPrincipal(self).IsInRole(WindowsBuiltInRole.Administrator) && Integrity(self.Token) <= MediumIntegrity && Scalar(self.Token, TokenElevation) == 0 && Scalar(self.Token, 26) == 0) return false;
                 // The variable is set before the child is created and is inherited by it. A child
                 // that still looks elevated therefore fails with access denied instead of
                 // relaunching again.
@@ -88,7 +88,7 @@ namespace GartaRio.Launcher {
                 // medium integrity.
                 SetSid(reduced, TokenIntegrityLevel, new SecurityIdentifier("S-1-16-8192"), 32);
                 // Class 4 sets the owner to the calling user.
-                SetSid(reduced, 4, caller.User, 0);
+                SetSid(reduced, TokenOwner, caller.User, 0);
                 // The result must keep the caller as both user and owner, hold no administrator
                 // role, be exactly medium integrity and not be elevated. Anything else fails with
                 // access denied.
@@ -102,12 +102,12 @@ namespace GartaRio.Launcher {
             // widths; TOKEN_OWNER is a single pointer. The SID bytes follow that header in the
             // same block, and the pointer is aimed at them. Example: the 12-byte medium label SID
             // on x64 needs 16 + 12 = 28 bytes.
-            int pointer = kind == TokenIntegrityLevel ? 2 * IntPtr.Size : IntPtr.Size;
+            int prefix = kind == TokenIntegrityLevel ? 2 * IntPtr.Size : IntPtr.Size;
             byte[] raw = new byte[sid.BinaryLength]; sid.GetBinaryForm(raw, 0);
-            int size = pointer + raw.Length;
+            int size = prefix + raw.Length;
             IntPtr memory = Marshal.AllocHGlobal(size);
             try {
-                IntPtr data = IntPtr.Add(memory, pointer); Marshal.Copy(raw, 0, data, raw.Length); Marshal.WriteIntPtr(memory, data);
+                IntPtr data = IntPtr.Add(memory, prefix); Marshal.Copy(raw, 0, data, raw.Length); Marshal.WriteIntPtr(memory, data);
                 if(kind == TokenIntegrityLevel) Marshal.WriteInt32(memory, IntPtr.Size, attributes);
                 if(!SetTokenInformation(token, kind, memory, size)) throw new Win32Exception(Marshal.GetLastWin32Error());
             } finally { Marshal.FreeHGlobal(memory); }
