@@ -45,8 +45,8 @@ namespace GartaRio.Tests
         {
             string top = Temp();
             string root = Path.Combine(top, "Game");
-            Assert.Equal(root, Call("RelativeRoot", Path.Combine(root, "App", "Support", "GarneTix.exe")));
-            Assert.Equal(root, Call("RelativeRoot", Path.Combine(root, "app", "SUPPORT", "garnetix.EXE")));
+            Assert.Equal(root, Call("InstallRoot", Path.Combine(root, "App", "Support", "GarneTix.exe")));
+            Assert.Equal(root, Call("InstallRoot", Path.Combine(root, "app", "SUPPORT", "garnetix.EXE")));
             foreach (string wrong in new[]
             {
                 Path.Combine(root, "App", "GarneTix.exe"),
@@ -54,12 +54,12 @@ namespace GartaRio.Tests
                 Path.Combine(root, "Bin", "Support", "GarneTix.exe"),
                 Path.Combine(root, "App", "Tools", "GarneTix.exe")
             })
-                Assert.Throws<InvalidDataException>(() => Call("RelativeRoot", wrong));
+                Assert.Throws<InvalidDataException>(() => Call("InstallRoot", wrong));
             // A link anywhere on the image's path is refused.
             Directory.CreateDirectory(Path.Combine(top, "real", "App", "Support"));
             Link(Path.Combine(top, "linked"), Path.Combine(top, "real"));
             Assert.Throws<IOException>(
-                () => Call("RelativeRoot", Path.Combine(top, "linked", "App", "Support", "GarneTix.exe")));
+                () => Call("InstallRoot", Path.Combine(top, "linked", "App", "Support", "GarneTix.exe")));
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace GartaRio.Launcher
 
     internal static class Start
     {
-        private const string Entry =
+        private const string EntrySha256 =
             "80d435f8dee47bbc6e147e60e3f12d30ec9d6f02c48e47416d4ec9d5177c1cfc";
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace GartaRio.Launcher
             {
                 try
                 {
-                    var w = new Window
+                    var window = new Window
                     {
                         Title = "亂世代",
                         Width = 440,
@@ -102,20 +102,20 @@ namespace GartaRio.Launcher
                     timer.Tick += (sender, e) =>
                     {
                         if (done)
-                            w.Close();
+                            window.Close();
                     };
-                    w.Closed += (sender, e) =>
+                    window.Closed += (sender, e) =>
                     {
                         timer.Stop();
                         // Ends Dispatcher.Run below so this background thread can return.
-                        w.Dispatcher.InvokeShutdown();
+                        window.Dispatcher.InvokeShutdown();
                     };
                     // If Dispose already ran before this thread got here, the window is never
                     // shown and the thread ends at once.
                     if (done)
                         return;
                     timer.Start();
-                    w.Show();
+                    window.Show();
                     Dispatcher.Run();
                 }
                 catch (Exception)
@@ -153,7 +153,7 @@ namespace GartaRio.Launcher
         /// The image must sit at &lt;root&gt;\App\Support\GarneTix.exe, compared without case.
         /// D:\Game\App\Support\GarneTix.exe returns D:\Game.
         /// </summary>
-        private static string RelativeRoot(string image)
+        private static string InstallRoot(string image)
         {
             string support = Path.GetDirectoryName(image);
             string app = Path.GetDirectoryName(support);
@@ -203,7 +203,7 @@ namespace GartaRio.Launcher
             using (FileStream s = r.ReadLeaf(path, false))
             {
                 // The index is capped at 64 KiB and parsed by PreviousIndex before it is returned.
-                byte[] bytes = BridgeRoot.ReadBounded(s, 64 * 1024);
+                byte[] bytes = BridgeRoot.ReadBounded(s, BridgeSignatures.SmallLimit);
                 Trust.PreviousIndex(bytes, false);
                 return bytes;
             }
@@ -221,7 +221,7 @@ namespace GartaRio.Launcher
             using (SHA256 hash = SHA256.Create())
             {
                 // The hash is taken, and the process started, while this stream is still open.
-                Require(Hash.Hex(hash.ComputeHash(entry)) == Entry);
+                Require(Hash.Hex(hash.ComputeHash(entry)) == EntrySha256);
                 r.Validate();
                 using (Process p = Process.Start(new ProcessStartInfo(path)
                 {
@@ -308,18 +308,18 @@ namespace GartaRio.Launcher
             {
                 // The launcher hash and minimum sequence are checked before any file of the slot
                 // is copied.
-                Require(slot.EntryHash == Entry && state.Sequence >= Minimum);
-                string la = Path.Combine(@"App\versions", slot.Id);
-                string lg = Path.Combine(@"client\compat\versions", slot.Id);
-                CopyFiles(dst, la, slot.LauncherDirectory, slot.Launcher.Files);
-                CopyFiles(dst, lg, slot.GameDirectory, slot.Release.Manifest.Files);
+                Require(slot.EntryHash == EntrySha256 && state.Sequence >= Minimum);
+                string launcherFolder = Path.Combine(@"App\versions", slot.Id);
+                string gameFolder = Path.Combine(@"client\compat\versions", slot.Id);
+                CopyFiles(dst, launcherFolder, slot.LauncherDirectory, slot.Launcher.Files);
+                CopyFiles(dst, gameFolder, slot.GameDirectory, slot.Release.Manifest.Files);
                 Put(
                     dst,
-                    Path.Combine(la, ".launcher-envelope.json"),
+                    Path.Combine(launcherFolder, ".launcher-envelope.json"),
                     slot.LauncherWire);
                 Put(
                     dst,
-                    Path.Combine(lg, ".release-envelope.json"),
+                    Path.Combine(gameFolder, ".release-envelope.json"),
                     slot.Release.EnvelopeBytes);
                 slot.ValidateNamespace();
             }
@@ -329,11 +329,11 @@ namespace GartaRio.Launcher
         {
             using (BridgeSlot slot = BridgeSlot.Open(src, state, Trust))
             {
-                Require(slot.EntryHash == Entry && state.Sequence >= Minimum);
-                // Rounds up to the next multiple of 4096: 1 stays 1 → 4096, 4096 stays 4096, 4097
+                Require(slot.EntryHash == EntrySha256 && state.Sequence >= Minimum);
+                // Rounds up to the next multiple of 4096: 1 becomes 4096, 4096 stays 4096, 4097
                 // becomes 8192.
                 return slot.Release.Manifest.Files.Concat(slot.Launcher.Files)
-                    .Sum(f => ((long)f.Size + 4095L) / 4096L * 4096L) +
+                    .Sum(f => (f.Size + 4095L) / 4096L * 4096L) +
                     slot.Release.EnvelopeBytes.Length + slot.LauncherWire.Length;
             }
         }
@@ -388,7 +388,7 @@ namespace GartaRio.Launcher
                         // The launcher is read with a 1 MiB cap and its hash is checked before it
                         // is written into the stage.
                         byte[] bytes = BridgeRoot.ReadBounded(entry, 1048576);
-                        Require(Hash.Bytes(bytes) == Entry);
+                        Require(Hash.Bytes(bytes) == EntrySha256);
                         Put(dst, Path.Combine("App", "亂世代啟動器.exe"), bytes);
                     }
                     Put(
@@ -398,7 +398,7 @@ namespace GartaRio.Launcher
                             "GartaRioDev006266CDEE6|266CDEE6-630B-4418-83FD-C08AE95B720F"));
                     Put(
                         dst,
-                        Path.Combine("r481.product"),
+                        "r481.product",
                         Encoding.ASCII.GetBytes(
                             "GartaRio.PC.Bridge.v1|89BCAB2B-E150-4407-B4D8-E4FCFF6580B4"));
                     Put(
@@ -442,10 +442,10 @@ namespace GartaRio.Launcher
                     dst.Validate();
                     // Fully test an independent handle before publication.
                     using (BridgeRoot target = BridgeRoot.OpenInstalled(stage))
-                    using (BridgeJournal jt = BridgeEntry.Acquire(target))
+                    using (BridgeJournal journal = BridgeEntry.Acquire(target))
                     {
                         Require(target.Identity == expected);
-                        CheckTarget(target, jt, boot, index, true);
+                        CheckTarget(target, journal, boot, index, true);
                     }
                 }
                 // The source is re-checked right before the stage is published.
@@ -532,12 +532,12 @@ namespace GartaRio.Launcher
         }
 
         private static void CheckTarget(
-            BridgeRoot dest, BridgeJournal j, BridgeBoot sourceBoot, byte[] original,
+            BridgeRoot dest, BridgeJournal journal, BridgeBoot sourceBoot, byte[] original,
             bool fresh)
         {
             // A copy must never be enrolled.
-            Require(j.Enrollment() == null);
-            BridgeBoot boot = j.Boot();
+            Require(journal.Enrollment() == null);
+            BridgeBoot boot = journal.Boot();
             ActiveState parsed;
             ActiveState active = BridgeEntry.Select(dest, boot, out parsed);
             // A fresh copy must yield a parsed active state. The copy's confirmed generation may
@@ -550,11 +550,11 @@ namespace GartaRio.Launcher
 
             // The target's newest generation must be newer than, or the same
             // as, the source's newest generation.
-            ActiveState authority = sourceBoot.Trial ?? sourceBoot.Confirmed;
-            ActiveState targetBoot = boot.Trial ?? boot.Confirmed;
+            ActiveState sourceNewest = sourceBoot.Trial ?? sourceBoot.Confirmed;
+            ActiveState targetNewest = boot.Trial ?? boot.Confirmed;
             Require(
-                targetBoot.Sequence > authority.Sequence ||
-                    BridgeBoot.Same(targetBoot, authority));
+                targetNewest.Sequence > sourceNewest.Sequence ||
+                    BridgeBoot.Same(targetNewest, sourceNewest));
 
             // The target's signature history must not rewind.
             byte[] currentIndex = LastIndex(dest);
@@ -567,7 +567,7 @@ namespace GartaRio.Launcher
 
             using (BridgeSlot slot = BridgeSlot.Open(dest, active, Trust))
             {
-                Require(slot.EntryHash == Entry);
+                Require(slot.EntryHash == EntrySha256);
                 // The game is pinned only for a copy that is being bound for the first time.
                 if (fresh)
                     slot.PinGame();
@@ -576,9 +576,9 @@ namespace GartaRio.Launcher
 
         private static void OpenFrom(BridgeRoot src)
         {
-            using (BridgeJournal js = BridgeEntry.Acquire(src))
+            using (BridgeJournal sourceJournal = BridgeEntry.Acquire(src))
             {
-                BridgeBoot sourceBoot = js.Boot();
+                BridgeBoot sourceBoot = sourceJournal.Boot();
                 ActiveState sourceParsed;
                 ActiveState sourceActive = BridgeEntry.Select(
                     src, sourceBoot, out sourceParsed);
@@ -591,7 +591,7 @@ namespace GartaRio.Launcher
                 {
                     // The journal is released before the launcher starts, rather than at the end
                     // of the using block.
-                    js.Dispose();
+                    sourceJournal.Dispose();
                     RunEntry(src);
                     return;
                 }
@@ -599,13 +599,13 @@ namespace GartaRio.Launcher
                     src, sourceActive, Trust))
                 {
                     Require(
-                        sourceSlot.EntryHash == Entry &&
+                        sourceSlot.EntryHash == EntrySha256 &&
                         sourceActive.Sequence >= Minimum);
 
                     // An enrolled source keeps running its own launcher.
-                    if (js.Enrollment() != null)
+                    if (sourceJournal.Enrollment() != null)
                     {
-                        js.Dispose();
+                        sourceJournal.Dispose();
                         RunEntry(src);
                         return;
                     }
@@ -619,7 +619,7 @@ namespace GartaRio.Launcher
                     bool fallback = !present && !src.WriteBlocked();
                     if (fallback)
                     {
-                        js.Dispose();
+                        sourceJournal.Dispose();
                         RunEntry(src);
                         return;
                     }
@@ -652,7 +652,7 @@ namespace GartaRio.Launcher
                                 dest.Identity != src.Identity &&
                                 (publishedTarget == null ||
                                     publishedTarget == dest.Identity));
-                            using (BridgeJournal jd = BridgeEntry.Acquire(dest))
+                            using (BridgeJournal copyJournal = BridgeEntry.Acquire(dest))
                             {
                                 // A copy with no binding is checked and bound as if fresh.
                                 bool missingBinding = !freshTarget &&
@@ -665,10 +665,10 @@ namespace GartaRio.Launcher
                                         destination, ".first-bind")));
                                 }
                                 CheckTarget(
-                                    dest, jd, sourceBoot, index,
+                                    dest, copyJournal, sourceBoot, index,
                                     freshTarget || missingBinding);
                                 Bind(
-                                    home, src, dest, jd,
+                                    home, src, dest, copyJournal,
                                     fresh: freshTarget || missingBinding);
                             }
                             // The source is checked once more before the copy's launcher starts.
@@ -688,14 +688,14 @@ namespace GartaRio.Launcher
                 // Any command-line argument is refused.
                 Require(args.Length == 0);
                 string image = Assembly.GetExecutingAssembly().Location;
-                string rebuilt = RelativeRoot(image);
+                string root = InstallRoot(image);
 
                 // The layout is checked before any relaunch, and a relaunch ends this process with
                 // 0.
                 if (OrdinaryEntry.RelaunchIfNeeded(image))
                     return 0;
 
-                using (BridgeRoot source = BridgeRoot.OpenInstalled(rebuilt))
+                using (BridgeRoot source = BridgeRoot.OpenInstalled(root))
                 {
                     // The folder holding this executable stays locked for the whole open.
                     using (source.LockFolder(Path.GetDirectoryName(image), true))
