@@ -14,11 +14,11 @@ namespace GartaRio.Launcher
         const string Origin = "https://download.example/updates/";
         internal static Task<byte[]> IndexAsync(bool qa, CancellationToken cancel)
         {
-            return GetAsync(qa ? "qa/index.json" : "pc/index.json", null, 65536, null, null, cancel);
+            return GetAsync(qa ? "qa/index.json" : "pc/index.json", null, BridgeSignatures.SmallLimit, null, null, cancel);
         }
         internal static Task<byte[]> ManifestAsync(string hash, int size, CancellationToken cancel)
         {
-            if (!BridgeSignatures.Digest(hash) || size <= 0 || size > 25165824)
+            if (!BridgeSignatures.Digest(hash) || size <= 0 || size > BridgeSignatures.GameLimit)
                 throw new InvalidDataException("更新清單規格不符。");
             return GetAsync("manifests/" + hash + ".json", hash, size, null, null, cancel);
         }

@@ -56,17 +56,17 @@ namespace GartaRio.Launcher {
         /// </summary>
         private static bool SingleUnnamedStream(SafeFileHandle handle)
         {
-            var basic = new byte[128];
-            if (!GetFileInformationByHandleEx(handle, 1, basic, (uint)basic.Length)
-                || BitConverter.ToUInt32(basic, 16) != 1) {
+            var info = new byte[128];
+            if (!GetFileInformationByHandleEx(handle, 1, info, (uint)info.Length)
+                || BitConverter.ToUInt32(info, 16) != 1) {
                 return false;
             }
-            if (!GetFileInformationByHandleEx(handle, 7, basic, (uint)basic.Length)
-                || BitConverter.ToUInt32(basic, 0) != 0
-                || BitConverter.ToUInt32(basic, 4) != 14) {
+            if (!GetFileInformationByHandleEx(handle, 7, info, (uint)info.Length)
+                || BitConverter.ToUInt32(info, 0) != 0
+                || BitConverter.ToUInt32(info, 4) != 14) {
                 return false;
             }
-            string name = Encoding.Unicode.GetString(basic, 24, 14);
+            string name = Encoding.Unicode.GetString(info, 24, 14);
             return name == "::$DATA";
         }
 
@@ -346,7 +346,7 @@ namespace GartaRio.Launcher {
 
         /// <summary>
         /// Derives the repair stage's payload identifier. It must stay identical to the derivation
-        /// in Cache, or repair stages are no longer recognised.
+        /// in ClearCache, or repair stages are no longer recognised.
         /// </summary>
         private static string RepairHash(string payload)
         {
@@ -441,8 +441,8 @@ namespace GartaRio.Launcher {
 
         private void OldObjects(
             BridgeSignatures signatures,
-            string entry,
-            string parent,
+            string entryHash,
+            string staging,
             HashSet<string> stages,
             string app,
             string id,
@@ -455,9 +455,9 @@ namespace GartaRio.Launcher {
             string gamePath = Path.Combine(game, ".release-envelope.json");
             using (FileStream launcherFile = root.ReadLeaf(launcherPath, false))
             using (FileStream gameFile = root.ReadLeaf(gamePath, false)) {
-                var launcherBytes = BridgeRoot.ReadBounded(launcherFile, 64 * 1024);
-                LauncherList launcher = signatures.Launcher(launcherBytes, entry);
-                var gameBytes = BridgeRoot.ReadBounded(gameFile, 24 * 1024 * 1024);
+                var launcherBytes = BridgeRoot.ReadBounded(launcherFile, BridgeSignatures.SmallLimit);
+                LauncherList launcher = signatures.Launcher(launcherBytes, entryHash);
+                var gameBytes = BridgeRoot.ReadBounded(gameFile, BridgeSignatures.GameLimit);
                 VerifiedRelease release = signatures.Game(
                     gameBytes,
                     launcher,
@@ -468,9 +468,9 @@ namespace GartaRio.Launcher {
                     release.PayloadSha256,
                     RepairHash(release.PayloadSha256),
                 }) {
-                    string token8 = payload.Substring(0, 8);
-                    if (!stages.Contains(token8)) { continue; }
-                    string label = Path.Combine(parent, token8);
+                    string stageName = payload.Substring(0, 8);
+                    if (!stages.Contains(stageName)) { continue; }
+                    string label = Path.Combine(staging, stageName);
                     using (var labelGuard = root.LockFolder(label, true)) {
                     string labelPath = Path.Combine(label, "owner");
                     using (FileStream labelStream = root.ReadLeaf(labelPath, true)) {
@@ -488,19 +488,19 @@ namespace GartaRio.Launcher {
                         // carrying it, in either list, is player state or lies under a reserved
                         // name. Content shared with a settings file is therefore never removed
                         // from here.
-                        var known = release.Manifest.Files.Concat(launcher.Files)
+                        var eligible = release.Manifest.Files.Concat(launcher.Files)
                             .GroupBy(f => f.Sha256)
                             .Where(group => group.All(f =>
                                 !f.MutablePlayerState
                                 && !f.Path.Split('/').Any(Reserved)));
-                        var keep = known.ToDictionary(
+                        var removable = eligible.ToDictionary(
                             g => g.Key,
                             g => g.First(),
                             StringComparer.Ordinal);
                         // Objects absent from the signed lists are left and not counted.
                         foreach (string path in Directory.EnumerateFiles(objects)) {
                             token.ThrowIfCancellationRequested();
-                            if (!keep.TryGetValue(Path.GetFileName(path), out ReleaseFile expected)) {
+                            if (!removable.TryGetValue(Path.GetFileName(path), out ReleaseFile expected)) {
                                 continue;
                             }
                             // Passing the token makes Remove demand a single link and stream, and
@@ -515,19 +515,19 @@ namespace GartaRio.Launcher {
             }
         }
 
-        internal void Cache(VerifiedRelease release, LauncherList launcher, bool repair)
+        internal void ClearCache(VerifiedRelease release, LauncherList launcher, bool repair)
         {
             // Same derivation as RepairHash.
             string payload = repair ? Hash.Bytes(
                 Encoding.ASCII.GetBytes("repair|" + release.PayloadSha256)) : release.PayloadSha256;
-            string info = "GartaRio.PC.Update.v1|" + payload;
+            string ownerText = "GartaRio.PC.Update.v1|" + payload;
             string stage = Path.Combine(root.Store, "staging");
             string label = Path.Combine(stage, payload.Substring(0, 8));
             string owner = Path.Combine(label, "owner");
             if (!BridgeStaging.Exists(owner)) { return; }
             using (var stageGuard = root.LockFolder(stage, true)) {
             using (var labelGuard = root.LockFolder(label, true)) {
-            byte[] ownerBytes = Encoding.ASCII.GetBytes(info);
+            byte[] ownerBytes = Encoding.ASCII.GetBytes(ownerText);
             using (FileStream ownerStream = root.ReadLeaf(owner, false)) {
                 if (!BridgeRoot.ReadBounded(ownerStream, 128).SequenceEqual(ownerBytes)) { return; }
                 string objects = Path.Combine(label, "objects");
@@ -585,16 +585,16 @@ namespace GartaRio.Launcher {
             using (var launcherGuard = root.LockFolder(launcherPath, true)) {
             using (FileStream releaseStream = root.ReadLeaf(releaseEnvelope, false))
             using (FileStream launcherStream = root.ReadLeaf(launcherEnvelope, false)) {
-            releaseBytes = BridgeRoot.ReadBounded(releaseStream, 24 * 1024 * 1024);
-            launcherBytes = BridgeRoot.ReadBounded(launcherStream, 64 * 1024);
+            releaseBytes = BridgeRoot.ReadBounded(releaseStream, BridgeSignatures.GameLimit);
+            launcherBytes = BridgeRoot.ReadBounded(launcherStream, BridgeSignatures.SmallLimit);
             LauncherList launcher = signatures.Launcher(launcherBytes, entryHash);
             VerifiedRelease release = signatures.Game(releaseBytes, launcher, DateTime.MinValue);
             // Only strictly older releases may be cleaned.
             if (release.Id != id || release.Manifest.Sequence >= confirmed.Sequence) {
                 throw new InvalidDataException();
             }
-            Cache(release, launcher, false);
-            Cache(release, launcher, true);
+            ClearCache(release, launcher, false);
+            ClearCache(release, launcher, true);
             ArchiveLogs(releasePath, id);
             Clean(
                 releasePath,
@@ -635,8 +635,8 @@ namespace GartaRio.Launcher {
                     launcher = slot.Launcher;
                 }
                 // Staging caches of the running release are cleared once its game has started.
-                Cache(release, launcher, false);
-                Cache(release, launcher, true);
+                ClearCache(release, launcher, false);
+                ClearCache(release, launcher, true);
                 string appVersions = Path.Combine(root.Root, "App", "versions");
                 foreach (string candidate in Directory.GetDirectories(appVersions)) {
                     string id = Path.GetFileName(candidate);

@@ -203,14 +203,14 @@ namespace GartaRio.Launcher {
         }
 
         internal byte[] Enrollment() {
-            return Read("qa.json", 65536, true);
+            return Read("qa.json", BridgeSignatures.SmallLimit, true);
         }
 
         private static string IndexName(bool qa) { return qa ? "index-qa.json" : "index-pc.json"; }
 
         internal byte[] SavedIndex() {
             // Which index is read depends on whether a QA enrollment exists.
-            return Read(IndexName(Enrollment() != null), 65536, false);
+            return Read(IndexName(Enrollment() != null), BridgeSignatures.SmallLimit, false);
         }
 
         internal void RecordCleanup(int removed, int deferred, int retained) {
@@ -256,7 +256,7 @@ namespace GartaRio.Launcher {
         private UpdateIndex CheckIndex(BridgeSignatures verifier, byte[] wire, bool remember, Action<UpdateIndex> validate, Action beforeWrite) {
             var enrollment = Enrollment();
             var name = IndexName(enrollment != null);
-            var previous = Read(name, 65536, true);
+            var previous = Read(name, BridgeSignatures.SmallLimit, true);
             // The previous saved index and any enrollment are handed to the verifier. validate
             // runs before any write, so a rejection leaves the saved index untouched.
             var result = verifier.Index(wire, previous, enrollment, root.Identity, DateTime.UtcNow);
@@ -266,7 +266,7 @@ namespace GartaRio.Launcher {
             if (remember && (previous == null || !wire.SequenceEqual(previous))) {
                 if (beforeWrite != null) beforeWrite();
                 Write(Path.Combine(directory, name), wire);
-                if (!Read(name, 65536, false).SequenceEqual(wire))
+                if (!Read(name, BridgeSignatures.SmallLimit, false).SequenceEqual(wire))
                     throw new InvalidDataException("更新索引未能保存。");
             }
             return result;
