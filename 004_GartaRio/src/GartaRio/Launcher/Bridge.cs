@@ -128,13 +128,13 @@ namespace GartaRio.Launcher
             const string suffix = @"\Game.exe";
             if (!image.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) return false;
             string folder = image.Substring(0, image.Length - suffix.Length);
-            using (var exe = DirectoryHandle(folder))
+            using (var folderHandle = DirectoryHandle(folder))
             {
                 var final = new StringBuilder(0x8000);
                 // Flag 2 returns the NT device path, in the same \Device\ form as the image name,
                 // with links resolved.
-                uint n = GetFinalPathNameByHandleW(exe, final, (uint)final.Capacity, 2);
-                if (exe.IsInvalid || n == 0 || n >= final.Capacity)
+                uint n = GetFinalPathNameByHandleW(folderHandle, final, (uint)final.Capacity, 2);
+                if (folderHandle.IsInvalid || n == 0 || n >= final.Capacity)
                     throw new IOException(Unknown);
                 string path = final.ToString().TrimEnd('\\');
                 int slash = path.LastIndexOf('\\');
@@ -142,15 +142,15 @@ namespace GartaRio.Launcher
                 string parent = path.Substring(0, slash);
                 // Expected layout is <root>\client\compat\versions\<release>\Game.exe; any other
                 // location is not a match.
-                string compat = @"\client\compat\versions";
-                if (!parent.EndsWith(compat, StringComparison.OrdinalIgnoreCase)) return false;
+                string versionsSuffix = @"\client\compat\versions";
+                if (!parent.EndsWith(versionsSuffix, StringComparison.OrdinalIgnoreCase)) return false;
 
-                string root = parent.Substring(0, parent.Length - compat.Length);
-                using (var slot = DirectoryHandle(root))
+                string root = parent.Substring(0, parent.Length - versionsSuffix.Length);
+                using (var rootHandle = DirectoryHandle(root))
                 {
                     // The root must be a directory but not a reparse point, and must have a
                     // nonzero file index; otherwise no identity can be formed.
-                    if (slot.IsInvalid || !GetFileInformationByHandle(slot, out Info info)
+                    if (rootHandle.IsInvalid || !GetFileInformationByHandle(rootHandle, out Info info)
                         || (info.Attr & (0x10 | 0x400)) != 0x10
                         || (info.High | info.Low) == 0)
                         throw new IOException(Unknown);
@@ -362,10 +362,10 @@ namespace GartaRio.Launcher
                 using (var confirmed = BridgeSlot.Open(root, current, verifier))
                 using (var trial = BridgeSlot.Open(root, boot.Trial, verifier))
                 {
-                    var check = journal.CheckIndex(verifier, journal.SavedIndex(), false);
+                    var index = journal.CheckIndex(verifier, journal.SavedIndex(), false);
                     // The trial is checked again against the saved index and the confirmed entry
                     // hash before it can become active.
-                    verifier.Candidate(check, trial.Release.EnvelopeBytes,
+                    verifier.Candidate(index, trial.Release.EnvelopeBytes,
                         trial.LauncherWire, confirmed.EntryHash, DateTime.UtcNow, out _);
                     BridgeTree.Verify(trial, progress, token);
                     BridgePlan.Preconditions(root);

@@ -82,8 +82,7 @@ namespace GartaRio.Launcher
         private static System.Diagnostics.Process Start(BridgeRoot root, BridgeSignatures signatures, BridgeJournal journal, out ActiveState launched)
         {
             BridgeBoot state = journal.Boot();
-            ActiveState active;
-            launched = Select(root, state, out active);
+            launched = Select(root, state, out _);
             try { using (BridgeSlot slot = BridgeSlot.Open(root, launched, signatures)) return slot.StartLauncher(); }
             catch (Exception error)
             {

@@ -95,19 +95,19 @@ namespace GartaRio.Launcher
                 // Opens with GENERIC_READ and DELETE, shares read only, requires the file to exist
                 // and does not follow a reparse point. Nobody can rewrite or delete the file
                 // between the hash check and the rename of this same handle.
-                using (var after = CreateFileW(replacement, 0x80000000u | 0x00010000u, 1u,
+                using (var handle = CreateFileW(replacement, 0x80000000u | 0x00010000u, 1u,
                     IntPtr.Zero, 3u, 0x00200000u, IntPtr.Zero))
                 {
-                    if (after.IsInvalid)
+                    if (handle.IsInvalid)
                         throw new IOException("無法開啟修復檔案。", new Win32Exception(Marshal.GetLastWin32Error()));
-                    using (var held = new FileStream(after, FileAccess.Read))
+                    using (var held = new FileStream(handle, FileAccess.Read))
                     {
                         root.FileIdentity(held);
                         if (!BridgeStaging.Matches(held, file, CancellationToken.None))
                             throw new InvalidDataException("修復內容不符。");
                         root.Validate();
                         SafePaths.NoReparse(target);
-                        BridgeJournal.Rename(after, target, !file.MutablePlayerState);
+                        BridgeJournal.Rename(handle, target, !file.MutablePlayerState);
                     }
                 }
             }
@@ -154,8 +154,8 @@ namespace GartaRio.Launcher
             using (var journal = BridgeEntry.Acquire(root))
             {
                 var boot = journal.Boot();
-                ActiveState state;
-                var pointer = BridgeEntry.Select(root, boot, out state);
+                ActiveState active;
+                var pointer = BridgeEntry.Select(root, boot, out active);
                 // Repair runs only on the confirmed release of this slot. Any other pointer means
                 // the version changed while the launcher was open.
                 if (!BridgeBoot.Same(pointer, boot.Confirmed) || pointer.ReleaseId != root.Slot)
@@ -175,7 +175,7 @@ namespace GartaRio.Launcher
                     }
                     // With nothing to repair and an active state present, this returns false and
                     // changes nothing. With no state, the pointer is still saved below.
-                    if (plan.Items.Count == 0 && state != null) return false;
+                    if (plan.Items.Count == 0 && active != null) return false;
                     if (plan.Items.Count > 0)
                     {
                         // The id depends only on the payload hash, so a retry for the same release
@@ -208,7 +208,7 @@ namespace GartaRio.Launcher
                     using (var slot = BridgeSlot.Open(root, pointer, signatures))
                     {
                         slot.PinGame();
-                        if (state == null)
+                        if (active == null)
                         {
                             Report(progress, UpdateStage.Switch, 0, 1);
                             journal.SavePointer(pointer, false);

@@ -15,7 +15,7 @@ namespace GartaRio.Launcher {
     /// </summary>
     internal sealed partial class BridgeRoot : IDisposable {
         internal const string Launcher = "亂世代啟動器.exe";
-        internal const string Player = "GartaRio.PC.Bridge.v1|89BCAB2B-E150-4407-B4D8-E4FCFF6580B4";
+        internal const string Product = "GartaRio.PC.Bridge.v1|89BCAB2B-E150-4407-B4D8-E4FCFF6580B4";
         internal const string Owner = "GartaRio.Commercial.Launcher.Store.v1";
 
         public string Root { get; private set; }
@@ -75,7 +75,7 @@ namespace GartaRio.Launcher {
             uint length = GetModuleFileNameW(IntPtr.Zero, image, image.Capacity);
             // A result equal to the capacity means the path was truncated, so only a shorter
             // length is accepted.
-            if (length == 0 || length >= (ulong)image.Capacity)
+            if (length == 0 || length >= image.Capacity)
                 throw new IOException("無法取得啟動器路徑。");
             BridgeRoot result = new BridgeRoot();
             // If Open fails partway, the handles pinned so far are released before the exception
@@ -130,7 +130,7 @@ namespace GartaRio.Launcher {
             // expected text must be ASCII. A byte-order mark or trailing newline fails the check.
             HoldMarker(Path.Combine(Root, "install.identity"),
                 "GartaRioDev006266CDEE6|266CDEE6-630B-4418-83FD-C08AE95B720F");
-            HoldMarker(Path.Combine(Root, "r481.product"), Player);
+            HoldMarker(Path.Combine(Root, "r481.product"), Product);
             HoldMarker(Path.Combine(Store, ".owner"), Owner);
             Validate();
         }

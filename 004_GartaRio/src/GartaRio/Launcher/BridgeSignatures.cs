@@ -96,7 +96,6 @@ namespace GartaRio.Launcher
             byte[] payload = Base64(source, payloadStart.Length, separatorAt - payloadStart.Length);
             Require(payload.Length <= 16 * 1024 * 1024);
 
-            LauncherPolicy matched = null;
             foreach (LauncherPolicy candidate in keys)
             {
                 byte[] modulus = Convert.FromBase64String(candidate.ModulusBase64);
@@ -114,8 +113,7 @@ namespace GartaRio.Launcher
                 Require(document.Schema == 1 && document.Product == "GartaRio.Commercial.PC" && document.Kind == kind
                     && document.Channel == channel && document.Sequence > 0);
                 document.PayloadSha256 = Hash.Bytes(payload);
-                matched = candidate;
-                signer = matched;
+                signer = candidate;
                 return document;
             }
             throw new InvalidDataException("更新簽章驗證失敗。");
@@ -127,8 +125,7 @@ namespace GartaRio.Launcher
         /// </summary>
         internal UpdateIndex PreviousIndex(byte[] wire, bool qa)
         {
-            LauncherPolicy signer;
-            UpdateIndex index = Read<UpdateIndex>(wire, "index", qa ? "qa" : "pc", out signer);
+            UpdateIndex index = Read<UpdateIndex>(wire, "index", qa ? "qa" : "pc", out _);
             Require(index.IndexSequence > 0 && Digest(index.GameSha256) && Digest(index.LauncherSha256)
                 && index.GameSize > 0 && index.GameSize <= GameLimit && index.LauncherSize > 0
                 && index.LauncherSize <= SmallLimit);
@@ -146,8 +143,7 @@ namespace GartaRio.Launcher
             index.CheckTime(now);
             if (qa)
             {
-                LauncherPolicy signer;
-                QaEnrollment proof = Read<QaEnrollment>(enrollment, "qa-enrollment", "qa", out signer);
+                QaEnrollment proof = Read<QaEnrollment>(enrollment, "qa-enrollment", "qa", out _);
                 proof.CheckTime(now);
                 Require(proof.Sequence == index.Sequence && !string.IsNullOrEmpty(rootId) && proof.RootId == rootId);
             }
@@ -164,8 +160,7 @@ namespace GartaRio.Launcher
 
         internal LauncherList Launcher(byte[] wire, string entryHash)
         {
-            LauncherPolicy signer;
-            LauncherList list = Read<LauncherList>(wire, "launcher", "pc", out signer);
+            LauncherList list = Read<LauncherList>(wire, "launcher", "pc", out _);
             // The count check plus Remove makes the list exactly the five fixed paths; a duplicate
             // or unknown path fails Remove.
             Require(Digest(entryHash) && list.EntrySha256 == entryHash && list.Files.Count == launcherFiles.Length);
