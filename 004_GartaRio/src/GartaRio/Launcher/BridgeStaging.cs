@@ -87,24 +87,24 @@ namespace GartaRio.Launcher
 
         string Folder(string parent, string name)
         {
-            var value = System.IO.Path.Combine(parent, name);
-            if (!folders.ContainsKey(value))
+            var path = System.IO.Path.Combine(parent, name);
+            if (!folders.ContainsKey(path))
             {
                 if (!folders.ContainsKey(parent)) throw new InvalidOperationException();
-                if (!Exists(value)) Directory.CreateDirectory(value);
-                folders.Add(value, root.LockFolder(value, false));
+                if (!Exists(path)) Directory.CreateDirectory(path);
+                folders.Add(path, root.LockFolder(path, false));
                 // Folders below the payload folder get a delete-on-close .hold file. The second
                 // handle is opened before the first is closed, so the folder is never left unheld.
                 if (DirectoryPath != null)
                 {
-                    guards.Add(value, new FileStream(System.IO.Path.Combine(value, ".hold"),
+                    guards.Add(path, new FileStream(System.IO.Path.Combine(path, ".hold"),
                         FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose));
-                    var shared = root.LockFolder(value, true);
-                    folders[value].Dispose();
-                    folders[value] = shared;
+                    var shared = root.LockFolder(path, true);
+                    folders[path].Dispose();
+                    folders[path] = shared;
                 }
             }
-            return value;
+            return path;
         }
 
         internal string Target(bool launcher, string relative)

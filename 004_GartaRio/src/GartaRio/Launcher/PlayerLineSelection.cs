@@ -65,9 +65,8 @@ sealed class PlayerLineSelection
         // as they are.
         if (current.Contains(code))
         {
-            LineReading y = old;
             TimeSpan? sample = await SampleAsync(source, code, cancel).ConfigureAwait(false);
-            return y.Append(sample);
+            return old.Append(sample);
         }
         if (refreshStandby)
             return await ReadThreeAsync(source, code, cancel).ConfigureAwait(false);
@@ -84,9 +83,9 @@ sealed class PlayerLineSelection
     {
         if (source == null)
             throw new ArgumentNullException("source");
-        System.Threading.CancellationToken ready = source.Invalidated;
+        System.Threading.CancellationToken invalidation = source.Invalidated;
         using System.Threading.CancellationTokenSource linked =
-            System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancel, ready);
+            System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancel, invalidation);
         linked.Token.ThrowIfCancellationRequested();
         IReadOnlyList<GameRoute>? rows = source.Granted;
         // At most three lines are allowed, and ids must be valid and distinct.
@@ -98,14 +97,13 @@ sealed class PlayerLineSelection
         // Old readings are reused only for the same source under the same invalidation token;
         // otherwise every line starts over with three fresh samples.
         bool reuse = prior != null && Object.ReferenceEquals(prior.owner, source)
-            && prior.invalidated == ready;
+            && prior.invalidated == invalidation;
         var tasks = ids.Select(id => ReadRoundAsync(source, id!, reuse
             ? System.Linq.Enumerable.FirstOrDefault(prior!.Readings, r => r.Code == id) : null,
             active, refreshStandby, linked.Token));
         var values = await Task.WhenAll(tasks).ConfigureAwait(false);
         linked.Token.ThrowIfCancellationRequested();
-        var selection = new PlayerLineSelection(values, source, ready, false);
-        return selection;
+        return new PlayerLineSelection(values, source, invalidation, false);
     }
 
     internal async Task<PlayerLineSelection> ConfirmAlternatesAsync(ICurrentPlayerLines source,

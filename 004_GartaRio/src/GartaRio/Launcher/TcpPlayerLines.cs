@@ -42,13 +42,13 @@ namespace GartaRio.Launcher
                     ep == null || ep.Port <= 0)
                     throw new InvalidDataException();   // malformed pair or too many routes
 
-                IPAddress a = ep.Address;
+                IPAddress address = ep.Address;
                 // Builds a fresh address from the bytes; IPv6 keeps its scope id, which the bytes
                 // alone would lose.
-                IPAddress key = a.AddressFamily == AddressFamily.InterNetworkV6
-                    ? new IPAddress(a.GetAddressBytes(), a.ScopeId)
-                    : new IPAddress(a.GetAddressBytes());
-                endpoints.Add(route.Id, new IPEndPoint(key, ep.Port));
+                IPAddress copy = address.AddressFamily == AddressFamily.InterNetworkV6
+                    ? new IPAddress(address.GetAddressBytes(), address.ScopeId)
+                    : new IPAddress(address.GetAddressBytes());
+                endpoints.Add(route.Id, new IPEndPoint(copy, ep.Port));
                 // Stored as a copy so later edits to the caller's route change nothing here.
                 routes.Add(Clone(route));
             }

@@ -44,9 +44,9 @@ namespace GartaRio.Launcher {
             // Proxies, a path under the shader or graphics-license folders, or an add-on
             // extension.
             foreach (ReleaseFile file in manifest.Files) {
-                bool future = System.Linq.Enumerable.Contains(Proxies, file.Path, StringComparer.OrdinalIgnoreCase) || file.Path.StartsWith("reshade-shaders/", StringComparison.OrdinalIgnoreCase) || file.Path.StartsWith("licenses/graphics/", StringComparison.OrdinalIgnoreCase)
+                bool graphicsAddOn = System.Linq.Enumerable.Contains(Proxies, file.Path, StringComparer.OrdinalIgnoreCase) || file.Path.StartsWith("reshade-shaders/", StringComparison.OrdinalIgnoreCase) || file.Path.StartsWith("licenses/graphics/", StringComparison.OrdinalIgnoreCase)
                     || file.Path.EndsWith(".addon", StringComparison.OrdinalIgnoreCase) || file.Path.EndsWith(".addon32", StringComparison.OrdinalIgnoreCase) || file.Path.EndsWith(".addon64", StringComparison.OrdinalIgnoreCase);
-                if (future) throw new InvalidDataException("此版本不允許第三方畫質外掛。");
+                if (graphicsAddOn) throw new InvalidDataException("此版本不允許第三方畫質外掛。");
             }
         }
         static readonly string[] Proxies = { "d3d9.dll", "dxgi.dll", "d3d11.dll", "d3d10.dll", "d3d8.dll", "opengl32.dll", "ddraw.dll", "dinput8.dll", "winmm.dll", "version.dll", "reshade.ini", "gartario-clarity.ini" };
