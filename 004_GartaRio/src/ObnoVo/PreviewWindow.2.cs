@@ -22,7 +22,7 @@ namespace ObnoVo {
             // settingPreferences can tell this apart from user input. finally clears it even when
             // Read throws.
             settingPreferences = true;
-            try { saved.Read(delegate(SecureString a, SecureString p, bool legacyAuto){account.Display(a); password.Display(p); remember.IsChecked = true;});
+            try { saved.Read(delegate(SecureString name, SecureString pass, bool automatic){account.Display(name); password.Display(pass); remember.IsChecked = true;});
             } catch { feedback.Text = "無法讀取已記住的帳密，可從設定清除再輸入。"; }
             finally { settingPreferences = false; }
         }
@@ -47,7 +47,7 @@ namespace ObnoVo {
             // No options menu while an update, launch or repair is in progress.
             if (updateBusy) return;
             if (launching || repairing) return;
-            ContextMenu m = new ContextMenu { PlacementTarget = optionsButton, Placement = PlacementMode.Bottom };
+            ContextMenu menu = new ContextMenu { PlacementTarget = optionsButton, Placement = PlacementMode.Bottom };
             MenuItem display = new MenuItem { Header = "顯示設定" }; PlayerDisplay.Desktop desktop = PlayerDisplay.ReadDesktop();
             string configured = InstalledGame.ReadDisplayMode(), configuredResolved = desktop.Resolve(configured);
             // A windowed mode counts as adapted when desktop.Resolve returns something different
@@ -67,14 +67,14 @@ namespace ObnoVo {
             if (configured == "recover 800 600") display.Items.Add(new MenuItem { Header = "下次以 800 × 600 安全視窗啟動（一次）", IsCheckable = true, IsChecked = true, IsEnabled = false });
             else if (configuredAdapted) display.Items.Add(new MenuItem { IsEnabled = false, Header = "這個螢幕放不下" + DisplayModeLabel(configured) + "。\n這次啟動會使用" + DisplayModeLabel(configuredResolved) + "，原設定已保留。" });
             else if (configured == "safe 0 0") display.Items.Add(new MenuItem { IsEnabled = false, Header = "這次啟動會使用" + DisplayModeLabel(configuredResolved) + "。" });
-            m.Items.Add(display); MenuItem reset = new MenuItem { Header = "還原顯示設定" }; reset.Click += delegate {
+            menu.Items.Add(display); MenuItem reset = new MenuItem { Header = "還原顯示設定" }; reset.Click += delegate {
                 try { InstalledGame.ResetDisplayMode(); feedback.Text = "下次將以 800 × 600 安全視窗啟動。"; }
-                catch { feedback.Text = "無法還原顯示設定，請檢查安裝資料夾的寫入權限。"; } }; m.Items.Add(reset);
-            m.Items.Add(CreateDiagnosticsExportItem(DiagnosticsExport.ExportToDesktop));
-            if (saved != null) { MenuItem clear = new MenuItem { Header = "清除記住的帳密" }; clear.Click += delegate { Forget(true); }; m.Items.Add(clear); }
-            MenuItem repair = new MenuItem { Header = "修復遊戲" }; repair.Click += async delegate { await RepairGame(); }; m.Items.Add(repair);
-            MenuItem folder = new MenuItem { Header = "開啟安裝資料夾" }; folder.Click += delegate { try { InstalledGame.OpenInstallationFolder(); } catch (Exception) { feedback.Text = "無法開啟安裝資料夾。"; } }; m.Items.Add(folder);
-            m.IsOpen = true;
+                catch { feedback.Text = "無法還原顯示設定，請檢查安裝資料夾的寫入權限。"; } }; menu.Items.Add(reset);
+            menu.Items.Add(CreateDiagnosticsExportItem(DiagnosticsExport.ExportToDesktop));
+            if (saved != null) { MenuItem clear = new MenuItem { Header = "清除記住的帳密" }; clear.Click += delegate { Forget(true); }; menu.Items.Add(clear); }
+            MenuItem repair = new MenuItem { Header = "修復遊戲" }; repair.Click += async delegate { await RepairGame(); }; menu.Items.Add(repair);
+            MenuItem folder = new MenuItem { Header = "開啟安裝資料夾" }; folder.Click += delegate { try { InstalledGame.OpenInstallationFolder(); } catch (Exception) { feedback.Text = "無法開啟安裝資料夾。"; } }; menu.Items.Add(folder);
+            menu.IsOpen = true;
         }
         /// <summary>
         /// The mode needs at least three space-separated parts, "kind width height". Fewer parts
@@ -107,11 +107,11 @@ namespace ObnoVo {
         /// instance.
         /// </summary>
         static Brush ColorBrush(string color) { var brush = (SolidColorBrush)new BrushConverter().ConvertFromString(color); brush.Freeze(); return brush; }
-        void AccountLink(string title, string worldPage, double x, double width) {
-            if (string.IsNullOrEmpty(worldPage)) { return; }
+        void AccountLink(string title, string url, double x, double width) {
+            if (string.IsNullOrEmpty(url)) { return; }
             Button link = ButtonAt(title, x, 371, width, 28, Field, Pale, 12, 3, false); NameControl(link, title);
             // using disposes the process handle. A null result from Process.Start is fine here.
-            link.Click += delegate { try { using (Process p = Process.Start(new ProcessStartInfo(worldPage) { UseShellExecute = true })) { } } catch { feedback.Text = "無法開啟網頁，請檢查預設瀏覽器。"; } };
+            link.Click += delegate { try { using (Process p = Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })) { } } catch { feedback.Text = "無法開啟網頁，請檢查預設瀏覽器。"; } };
         }
         void WebsiteLink(string title, string url, double x, double width) {
             Button link = ButtonAt(title + " ↗", x, 368, width, 25, Panel, Pale, 12, 2, false); NameControl(link, "在預設瀏覽器開啟" + title); link.ToolTip = url;

@@ -45,20 +45,20 @@ namespace ObnoVo
             // A plain update that failed on a network, timeout, missing or check error, while the
             // installed version is still ready to launch, gets a milder "couldn't check" title. In
             // that case the last argument to ShowUpdateCard is false.
-            bool inProgressOnly = !repair
+            bool couldNotCheck = !repair
                 && !updateBlocked
                 && readiness.Ready
                 && status.Result == UpdateResult.Failed
                 && (status.Code == "UP-NET" || status.Code == "UP-TIMEOUT"
                     || status.Code == "UP-MISSING" || status.Code == "UP-CHECK");
-            if (inProgressOnly)
+            if (couldNotCheck)
             {
                 title = "暫時無法檢查更新";
             }
             ShowUpdateCard(
                 title, UpdateDetail(status,
                     updateBlocked ? "請重試修復，或下載完整安裝檔。" : "現有版本未切換，請再試一次。"),
-                !inProgressOnly);
+                !couldNotCheck);
             UpdatePrimary(InstalledGame.CountRunning());
         }
 
@@ -319,8 +319,7 @@ namespace ObnoVo
                 // click does nothing.
                 RoutePanelRow row = routeRows.FirstOrDefault(r => r.Code == routeSelected && r.Reachable)
                     ?? routeRows.Where(r => r.Reachable).OrderBy(r => r.Milliseconds).FirstOrDefault();
-                RoutePanelRow choiceRow = row;
-                if (choiceRow != null) { ChooseRoute(choiceRow.Code); }
+                if (row != null) { ChooseRoute(row.Code); }
             };
             choice.Children.Add(routeAuto);
             choice.Children.Add(routeManualButton);

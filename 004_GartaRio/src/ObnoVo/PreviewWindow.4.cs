@@ -52,8 +52,8 @@ namespace ObnoVo
                 // Downloading, verifying and applying each publish their own
                 // numbers; a late report from the finished download must not
                 // move the bar back after switching.
-                if (value == null || (int)value.Stage < 0 ||
-                    (int)value.Stage > 3) { return; }
+                if (value == null || value.Stage < UpdateStage.Download ||
+                    value.Stage > UpdateStage.Switch) { return; }
                 lock (sync)
                 {
                     // Once a Switch report arrives, switching stays true for this meter, so every
@@ -115,7 +115,7 @@ namespace ObnoVo
             catch (ExternalException) { copyDiagnostic.Content = "請重試"; }
         }
 
-        private async void ExitRepair(object sender, RoutedEventArgs e)
+        private async void RepairButtonClick(object sender, RoutedEventArgs e)
         {
             if (waitingForGameExit)
             {
@@ -311,7 +311,7 @@ namespace ObnoVo
             password.Display(null);
         }
 
-        private void OpenUpdates(object sender, EventArgs e) { ResumePendingUpdate(); }
+        private void PendingTimerTick(object sender, EventArgs e) { ResumePendingUpdate(); }
 
         private static ReadinessReport Inspect() { return InstalledGame.InspectReadiness(); }
 
@@ -332,8 +332,7 @@ namespace ObnoVo
                 // watcher cannot overwrite the current panel.
                 if (owner.closed || !ReferenceEquals(monitor, owner.routeMonitor)) { return; }
                 var snapshot = monitor.Snapshot;
-                var ct = monitor.Lifetime;
-                if (ct.IsCancellationRequested)
+                if (monitor.Lifetime.IsCancellationRequested)
                 {
                     owner.SetPlayerLines(null, null, null);
                 }
@@ -361,9 +360,9 @@ namespace ObnoVo
                     });
                     owner.SetPlayerLines(rows, monitor.Manual, monitor.Selected);
                 }
-                bool restoring = monitor.Recovering && !monitor.Lifetime.IsCancellationRequested;
-                owner.SetRouteRecovery(restoring);
-                if (restoring && !wasRecovering)
+                bool recovering = monitor.Recovering && !monitor.Lifetime.IsCancellationRequested;
+                owner.SetRouteRecovery(recovering);
+                if (recovering && !wasRecovering)
                 {
                     owner.feedback.Text = "線路中斷，正在確認能否從其他線路重新登入。";
                     // A running game's panel may be hidden for space; offline
@@ -371,21 +370,21 @@ namespace ObnoVo
                     // taking focus away from the game.
                     if (owner.IsLoaded && !owner.IsVisible && !owner.closeWhenGamesExit)
                     {
-                        bool focusable = owner.ShowActivated;
+                        bool showActivated = owner.ShowActivated;
                         // Restored in finally so later Show calls activate the window again even
                         // if Show throws.
                         try { owner.ShowActivated = false; owner.Show(); }
-                        finally { owner.ShowActivated = focusable; }
+                        finally { owner.ShowActivated = showActivated; }
                     }
                 }
                 // Cleared only if the recovery notice is still showing, so a newer message such as
                 // the recovery result is kept.
-                if (!restoring && wasRecovering &&
+                if (!recovering && wasRecovering &&
                     owner.feedback.Text == "線路中斷，正在確認能否從其他線路重新登入。")
                 { owner.feedback.Text = ""; }
                 // Remembered so the notice and the window reveal happen only when recovery starts,
                 // not on every refresh.
-                wasRecovering = restoring;
+                wasRecovering = recovering;
             }
 
             internal void Completed(LoginResult result)
@@ -445,13 +444,13 @@ namespace ObnoVo
             // Runs at most once per window, even if this handler is raised again.
             if (loadedOnce) { return; }
             loadedOnce = true;
-            var readiness = await Task.Run<ReadinessReport>(() => InstalledGame.InspectReadiness());
+            var report = await Task.Run<ReadinessReport>(() => InstalledGame.InspectReadiness());
             // The window may close while readiness is inspected off the UI thread.
             if (closed) { return; }
             RestoreRemembered();
-            SetGameState(readiness);
+            SetGameState(report);
             optionsButton.IsEnabled = true;
-            if (recalled || (readiness.Ready && InstalledGame.CountRunning() > 0))
+            if (recalled || (report.Ready && InstalledGame.CountRunning() > 0))
             { RecallFromShortcut(); }
             if (updates != null) { await CheckUpdateAsync(); }
         }

@@ -49,9 +49,9 @@ namespace ObnoVo
             {
                 try
                 {
-                    var saved = await Task.Run(export);
+                    var path = await Task.Run(export);
                     // The window may have closed while the export ran.
-                    if (!closed) feedback.Text = string.IsNullOrEmpty(saved) ? "目前沒有可匯出的診斷紀錄。" : "診斷檔已存到桌面：" + Path.GetFileName(saved);
+                    if (!closed) feedback.Text = string.IsNullOrEmpty(path) ? "目前沒有可匯出的診斷紀錄。" : "診斷檔已存到桌面：" + Path.GetFileName(path);
                 }
                 catch (Exception)
                 {
@@ -66,7 +66,7 @@ namespace ObnoVo
         }
         private async Task RepairGame()
         {
-            // A pending update takes over the repair request and this method ends there.
+            // With an updater the repair runs through RunUpdateAsync(true), and this method ends there.
             if (updates != null) { await RunUpdateAsync(true); return; }
             if (launching || repairing) return;
             if (InstalledGame.CountRunning() > 0) { feedback.Text = "請先關閉遊戲視窗，再進行修復。"; return; }

@@ -69,7 +69,7 @@ public sealed partial class PreviewWindow : Window {
         // The timer is created once and then reused. The card is only redrawn when the timer is
         // not already running, so repeated calls do not flash it.
         if (launching || repairing || sessions.Count > 0 || InstalledGame.CountRunning() > 0) {
-            if (pendingTimer == null) { pendingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) }; pendingTimer.Tick += OpenUpdates; }
+            if (pendingTimer == null) { pendingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) }; pendingTimer.Tick += PendingTimerTick; }
             if (!pendingTimer.IsEnabled) {
                 ShowUpdateCard("遊戲結束後更新", UpdateSize() + "。請正常關閉這份安裝的所有遊戲視窗。遊戲結束後會自動更新，也可以按「再試一次」。", true);
                 pendingTimer.Start();

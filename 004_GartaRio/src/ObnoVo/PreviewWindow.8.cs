@@ -54,7 +54,7 @@ namespace ObnoVo {
 
     internal sealed class LoginFieldsException : Exception {
         internal readonly LoginFieldProblem Problem;
-        internal LoginFieldsException(LoginFieldProblem p) : base() { Problem = p; }
+        internal LoginFieldsException(LoginFieldProblem problem) : base() { Problem = problem; }
     }
 
     /// <summary>
@@ -66,20 +66,20 @@ namespace ObnoVo {
         internal const int Maximum = 20;
 
         internal static byte[] Encode(System.Security.SecureString account, System.Security.SecureString password) {
-            byte[] a = null, p = null;
+            byte[] accountBytes = null, passwordBytes = null;
             try {
-                a = ReadField<byte[]>(account, LoginFieldProblem.AccountTooLong, delegate(char[] chars) { return Utf8.GetBytes(chars); });
-                p = ReadField<byte[]>(password, LoginFieldProblem.PasswordTooLong, delegate(char[] chars) { return Utf8.GetBytes(chars); });
+                accountBytes = ReadField<byte[]>(account, LoginFieldProblem.AccountTooLong, delegate(char[] chars) { return Utf8.GetBytes(chars); });
+                passwordBytes = ReadField<byte[]>(password, LoginFieldProblem.PasswordTooLong, delegate(char[] chars) { return Utf8.GetBytes(chars); });
                 // Example: a 3-byte account and an 8-byte password give a 6 + 3 + 8 = 17 byte
                 // frame.
-                byte[] frame = new byte[6 + a.Length + p.Length];
+                byte[] frame = new byte[6 + accountBytes.Length + passwordBytes.Length];
                 frame[0] = 0x52; frame[1] = 0x34; frame[2] = 0x39; frame[3] = 0x32;
-                frame[4] = (byte)a.Length; frame[5] = (byte)p.Length;
-                Buffer.BlockCopy(a, 0, frame, 6, a.Length);
-                Buffer.BlockCopy(p, 0, frame, 6 + a.Length, p.Length);
+                frame[4] = (byte)accountBytes.Length; frame[5] = (byte)passwordBytes.Length;
+                Buffer.BlockCopy(accountBytes, 0, frame, 6, accountBytes.Length);
+                Buffer.BlockCopy(passwordBytes, 0, frame, 6 + accountBytes.Length, passwordBytes.Length);
                 return frame;
             }
-            finally { Wipe(a); Wipe(p); }
+            finally { Wipe(accountBytes); Wipe(passwordBytes); }
         }
 
         internal static void Validate(System.Security.SecureString account, System.Security.SecureString password) {
@@ -276,13 +276,13 @@ namespace ObnoVo {
                     if (OrdinaryEntry.TryHandoff(owner, null, out handoff)) return 0;
 
                     BridgeSignatures signatures = BridgeBuild.Verifier();
-                    BridgeBoot boot; ActiveState active, highest;
+                    BridgeBoot boot; ActiveState active, activePointer;
                     bool staged, clean;
                     // The journal is held only long enough to pick the active release, and is
                     // released before any window opens.
-                    using (BridgeJournal owned = BridgeEntry.Acquire(owner)) {
-                        boot = owned.Boot();
-                        active = BridgeEntry.Select(owner, boot, out highest);
+                    using (BridgeJournal journal = BridgeEntry.Acquire(owner)) {
+                        boot = journal.Boot();
+                        active = BridgeEntry.Select(owner, boot, out activePointer);
                         staged = BridgeBoot.Same(active, boot.Trial);
                         clean = boot.GameStarted && boot.Trial == null;
                     }
@@ -293,13 +293,13 @@ namespace ObnoVo {
                     if (args.Length != 1 || args[0] != "--installed-slot") {
                         if (handoff == null || owner.Slot != active.ReleaseId) {
                             if (handoff != null) return BridgeBuild.Failure(root);
-                            using (BridgeSlot awaiting = BridgeSlot.Open(owner, active, signatures)) {
-                                awaiting.ValidateNamespace();
+                            using (BridgeSlot slot = BridgeSlot.Open(owner, active, signatures)) {
+                                slot.ValidateNamespace();
                                 string app = Path.Combine(owner.Root, "App");
-                                var overlap = new ProcessStartInfo(Path.Combine(app, "亂世代啟動器.exe"));
-                                overlap.UseShellExecute = false;
-                                overlap.WorkingDirectory = app;
-                                using (Process.Start(overlap)) { }
+                                var entry = new ProcessStartInfo(Path.Combine(app, "亂世代啟動器.exe"));
+                                entry.UseShellExecute = false;
+                                entry.WorkingDirectory = app;
+                                using (Process.Start(entry)) { }
                             }
                             return 0;
                         }
@@ -350,8 +350,8 @@ namespace ObnoVo {
                             try { new BridgeRetire(owner).Sweep(signatures); }
                             catch (Exception) { }
                         }
-                        // 72 signals that a restart was requested.
-                        return updater != null && updater.RestartRequested ? 72 : result;
+                        // BridgeEntry.Restart signals that a restart was requested.
+                        return updater != null && updater.RestartRequested ? BridgeEntry.Restart : result;
                     }
                 }
             }

@@ -86,8 +86,8 @@ namespace ObnoVo
             Dispatcher.VerifyAccess();
             if (grant == null || host == null || string.IsNullOrWhiteSpace(settingsDirectory)) throw new ArgumentException("缺少已核准的線路資料。");
             if (closed) throw new InvalidOperationException();
-            AssignedRouteMonitor old = routeMonitor, owner = new AssignedRouteMonitor(grant, settingsDirectory);
-            routeMonitor = owner; routeHost = host;
+            AssignedRouteMonitor old = routeMonitor, monitor = new AssignedRouteMonitor(grant, settingsDirectory);
+            routeMonitor = monitor; routeHost = host;
             if (old != null) old.Stop();
             else
             {
@@ -101,15 +101,15 @@ namespace ObnoVo
                 Closing += delegate { if (closeAfterAttempt || closeWhenGamesExit) routeMonitor.SetRecoverySuspended(true); };
                 Closed += delegate { routeMonitor.Stop(); };
             }
-            return WatchPlayerRouteAsync(grant, owner);
+            return WatchPlayerRouteAsync(grant, monitor);
         }
         void ChoosePlayerRoute(string code)
         {
-            AssignedRouteMonitor owner = routeMonitor;
+            AssignedRouteMonitor monitor = routeMonitor;
             // A choice made after the monitor's lifetime is cancelled is ignored. Save failures
             // are reported in feedback instead of being thrown.
-            if (owner.Lifetime.IsCancellationRequested) return;
-            try { owner.Choose(code); }
+            if (monitor.Lifetime.IsCancellationRequested) return;
+            try { monitor.Choose(code); }
             catch (OperationCanceledException) { }
             catch (IOException) { feedback.Text = "無法儲存線路選擇，請再試一次。"; }
             catch (UnauthorizedAccessException) { feedback.Text = "無法儲存線路選擇，請檢查資料夾權限。"; }
@@ -166,10 +166,10 @@ namespace ObnoVo
             minimize.Click += delegate { WindowState = WindowState.Minimized; };
             Button close = ButtonAt("×", 916, 0, 44, 32, Bar, Pale, 20, 0, false); NameControl(close, "關閉");
             close.Click += delegate { Close(); };
-            Border art3d = new Border { Width = 620, Height = 324, Background = Bar, ClipToBounds = true };
-            if (art != null) art3d.Child = new Image { Source = art, Stretch = Stretch.Uniform };
-            else art3d.Child = new TextBlock { Text = "zenvelia", FontSize = 44, Foreground = Pale, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
-            Add(art3d, 0, 32);
+            Border heroFrame = new Border { Width = 620, Height = 324, Background = Bar, ClipToBounds = true };
+            if (art != null) heroFrame.Child = new Image { Source = art, Stretch = Stretch.Uniform };
+            else heroFrame.Child = new TextBlock { Text = "zenvelia", FontSize = 44, Foreground = Pale, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
+            Add(heroFrame, 0, 32);
             Rect(0, 356, 620, 1, Line); Rect(620, 32, 1, 376, Line);
             Logo(brand, 650, 55, 35);
             Text("zenvelia", 698, 44, 222, 28, Pale, true);
@@ -203,7 +203,7 @@ namespace ObnoVo
             };
             repairButton = ButtonAt("修復", 873, 371, 57, 28, Field, Pale, 13, 4, true);
             repairButton.Visibility = Visibility.Collapsed; NameControl(repairButton, "修復");
-            repairButton.Click += ExitRepair;
+            repairButton.Click += RepairButtonClick;
             repairProgress = new ProgressBar { Width = 281, Height = 6, Minimum = 0, Maximum = 100, Visibility = Visibility.Collapsed, Foreground = Green, Background = Field };
             NameControl(repairProgress, "修復進度");
             Add(repairProgress, 650, 362);
@@ -267,8 +267,8 @@ namespace ObnoVo
             };
         }
 
-        // App.RestorePrimaryAsync keeps the existing process and sessions, so a
-        // launcher hidden for Continue can return without running a new check.
+        // A second start of the launcher calls this on the existing window through SingleLauncher,
+        // so a launcher hidden while games run comes back without running a new check.
         internal void RecallFromShortcut()
         {
             if (closed) return;
