@@ -102,7 +102,7 @@ namespace ObnoVo {
         public Task<UpdateStatus> CheckAsync(CancellationToken cancel) {
             cancel.ThrowIfCancellationRequested();
             bool handedOff=false;
-            bool alreadyOwned=true;
+            bool ownsWindow=true;
             try {
                 UpdateStatus handoff;
                 // instance.Dispose is the beforeStart step. Single-launcher ownership is released
@@ -113,11 +113,11 @@ namespace ObnoVo {
             } finally {
                 // Runs on every path that did not hand off, including thrown exceptions, so
                 // ownership released before a failed start is reclaimed.
-                if(!handedOff)alreadyOwned=instance.RestoreAfterFailure();
+                if(!handedOff)ownsWindow=instance.RestoreAfterFailure();
             }
             // Restart is also returned when another launcher took ownership while it was released,
             // since this one can no longer own the window.
-            if(handedOff||!alreadyOwned)
+            if(handedOff||!ownsWindow)
                 return Task.FromResult(new UpdateStatus{Result=UpdateResult.Restart});
             return Task.FromResult(PauseReason);
         }

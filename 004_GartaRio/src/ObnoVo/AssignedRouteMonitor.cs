@@ -154,7 +154,7 @@ internal sealed class AssignedRouteMonitor {
   private async Task RecoverAsync(Watch w,string next) {
     w.Recovering=true;w.Stopped=true;Notify();
     LoginResult result=LoginResult.Unavailable;
-    bool return_=false;
+    bool released=false;
     using(var cap=CancellationTokenSource.CreateLinkedTokenSource(w.Cancel.Token)) {
     cap.CancelAfter(recoveryLimit); var token=cap.Token;
     try {
@@ -164,7 +164,7 @@ internal sealed class AssignedRouteMonitor {
         // Restoring Misses to 3 without Stopped lets a later periodic round retry the release.
         w.Stopped=false;w.Misses=3;return;
       }
-      return_=true;
+      released=true;
       for(int attempt=0;attempt<=backoff.Length;attempt++) {
         token.ThrowIfCancellationRequested();
         // The first login skips re-confirming the target if the release returned within one
@@ -192,7 +192,7 @@ internal sealed class AssignedRouteMonitor {
       var finished=RecoveryFinished;
       // Listeners hear only about recoveries whose release succeeded and whose watch is still
       // live.
-      if(return_ && finished!=null && !w.Cancel.IsCancellationRequested) finished(result);
+      if(released && finished!=null && !w.Cancel.IsCancellationRequested) finished(result);
     }
     }
   }
@@ -201,10 +201,10 @@ internal sealed class AssignedRouteMonitor {
     internal int Misses;
     internal bool Recovering, Stopped;
     internal readonly CancellationTokenSource Cancel;
-    internal Watch(IRouteRecoverySession session, CancellationToken grant) {
+    internal Watch(IRouteRecoverySession session, CancellationToken lifetime) {
       Session = session;
       // A watch ends when either the monitor or its session ends.
-      Cancel = CancellationTokenSource.CreateLinkedTokenSource(grant, session.Ended);
+      Cancel = CancellationTokenSource.CreateLinkedTokenSource(lifetime, session.Ended);
     }
   }
 

@@ -74,9 +74,9 @@ namespace ObnoVo
         /// Colours only this field, on WM_CTLCOLOREDIT and WM_CTLCOLORSTATIC, and only once the
         /// brush exists. Colours are COLORREF values in 0x00BBGGRR order.
         /// </summary>
-        private IntPtr FieldColor(IntPtr hwnd, int msg, IntPtr dc, IntPtr leaf, ref bool handled)
+        private IntPtr FieldColor(IntPtr hwnd, int msg, IntPtr dc, IntPtr control, ref bool handled)
         {
-            if ((msg == 0x0133 || msg == 0x0138) && leaf == field && background != IntPtr.Zero)
+            if ((msg == 0x0133 || msg == 0x0138) && control == field && background != IntPtr.Zero)
             {
                 SetTextColor(dc, 0xf5f2ed); SetBkColor(dc, 0x4b3423); handled = true; return background;
             }
@@ -194,7 +194,7 @@ namespace ObnoVo
                 if (msg == 0x0007) ImmAssociateContext(field, IntPtr.Zero);
                 if (msg == 0x0008) SetRevealed(false);
                 // Undo is always refused so earlier text cannot return.
-                bool commandAlias = msg == 0x0304 || msg == 0x00C7
+                bool undo = msg == 0x0304 || msg == 0x00C7
                     || (msg == 0x0102 && key == 0x1A)
                     || (msg == 0x0100 && controlKey && key == 0x5A);
                 // While revealed, copy, cut, context menu, Ctrl+C, Ctrl+X, Ctrl+Insert and
@@ -203,21 +203,21 @@ namespace ObnoVo
                     || (msg == 0x0102 && (key == 0x03 || key == 0x18))
                     || (msg == 0x0100 && ((controlKey && (key == 0x43 || key == 0x58 || key == 0x2D))
                         || (shiftKey && key == 0x2E))));
-                if (commandAlias || copyOut)
+                if (undo || copyOut)
                 {
                     handled = true;
                     return IntPtr.Zero;
                 }
                 // Text-changing input: replace, paste, clear, cut, typed characters, backspace,
                 // Ctrl+V, Ctrl+X, Delete and Shift+Insert.
-                bool cleared = msg == 0x00C2 || msg == 0x0302 || msg == 0x0303 || msg == 0x0300
+                bool editsText = msg == 0x00C2 || msg == 0x0302 || msg == 0x0303 || msg == 0x0300
                     || (msg == 0x0102 && (key >= 0x20 || key == 0x08 || key == 0x16 || key == 0x18))
                     || (msg == 0x0100 && (key == 0x2E || (shiftKey && key == 0x2D)));
                 // A restored value is wiped whole before any edit, so it cannot be partly changed
                 // or extended.
-                if (restored && cleared) Display(null);
+                if (restored && editsText) Display(null);
                 // Posted so availability is reported after the edit has changed the text.
-                if (cleared) Dispatcher.BeginInvoke(new Action(NotifyAvailability));
+                if (editsText) Dispatcher.BeginInvoke(new Action(NotifyAvailability));
             }
             return base.WndProc(hwnd, msg, wp, lp, ref handled);
         }

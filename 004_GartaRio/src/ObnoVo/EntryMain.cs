@@ -13,11 +13,11 @@ namespace ObnoVo
             string programDir = AppDomain.CurrentDomain.BaseDirectory;
             try
             {
-                using (BridgeRoot box = BridgeRoot.OpenSelf(true))
+                using (BridgeRoot root = BridgeRoot.OpenSelf(true))
                 {
                     // Set before Run, so a failing verification reports the package root.
-                    programDir = box.Root;
-                    return BridgeEntry.Run(box, BridgeBuild.Verifier());
+                    programDir = root.Root;
+                    return BridgeEntry.Run(root, BridgeBuild.Verifier());
                 }
             }
             catch (Exception)

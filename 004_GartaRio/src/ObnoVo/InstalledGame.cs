@@ -214,12 +214,12 @@ namespace ObnoVo {
                     throw new InvalidOperationException();
                 step = LaunchStep.Lease;
                 // The journal lease is held across verification, start and the boot-record save.
-                using (BridgeJournal request = BridgeEntry.Acquire(root)) {
+                using (BridgeJournal journal = BridgeEntry.Acquire(root)) {
                     cancel.ThrowIfCancellationRequested();
                     step = LaunchStep.Active;
-                    BridgeBoot requested = request.Boot();
-                    ActiveState selectedState;
-                    ActiveState state = BridgeEntry.Select(root, requested, out selectedState);
+                    BridgeBoot boot = journal.Boot();
+                    ActiveState activePointer;
+                    ActiveState state = BridgeEntry.Select(root, boot, out activePointer);
                     active = state.Sequence;
                     step = LaunchStep.Sequence;
                     // The slot must be the active release. When launching, or when updates are
@@ -227,13 +227,13 @@ namespace ObnoVo {
                     // generation that was never confirmed is never started.
                     if (root.Slot != state.ReleaseId
                         || ((updatesPaused || launch)
-                            && !BridgeBoot.Same(state, requested.Confirmed)))
+                            && !BridgeBoot.Same(state, boot.Confirmed)))
                         throw new InvalidDataException();
                     step = LaunchStep.Receipt;
                     using (BridgeSlot slot = BridgeSlot.Open(root, state, signatures)) {
                     // These scopes are disposed in reverse order: the token, then the game files,
                     // then the slot. The token exists only while updates are paused.
-                    using (VerifiedFileScope game_files = new VerifiedFileScope(
+                    using (VerifiedFileScope gameFiles = new VerifiedFileScope(
                         slot.GameDirectory)) {
                     using (SafeFileHandle ordinary = updatesPaused
                         ? GetOrdinaryGameToken() : null) {
@@ -265,7 +265,7 @@ namespace ObnoVo {
                     // has started or the check has failed. The checked bytes are the ones in place
                     // at start.
                     List<FileStream> held = new List<FileStream>();
-                    HashSet<string> manifestExecutables
+                    HashSet<string> verifiedPaths
                         = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     try {
                         foreach (ReleaseFile file in verify) {
@@ -281,8 +281,8 @@ namespace ObnoVo {
                             // Every verified path is added, not only executables. The later scan
                             // filters with IsExecutable and uses this set so listed modules are
                             // not reported as extra.
-                            manifestExecutables.Add(SafePaths.Under(slot.GameDirectory, file.Path));
-                            FileStream stream = game_files.OpenRead(file.Path);
+                            verifiedPaths.Add(SafePaths.Under(slot.GameDirectory, file.Path));
+                            FileStream stream = gameFiles.OpenRead(file.Path);
                             held.Add(stream);
                             if (stream.Length != file.Size) {
                                 step = entry ? LaunchStep.GameLength
@@ -317,13 +317,13 @@ namespace ObnoVo {
                         step = LaunchStep.OpenComponent;
                         // Only the top level of each directory that holds a listed executable is
                         // scanned; subdirectories are not.
-                        foreach (string gameRoot
-                            in manifestExecutables
+                        foreach (string directory
+                            in verifiedPaths
                                 .Where(IsExecutable)
                                 .Select(Path.GetDirectoryName)
                                 .Distinct(StringComparer.OrdinalIgnoreCase)) {
-                            foreach (string native in Directory.EnumerateFiles(gameRoot)) {
-                                if (!IsExecutable(native) || manifestExecutables.Contains(native))
+                            foreach (string path in Directory.EnumerateFiles(directory)) {
+                                if (!IsExecutable(path) || verifiedPaths.Contains(path))
                                     continue;
                                 step = LaunchStep.ExtraComponent;
                                 throw new InvalidDataException();
@@ -357,9 +357,9 @@ namespace ObnoVo {
                             throw new InvalidOperationException();
                         // Recorded once per boot and never while updates are paused. The journal
                         // lease is still held here.
-                        if (!updatesPaused && !requested.GameStarted) {
-                            requested.GameStarted = true;
-                            request.SaveBoot(requested);
+                        if (!updatesPaused && !boot.GameStarted) {
+                            boot.GameStarted = true;
+                            journal.SaveBoot(boot);
                         }
                         // A successful launch reports null; the process is returned through
                         // `game`.

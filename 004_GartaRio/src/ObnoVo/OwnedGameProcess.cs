@@ -19,7 +19,7 @@ namespace ObnoVo {
     /// </summary>
     internal sealed class OwnedGameProcess : IDisposable {
         internal const string DisplayVariable = "GARTARIO_DISPLAY_MODE";
-        private readonly SafeFileHandle native;
+        private readonly SafeFileHandle processHandle;
 
         internal Process Game { get; private set; }
         internal Stream Output { get; private set; }
@@ -29,11 +29,11 @@ namespace ObnoVo {
             get { return Game.HasExited; }
         }
 
-        private OwnedGameProcess(Process game, Stream output, Stream input, SafeFileHandle native) {
+        private OwnedGameProcess(Process game, Stream output, Stream input, SafeFileHandle processHandle) {
             Game = game;
             Output = output;
             Input = input;
-            this.native = native;
+            this.processHandle = processHandle;
         }
 
         /// <summary>
@@ -134,7 +134,7 @@ namespace ObnoVo {
             Input.Dispose();
             Output.Dispose();
             Game.Dispose();
-            if (native != null) native.Dispose();
+            if (processHandle != null) processHandle.Dispose();
         }
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]

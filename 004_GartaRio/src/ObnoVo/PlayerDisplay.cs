@@ -204,7 +204,7 @@ namespace ObnoVo {
             // The window must belong to this pid and have no owner window. It must also be
             // visible, have a nonempty client area and a class name starting with "Afx:".
             // HasExited is checked again last because the process can exit during these checks.
-            return (window = game.MainWindowHandle) != IntPtr.Zero && GetWindowThreadProcessId(window, out uint pid) != 0 && (long)pid == game.Id
+            return (window = game.MainWindowHandle) != IntPtr.Zero && GetWindowThreadProcessId(window, out uint pid) != 0 && pid == game.Id
                 && GetWindow(window, 4u) == IntPtr.Zero && IsWindowVisible(window) && GetClientRect(window, out Rect client)
                 && client.Right > client.Left && client.Bottom > client.Top && GetClassName(window, name, name.Capacity) > 0
                 && name.ToString().StartsWith("Afx:", StringComparison.OrdinalIgnoreCase) && !game.HasExited;

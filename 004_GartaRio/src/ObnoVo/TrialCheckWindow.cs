@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -60,14 +59,14 @@ namespace ObnoVo {
             // While a check runs, the close is refused and the token is cancelled instead.
             // RunCheck's finally block calls Close again once work is null, so this handler then
             // lets the window close.
-            Closing += (CancelEventHandler)((sender, args) => {
+            Closing += (sender, args) => {
                 if (work == null) { return; }
                 args.Cancel = true;
                 closing = true;
                 lock (decision) { work.Cancel(); }
                 close.IsEnabled = false;
                 status.Text = "正在結束檢查…";
-            });
+            };
         }
 
         private static bool CanChoosePrevious(ReadinessReport report) {
