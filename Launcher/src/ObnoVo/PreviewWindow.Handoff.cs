@@ -52,9 +52,9 @@ namespace ObnoVo
             UpdateStatus status = null;
             using (var check = new CancellationTokenSource())
             {
-                // While this is set, CheckUpdateAsync, RunUpdateAsync and this method return at once, so a second click
-                // cannot start another check during the await. The finally clears it before the
-                // token source is disposed.
+                // While this is set, CheckUpdateAsync, RunUpdateAsync and this method return at once,
+                // so a second click cannot start another check during the await. The finally clears
+                // it before the token source is disposed.
                 updateCheck = check;
                 updateBlocked = true;
                 UpdatePrimary(0);
